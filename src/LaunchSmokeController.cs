@@ -767,7 +767,7 @@ namespace RaymarchedPlumeTrails
                 bool mergeTwin = trailMerges.AddSample(s.nozzleId, s.kind, nozzlePos, ref nozzleJet, nDensity, nozzleRadius2);
 
                 trail.Push(key, vessel.mainBody, nozzlePos, nCap, nDensity,
-                    false, nozzleRadius2, nozzleJet, s.kind, mergeTwin ? CapsuleTrail.TrailPhase.Merged : CapsuleTrail.TrailPhase.Independent, 1f);
+                    false, nozzleRadius2, nozzleJet, s.kind, mergeTwin ? CapsuleTrail.TrailPhase.Nozzle : CapsuleTrail.TrailPhase.Independent, 1f);
                 if (newTrailRoot) JetCurve(vessel, nozzleFwd, centroid + rel, nozzlePos, 7, jetPts);
                 else { jetPts.Clear(); jetPts.Add(nozzlePos); }
                 if (trail.TrySetHead(key, jetPts,
