@@ -1,0 +1,32 @@
+// Stand-in for the game's Planetarium: the solar system's clock and its sun body.
+using UnityEngine;
+
+public class Planetarium : MonoBehaviour
+{
+    public static Planetarium fetch;
+
+    public CelestialBody Sun;
+    /// <summary>Universal time, s; advances with each physics step.</summary>
+    public double time;
+
+    public static double GetUniversalTime()
+    {
+        return fetch != null ? fetch.time : 0.0;
+    }
+
+    void Awake()
+    {
+        fetch = this;
+    }
+
+    void FixedUpdate()
+    {
+        time += TimeWarp.fixedDeltaTime;
+    }
+
+    void OnDestroy()
+    {
+        if (fetch == this)
+            fetch = null;
+    }
+}

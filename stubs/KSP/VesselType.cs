@@ -1,0 +1,7 @@
+// Stand-in for the game's VesselType enum: what kind of craft a vessel is.
+public enum VesselType
+{
+    Debris = 0,
+    Probe = 2,
+    Ship = 5
+}

@@ -1,0 +1,236 @@
+// Stand-in for Unity's GameObject: a named, layered, tagged holder of components with a Transform and an active state.
+using System;
+using System.Collections.Generic;
+using UnityEngine.SceneManagement;
+
+namespace UnityEngine
+{
+    public sealed class GameObject : Object
+    {
+        /// <summary>Every live GameObject in creation order.</summary>
+        internal static readonly List<GameObject> All = new List<GameObject>();
+
+        internal readonly List<Component> components = new List<Component>();
+        internal bool keptOnLoad;
+        bool active = true;
+
+        public int layer;
+        public string tag = "Untagged";
+
+        public GameObject() : this("New Game Object") { }
+
+        public GameObject(string name)
+        {
+            this.name = name;
+            var t = new Transform();
+            t.gameObject = this;
+            transform = t;
+            components.Add(t);
+            All.Add(this);
+        }
+
+        public GameObject(string name, params Type[] components) : this(name)
+        {
+            foreach (Type type in components) AddComponent(type);
+        }
+
+        public Transform transform { get; }
+
+        public GameObject gameObject => this;
+
+        public bool activeSelf => active;
+
+        public bool activeInHierarchy
+        {
+            get
+            {
+                for (Transform t = transform; t != null; t = t.parent)
+                    if (!t.gameObject.active) return false;
+                return !destroyed;
+            }
+        }
+
+        /// <summary>The scene the object lives in; invalid once it is destroyed.</summary>
+        public Scene scene => new Scene(destroyed ? 0 : transform.root.gameObject.keptOnLoad ? Scene.KeptHandle : Scene.LoadedHandle);
+
+        public bool CompareTag(string tag) => this.tag == tag;
+
+        public void SetActive(bool value)
+        {
+            if (destroyed || active == value) return;
+            bool before = activeInHierarchy;
+            active = value;
+            if (before != activeInHierarchy) HierarchyActivationChanged(!before);
+        }
+
+        /// <summary>Sends Awake/OnEnable or OnDisable down the subtree whose effective activation changed.</summary>
+        internal void HierarchyActivationChanged(bool nowActive)
+        {
+            foreach (Component c in components.ToArray())
+            {
+                if (c.destroyed || c.gameObject != this) continue;
+                if (c is MonoBehaviour mb)
+                {
+                    if (nowActive) mb.Activate();
+                    else mb.Deactivate();
+                }
+            }
+            foreach (Transform child in transform.ChildrenCopy())
+                if (child.gameObject.active && !child.gameObject.destroyed) child.gameObject.HierarchyActivationChanged(nowActive);
+        }
+
+        public T AddComponent<T>() where T : Component => (T)AddComponent(typeof(T));
+
+        public Component AddComponent(Type componentType)
+        {
+            if (destroyed) throw new InvalidOperationException("AddComponent on a destroyed GameObject");
+            if (componentType == null || !typeof(Component).IsAssignableFrom(componentType) || componentType.IsAbstract)
+            {
+                Debug.LogError("AddComponent: " + (componentType == null ? "null" : componentType.FullName) + " is not a component type that can be added");
+                return null;
+            }
+            if (componentType == typeof(Transform))
+            {
+                Debug.LogError("AddComponent: a GameObject already has a Transform");
+                return transform;
+            }
+            var c = (Component)Activator.CreateInstance(componentType, true);
+            c.gameObject = this;
+            components.Add(c);
+            c.Attached();
+            if (c is MonoBehaviour mb)
+            {
+                PlayerLoop.Register(mb);
+                if (activeInHierarchy) mb.Activate();
+            }
+            return c;
+        }
+
+        public T GetComponent<T>() => (T)(object)GetComponent(typeof(T));
+
+        public Component GetComponent(Type type)
+        {
+            foreach (Component c in components)
+                if (!c.destroyed && type.IsInstanceOfType(c)) return c;
+            return null;
+        }
+
+        public T[] GetComponents<T>()
+        {
+            var list = new List<T>();
+            foreach (Component c in components)
+                if (!c.destroyed && c is T t) list.Add(t);
+            return list.ToArray();
+        }
+
+        public Component[] GetComponents(Type type)
+        {
+            var list = new List<Component>();
+            foreach (Component c in components)
+                if (!c.destroyed && type.IsInstanceOfType(c)) list.Add(c);
+            return list.ToArray();
+        }
+
+        public T GetComponentInChildren<T>() => GetComponentInChildren<T>(false);
+
+        public T GetComponentInChildren<T>(bool includeInactive)
+        {
+            var list = new List<T>();
+            CollectInChildren(list, includeInactive, true);
+            return list.Count > 0 ? list[0] : default;
+        }
+
+        public T[] GetComponentsInChildren<T>() => GetComponentsInChildren<T>(false);
+
+        public T[] GetComponentsInChildren<T>(bool includeInactive)
+        {
+            var list = new List<T>();
+            CollectInChildren(list, includeInactive, false);
+            return list.ToArray();
+        }
+
+        // Depth first, this object before its children; inactive objects only when asked for.
+        bool CollectInChildren<T>(List<T> list, bool includeInactive, bool firstOnly)
+        {
+            if (!includeInactive && !activeInHierarchy) return false;
+            foreach (Component c in components)
+            {
+                if (!c.destroyed && c is T t)
+                {
+                    list.Add(t);
+                    if (firstOnly) return true;
+                }
+            }
+            foreach (Transform child in transform.ChildrenCopy())
+                if (child.gameObject.CollectInChildren(list, includeInactive, firstOnly) && firstOnly) return true;
+            return false;
+        }
+
+        public T GetComponentInParent<T>() => GetComponentInParent<T>(false);
+
+        public T GetComponentInParent<T>(bool includeInactive)
+        {
+            for (Transform t = transform; t != null; t = t.parent)
+            {
+                GameObject go = t.gameObject;
+                if (!includeInactive && !go.activeInHierarchy) continue;
+                foreach (Component c in go.components)
+                    if (!c.destroyed && c is T found) return found;
+            }
+            return default;
+        }
+
+        /// <summary>
+        /// Stand-in hook for the renderer: calls the named message (e.g. OnPreCull, OnPostRender,
+        /// OnRenderImage with its arguments) on every enabled MonoBehaviour of the object, in
+        /// component order; exceptions are logged. Returns how many behaviours had the message.
+        /// </summary>
+        internal static int SendToBehaviours(GameObject go, string message, params object[] args)
+        {
+            if (go == null || !go.activeInHierarchy) return 0;
+            int count = 0;
+            foreach (Component c in go.components.ToArray())
+            {
+                if (c is MonoBehaviour mb && !mb.destroyed && mb.enabled && mb.awoken)
+                    if (Messages.Send(mb, message, args)) count++;
+            }
+            return count;
+        }
+
+        internal void DestroyNow()
+        {
+            if (destroyed) return;
+            var tree = new List<GameObject>();
+            CollectTree(tree);
+            // OnDisable for what was running, then OnDestroy, then everything is gone.
+            foreach (GameObject go in tree)
+                foreach (Component c in go.components.ToArray())
+                    if (c is MonoBehaviour mb && !mb.destroyed) mb.Deactivate();
+            foreach (GameObject go in tree)
+                foreach (Component c in go.components.ToArray())
+                    if (c is MonoBehaviour mb && !mb.destroyed && mb.awoken) Messages.Send(mb, "OnDestroy");
+            transform.DetachFromParent();
+            foreach (GameObject go in tree)
+            {
+                foreach (Component c in go.components.ToArray())
+                {
+                    if (c.destroyed) continue;
+                    c.destroyed = true;
+                    if (c is MonoBehaviour mb) PlayerLoop.Unregister(mb);
+                    c.InvokeDestroyedHook();
+                }
+                go.destroyed = true;
+                All.Remove(go);
+                go.InvokeDestroyedHook();
+            }
+        }
+
+        void CollectTree(List<GameObject> tree)
+        {
+            tree.Add(this);
+            foreach (Transform child in transform.ChildrenCopy()) child.gameObject.CollectTree(tree);
+        }
+
+        internal void RemoveComponent(Component c) => components.Remove(c);
+    }
+}

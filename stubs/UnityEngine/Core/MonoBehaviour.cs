@@ -1,0 +1,84 @@
+// Stand-in for Unity's MonoBehaviour: a script component that receives the player loop's messages and runs coroutines.
+using System.Collections;
+
+namespace UnityEngine
+{
+    public class MonoBehaviour : Behaviour
+    {
+        internal bool awoken;
+        internal bool started;
+        // OnEnable was sent and OnDisable not yet.
+        internal bool running;
+        internal int executionOrder;
+
+        public Coroutine StartCoroutine(IEnumerator routine)
+        {
+            if (routine == null)
+            {
+                Debug.LogError("StartCoroutine: routine is null");
+                return null;
+            }
+            if (destroyed || !gameObject.activeInHierarchy)
+            {
+                Debug.LogError("Coroutine couldn't be started because the game object '" + name + "' is inactive!");
+                return null;
+            }
+            return Coroutines.Start(this, routine);
+        }
+
+        public void StopCoroutine(Coroutine routine)
+        {
+            if (routine != null && routine.owner == this) Coroutines.Stop(routine);
+        }
+
+        public void StopCoroutine(IEnumerator routine)
+        {
+            if (routine != null) Coroutines.Stop(this, routine);
+        }
+
+        public void StopAllCoroutines() => Coroutines.StopAll(this);
+
+        /// <summary>The GameObject became active in the hierarchy (or the component was added to an active one).</summary>
+        internal void Activate()
+        {
+            if (destroyed) return;
+            if (!awoken)
+            {
+                awoken = true;
+                Messages.Send(this, "Awake");
+                if (destroyed || !gameObject.activeInHierarchy) return;
+            }
+            if (enabled && !running)
+            {
+                running = true;
+                Messages.Send(this, "OnEnable");
+            }
+        }
+
+        /// <summary>The GameObject went inactive or is being destroyed: OnDisable, and its coroutines end.</summary>
+        internal void Deactivate()
+        {
+            if (running)
+            {
+                running = false;
+                Messages.Send(this, "OnDisable");
+            }
+            Coroutines.StopAll(this);
+        }
+
+        internal override void EnabledChanged()
+        {
+            if (destroyed || !awoken || !gameObject.activeInHierarchy) return;
+            if (enabled && !running)
+            {
+                running = true;
+                Messages.Send(this, "OnEnable");
+            }
+            else if (!enabled && running)
+            {
+                running = false;
+                Messages.Send(this, "OnDisable");
+            }
+        }
+    }
+}

@@ -1,0 +1,40 @@
+// Stand-in only (no Unity counterpart): what the recording renderer "drew" this frame, one record per executed
+// command buffer command and per Graphics.Blit, for the host to print.
+using System.Collections.Generic;
+
+namespace UnityEngine.Rendering
+{
+    public sealed class DrawRecord
+    {
+        /// <summary>The camera rendering, or "" outside a camera.</summary>
+        public string Camera;
+        /// <summary>The command buffer's name, or "" for a Graphics call.</summary>
+        public string Buffer;
+        /// <summary>The command kind, e.g. "DrawRenderer", "Blit", "SetGlobalVector".</summary>
+        public string Command;
+        /// <summary>The renderer's GameObject name, the mesh name, the render target or the property name.</summary>
+        public string Target;
+        /// <summary>The material's shader name, or "" without a material.</summary>
+        public string Shader;
+        public int Pass;
+
+        public override string ToString() =>
+            Camera + " | " + Buffer + " | " + Command + " " + Target + (Shader != "" ? " [" + Shader + " pass " + Pass + "]" : "");
+    }
+
+    public static class DrawLog
+    {
+        public static readonly List<DrawRecord> Frame = new List<DrawRecord>();
+
+        public static void BeginFrame() => Frame.Clear();
+
+        internal static void Add(string camera, string buffer, string command, string target, Material material, int pass)
+        {
+            Frame.Add(new DrawRecord
+            {
+                Camera = camera ?? "", Buffer = buffer ?? "", Command = command, Target = target ?? "",
+                Shader = material != null && material.shader != null ? material.shader.name : "", Pass = pass
+            });
+        }
+    }
+}
