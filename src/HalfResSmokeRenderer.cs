@@ -114,7 +114,7 @@ namespace RaymarchedPlumeTrails
 
             if (reduced)
             {
-                buffer.Blit(SmokeRtId, BuiltinRenderTextureType.CameraTarget, composite);
+                buffer.Blit(SmokeRtId, BuiltinRenderTextureType.CameraTarget, composite, 0);
                 buffer.ReleaseTemporaryRT(SmokeRtId);
             }
             if (trailDrawn)
