@@ -21,6 +21,10 @@ namespace RaymarchedPlumeTrails
         /// <summary>The folder the mod's DLL was loaded from; null when it is not known.</summary>
         public static string AssemblyDirectory()
         {
+            // The game's record of the DLL comes first: a reloaded DLL takes the place of the one it replaces.
+            foreach (AssemblyLoader.LoadedAssembly loaded in AssemblyLoader.loadedAssemblies)
+                if (loaded.assembly == typeof(AssetLoader).Assembly && !string.IsNullOrEmpty(loaded.path))
+                    return Path.GetDirectoryName(loaded.path);
             string location = typeof(AssetLoader).Assembly.Location;
             return string.IsNullOrEmpty(location) ? null : Path.GetDirectoryName(location);
         }

@@ -10,7 +10,7 @@ namespace HotReloadKSP
     {
         /// <summary>
         /// Loads the DLL at path in a load context of its own (the running copy has the same name),
-        /// puts it in the running one's place in AssemblyLoader.loadedAssemblies and calls its
+        /// puts it in the running one's place (and folder) in AssemblyLoader.loadedAssemblies and calls its
         /// static OnHotLoad(Assembly old).
         /// </summary>
         public static void Reload(string path)
@@ -23,7 +23,6 @@ namespace HotReloadKSP
                 if (loaded.name != name) continue;
                 old = loaded.assembly;
                 loaded.assembly = fresh;
-                loaded.path = path;
             }
             foreach (Type type in fresh.GetTypes())
             {

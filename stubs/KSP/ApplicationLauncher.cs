@@ -73,6 +73,8 @@ namespace KSP.UI.Screens
             button.onDisable = onDisable;
             button.VisibleInScenes = visibleInScenes;
             button.texture = texture;
+            Callback any = onTrue ?? onFalse;
+            button.Mod = any != null && any.Method.DeclaringType != null ? any.Method.DeclaringType.Assembly.GetName().Name : "";
             Buttons.Add(button);
             if (onEnable != null)
                 onEnable();
@@ -95,6 +97,8 @@ namespace KSP.UI.Screens
 
         public ApplicationLauncher.AppScenes VisibleInScenes;
         public Texture texture;
+        /// <summary>Stand-in only: the name of the assembly (mod) whose code added the button.</summary>
+        public string Mod;
 
         /// <summary>Stand-in only: whether the toggle is on.</summary>
         public bool IsOn { get; private set; }
