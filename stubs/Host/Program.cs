@@ -53,6 +53,9 @@ namespace Host
             GameDatabase.Instance.Load(gameData);
             AssemblyLoader.LoadGameData(gameData);
             string extra = FindUp(AppContext.BaseDirectory, "GameDataExtra");
+            // The update installer starts powershell.exe: the one in stubs/powershell runs the real PowerShell.
+            if (extra != null)
+                Environment.SetEnvironmentVariable("PATH", Path.Combine(extra, "powershell") + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH"));
             foreach (string mod in flight.mods)
             {
                 string dir = extra == null ? null : Path.Combine(extra, "GameDataExtra", mod);
@@ -71,11 +74,16 @@ namespace Host
             var pending = new List<FlightAction>(flight.actions.FindAll(a => a.menu));
             float start = Time.time;
             int frames = Mathf.RoundToInt(flight.menuSeconds / FrameSeconds);
+            // The main menu keeps to the clock, so web requests have their real time; the flight runs flat out.
+            var clock = System.Diagnostics.Stopwatch.StartNew();
             for (int i = 0; i < frames; i++)
             {
                 Apply(pending, Time.time + FrameSeconds - start, null);
                 StandInLoop.RunFrame(FrameSeconds);
                 screen.PrintWindows();
+                int ahead = (int)((i + 1) * FrameSeconds * 1000f - clock.ElapsedMilliseconds);
+                if (ahead > 0)
+                    System.Threading.Thread.Sleep(ahead);
             }
 
             Console.WriteLine("[HOST] flight");

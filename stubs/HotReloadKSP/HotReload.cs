@@ -11,7 +11,7 @@ namespace HotReloadKSP
         /// <summary>
         /// Loads the DLL at path in a load context of its own (the running copy has the same name),
         /// puts it in the running one's place (and folder) in AssemblyLoader.loadedAssemblies and calls its
-        /// static OnHotLoad(Assembly old).
+        /// static OnHotLoad(Assembly old), then swaps the vessels' modules of the old DLL for the new DLL's.
         /// </summary>
         public static void Reload(string path)
         {
@@ -28,6 +28,17 @@ namespace HotReloadKSP
             {
                 MethodInfo onHotLoad = type.GetMethod("OnHotLoad", BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic, null, new[] { typeof(Assembly) }, null);
                 if (onHotLoad != null) onHotLoad.Invoke(null, new object[] { old });
+            }
+            // The game's part: each vessel gets the new DLL's vessel modules in place of the old ones.
+            foreach (Vessel vessel in FlightGlobals.Vessels)
+            {
+                foreach (VesselModule module in vessel.GetComponents<VesselModule>())
+                {
+                    if (old == null || module.GetType().Assembly != old) continue;
+                    Type type = fresh.GetType(module.GetType().FullName);
+                    UnityEngine.Object.DestroyImmediate(module);
+                    if (type != null) vessel.gameObject.AddComponent(type);
+                }
             }
         }
     }
