@@ -159,7 +159,7 @@ namespace RaymarchedPlumeTrails
             if (ispVac < 50.0) ispVac = 300.0;
             EngineSpec spec = new EngineSpec
             {
-                kind = PropellantOf(prof.kind),
+                kind = PlumeCore.Kind(prof.kind),
                 thrust = vacuumThrustN,
                 mdot = vacuumThrustN / (ispVac * G0),
                 throttle = 1.0,
@@ -175,19 +175,6 @@ namespace RaymarchedPlumeTrails
             return (float)d;
         }
 
-        private static PropellantKind PropellantOf(PlumeKind kind)
-        {
-            switch (kind)
-            {
-                case PlumeKind.Solid: return PropellantKind.Solid;
-                case PlumeKind.Kerolox: return PropellantKind.Kerolox;
-                case PlumeKind.Hydrolox: return PropellantKind.Hydrolox;
-                case PlumeKind.Methalox: return PropellantKind.Methalox;
-                case PlumeKind.Hypergolic: return PropellantKind.Hypergolic;
-                default: return PropellantKind.NuclearH2;
-            }
-        }
-
         /// <summary>
         /// The propellant's flame core colour in sea-level air, brightest channel 1.
         /// </summary>
@@ -195,7 +182,7 @@ namespace RaymarchedPlumeTrails
         {
             if (!flameColors.TryGetValue(kind, out Color c))
             {
-                PlumeSpectrum.Palette(PropellantOf(kind), 1.0, out float[] core, out _, out _, out _);
+                PlumeSpectrum.Palette(PlumeCore.Kind(kind), 1.0, out float[] core, out _, out _, out _);
                 c = Normalised(new Color(core[0], core[1], core[2], 1f));
                 flameColors[kind] = c;
             }

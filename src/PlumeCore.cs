@@ -63,7 +63,7 @@ namespace RaymarchedPlumeTrails
         /// Anything not listed, None included, maps to nuclear hydrogen; None is filtered out
         /// before this is reached.
         /// </summary>
-        private static PropellantKind Kind(PlumeKind k)
+        internal static PropellantKind Kind(PlumeKind k)
         {
             switch (k)
             {

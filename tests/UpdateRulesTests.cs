@@ -49,12 +49,14 @@ namespace Tests
         {
             string json = Path.Combine(Path.GetTempPath(), "rpt-release-" + Guid.NewGuid().ToString("N") + ".json");
             File.WriteAllText(json, "{ \"tag_name\": \"" + tag + "\", \"draft\": false, \"body\": \"notes\", \"assets\": [ { \"name\": \"RaymarchedPlumeTrails.zip\", "
-                + "\"browser_download_url\": \"https://github.com/owner/repo/releases/download/x/RaymarchedPlumeTrails.zip\" } ] }");
+                + "\"browser_download_url\": \"file:///releases/RaymarchedPlumeTrails.zip\" } ] }");
             GameObject go = new GameObject("updater");
             try
             {
                 UpdateChecker checker = go.AddComponent<UpdateChecker>();
                 typeof(UpdateChecker).GetField("localVer", Private).SetValue(checker, localVersion);
+                // A local release feed may offer file:// assets.
+                typeof(UpdateChecker).GetField("allowFileUrls", Private).SetValue(checker, true);
                 var run = (IEnumerator)Call("Check", checker, new Uri(json).AbsoluteUri, "", "owner", "repo");
                 Stopwatch clock = Stopwatch.StartNew();
                 while (run.MoveNext())
