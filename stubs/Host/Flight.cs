@@ -19,7 +19,7 @@ namespace Host
     public class Flight
     {
         public float seconds = 60f, menuSeconds = 2f, cameraDistance = 60f, sunElevation = 45f;
-        public List<string> mods = new List<string>();
+        public List<string> mods = new List<string>(), show = new List<string>();
         public ConfigNode body, vessel;
         public FloatCurve ascent = new FloatCurve();
         public List<FlightAction> actions = new List<FlightAction>();
@@ -37,6 +37,9 @@ namespace Host
             foreach (string m in (root.GetValue("mods") ?? "").Split(','))
                 if (m.Trim().Length > 0)
                     f.mods.Add(m.Trim());
+            foreach (string m in (root.GetValue("show") ?? "").Split(','))
+                if (m.Trim().Length > 0)
+                    f.show.Add(m.Trim());
             f.body = root.GetNode("BODY") ?? throw new Exception("the flight file has no BODY");
             f.vessel = root.GetNode("VESSEL") ?? throw new Exception("the flight file has no VESSEL");
             if (root.HasNode("ASCENT"))
@@ -97,7 +100,7 @@ namespace Host
         readonly List<EngineRun> engines = new List<EngineRun>();
         readonly List<Debris> debris = new List<Debris>();
         Transform cam;
-        float startTime, mainThrottle = 1f;
+        float startTime, launchTime, mainThrottle = 1f;
         double gravity;
 
         // The pad sits at the world origin with +y up; the body's centre is below it.
@@ -114,7 +117,7 @@ namespace Host
         public static FlightWorld Build(Flight f)
         {
             var w = new FlightWorld(f);
-            w.startTime = Time.time;
+            w.startTime = w.launchTime = Time.time;
             w.BuildBody();
             w.BuildSunAndCamera();
             w.BuildVessel();
@@ -142,17 +145,32 @@ namespace Host
             body.groundAltitude = pad;
             // North along +z, so the pad (straight up, +y) is on the equator.
             body.transform.rotation = Quaternion.Euler(90f, 0f, 0f);
+            // Like the game's bodies and pad, it stays through scene changes.
+            UnityEngine.Object.DontDestroyOnLoad(body.gameObject);
 
             // The launch pad, and the ground all around as the body's surface.
             var padGo = new GameObject("LaunchPad");
             padGo.layer = LayerMask.NameToLayer("Local Scenery");
             padGo.transform.position = new Vector3(0f, -5f, 0f);
             padGo.AddComponent<BoxCollider>().size = new Vector3(2000f, 10f, 2000f);
+            UnityEngine.Object.DontDestroyOnLoad(padGo);
             var ground = new GameObject("Terrain");
             ground.layer = LayerMask.NameToLayer("TerrainColliders");
             ground.transform.parent = body.transform;
             ground.transform.localPosition = Vector3.zero;
             ground.AddComponent<SphereCollider>().radius = (float)(radius + pad);
+        }
+
+        /// <summary>After a scene change back into the flight: a new vessel, sun and camera; the flight file's times start again now.</summary>
+        public void Relaunch()
+        {
+            launchTime = Time.time;
+            partsById.Clear();
+            engines.Clear();
+            debris.Clear();
+            BuildSunAndCamera();
+            BuildVessel();
+            Step();
         }
 
         void BuildSunAndCamera()
@@ -272,7 +290,7 @@ namespace Host
         /// <summary>One physics step: the vessel along the ascent, its engines, the debris, the camera.</summary>
         public void Step()
         {
-            float t = Time.fixedTime - startTime;
+            float t = Time.fixedTime - launchTime;
             if (vessel != null)
             {
                 const float h = 0.05f;
@@ -342,7 +360,12 @@ namespace Host
             part.parent = null;
             Move(part, d.vessel);
             debris.Add(d);
-            return "part " + id + " " + part.partInfo.name + " dropped off";
+            if (vessel.parts.Count > 0)
+                return "part " + id + " " + part.partInfo.name + " dropped off";
+            // Nothing left: the vessel is gone and there is no active vessel.
+            UnityEngine.Object.Destroy(vessel.gameObject);
+            vessel = null;
+            return "part " + id + " " + part.partInfo.name + " dropped off, the vessel is gone";
         }
 
         void Move(Part part, Vessel to)

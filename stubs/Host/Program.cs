@@ -105,7 +105,8 @@ namespace Host
                 {
                     shownSecond = second;
                     screen.PrintDraw(second);
-                    if (second % 10 == 0)
+                    screen.PrintShow(second, flight.show);
+                    if (second % 10 == 0 && world.vessel != null)
                         Console.WriteLine(string.Format(CultureInfo.InvariantCulture,
                             "[FLIGHT t={0}s] altitude {1:F0} m, speed {2:F0} m/s, pressure {3:F2} kPa", second,
                             world.vessel.altitude, world.vessel.srfSpeed, world.vessel.staticPressurekPa));
@@ -146,6 +147,14 @@ namespace Host
                     said = ClickApp(a.GetValue("app"));
                 else if (a.HasValue("stage"))
                     said = world == null ? "stage: no vessel in the main menu" : world.Stage(a.GetValue("stage"));
+                else if (a.HasValue("scene"))
+                {
+                    // A scene change; back into the flight, the vessel starts again from the pad (a revert).
+                    HighLogic.LoadScene((GameScenes)Enum.Parse(typeof(GameScenes), a.GetValue("scene"), true));
+                    if (HighLogic.LoadedScene == GameScenes.FLIGHT && world != null)
+                        world.Relaunch();
+                    said = "scene " + HighLogic.LoadedScene;
+                }
                 else if (a.HasValue("throttle") && world != null)
                 {
                     world.SetThrottle(Flight.Num(a, "throttle", 1f));

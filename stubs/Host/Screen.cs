@@ -68,9 +68,142 @@ namespace Host
                 if (r.enabled)
                     smokeOn++;
             }
+            // What the main camera drew after everything else (only there when something is attached).
+            string after = "";
+            Camera main = Camera.main;
+            if (main != null)
+                foreach (CommandBuffer b in main.GetCommandBuffers(CameraEvent.AfterEverything))
+                    foreach (DrawRecord r in DrawLog.Frame)
+                        if (r.Buffer == b.name && IsDraw(r))
+                            after += ", " + r.Camera + " AfterEverything: " + r.Buffer + " " + r.Command + " pass " + r.Pass;
             Console.WriteLine("[DRAW t=" + second + "s] trail " + trail + ", plumes " + plumes + ", haze " + haze + ", shadowmaps " + shadow
-                + ", lights " + lights + ", stock smoke on " + smokeOn + "/" + smoke);
+                + ", lights " + lights + ", trail lamps " + TrailLamps() + ", stock smoke on " + smokeOn + "/" + smoke + after);
+            PrintWaterfall(second);
+            PrintMods(second);
         }
+
+        /// <summary>With the Waterfall mod's flames in the scene: how many show, its lights, the engine lights' colours and each plume's size and colours.</summary>
+        static void PrintWaterfall(int second)
+        {
+            int flames = 0, shown = 0, lights = 0, lit = 0;
+            foreach (MeshRenderer r in Resources.FindObjectsOfTypeAll<MeshRenderer>())
+            {
+                if (r == null || r.name != "waterfall flame")
+                    continue;
+                flames++;
+                shown += r.enabled ? 1 : 0;
+                Light l = r.GetComponent<Light>();
+                lights += l != null ? 1 : 0;
+                lit += l != null && l.enabled ? 1 : 0;
+            }
+            if (flames == 0)
+                return;
+            var sb = new StringBuilder("[WATERFALL t=" + second + "s] flames shown " + shown + "/" + flames + ", lights on " + lit + "/" + lights);
+            var seen = new HashSet<string>();
+            foreach (Light l in UnityEngine.Object.FindObjectsOfType<Light>())
+                if (l.name.StartsWith("PlumeTrails.EngineLight", StringComparison.Ordinal) && l.enabled && seen.Add(Rgb(l.color)))
+                    sb.Append(", engine light ").Append(Rgb(l.color));
+            var block = new MaterialPropertyBlock();
+            foreach (MeshRenderer r in UnityEngine.Object.FindObjectsOfType<MeshRenderer>())
+            {
+                if (r.name != "PlumeTrails.Plume")
+                    continue;
+                r.GetPropertyBlock(block);
+                Vector3 s = r.transform.localScale;
+                string plume = (s.x.ToString("F1", Invariant) + "x" + s.y.ToString("F1", Invariant)) + " m core " + Rgb(block.GetColor("_PlumeCoreCol")) + " rim " + Rgb(block.GetColor("_PlumeRimCol"));
+                if (seen.Add(plume))
+                    sb.Append(", plume ").Append(plume);
+            }
+            Console.WriteLine(sb);
+        }
+
+        static readonly System.Globalization.CultureInfo Invariant = System.Globalization.CultureInfo.InvariantCulture;
+
+        static string Rgb(Color c) => "(" + c.r.ToString("F2", Invariant) + " " + c.g.ToString("F2", Invariant) + " " + c.b.ToString("F2", Invariant) + ")";
+
+        string modsShown = "";
+
+        /// <summary>When it changes: the classes of each loaded mod (assembly and version) that have live objects.</summary>
+        void PrintMods(int second)
+        {
+            var types = new SortedDictionary<string, SortedSet<string>>();
+            foreach (MonoBehaviour m in Resources.FindObjectsOfTypeAll<MonoBehaviour>())
+            {
+                if (m == null)
+                    continue;
+                System.Reflection.AssemblyName a = m.GetType().Assembly.GetName();
+                if (a.Name == "UnityEngine" || a.Name == "Assembly-CSharp")
+                    continue;
+                string key = a.Name + " " + a.Version.ToString(3);
+                if (!types.ContainsKey(key))
+                    types[key] = new SortedSet<string>();
+                types[key].Add(m.GetType().Name);
+            }
+            var sb = new StringBuilder();
+            foreach (var kv in types)
+                sb.Append(sb.Length > 0 ? "; " : "").Append(kv.Key).Append(": ").Append(string.Join(", ", kv.Value));
+            if (sb.ToString() == modsShown)
+                return;
+            modsShown = sb.ToString();
+            Console.WriteLine("[MODS t=" + second + "s] " + modsShown);
+        }
+
+        /// <summary>How many of the trail's lamps (its _TrLampCol values) are lit.</summary>
+        static int TrailLamps()
+        {
+            int lamps = 0;
+            var block = new MaterialPropertyBlock();
+            foreach (MeshRenderer mr in UnityEngine.Object.FindObjectsOfType<MeshRenderer>())
+            {
+                if (mr.name != "PlumeTrails.CapsuleTrail")
+                    continue;
+                mr.GetPropertyBlock(block);
+                foreach (Vector4 c in block.GetVectorArray("_TrLampCol") ?? new Vector4[0])
+                    if (c.x + c.y + c.z > 0f)
+                        lamps++;
+            }
+            return lamps;
+        }
+
+        /// <summary>
+        /// The flight file's `show` names: a name starting with '_' is a shader property, printed with its value for each of
+        /// this frame's draws whose property block (or renderer's block) has it; any other name is a GameObject name,
+        /// printed with how many such objects exist.
+        /// </summary>
+        public void PrintShow(int second, List<string> names)
+        {
+            string head = "[SHOW t=" + second + "s] ";
+            foreach (string n in names)
+                if (!n.StartsWith("_"))
+                    Console.WriteLine(head + n + " objects " + Array.FindAll(Resources.FindObjectsOfTypeAll<GameObject>(), g => g != null && g.name == n).Length);
+            var own = new MaterialPropertyBlock();
+            foreach (DrawRecord r in DrawLog.Frame)
+            {
+                MaterialPropertyBlock block = null;
+                foreach (object a in r.Arguments ?? new object[0])
+                    if (a is MaterialPropertyBlock b)
+                        block = b;
+                    else if (a is Renderer rr && rr != null)
+                    {
+                        rr.GetPropertyBlock(own);
+                        block = own;
+                    }
+                var sb = new StringBuilder();
+                foreach (string n in names)
+                {
+                    if (!n.StartsWith("_") || block == null || !block.HasProperty(n))
+                        continue;
+                    Vector4[] array = block.GetVectorArray(n);
+                    Vector4 v = block.GetVector(n);
+                    sb.Append(' ').Append(n).Append('=').Append(array != null ? string.Join(" ", Array.ConvertAll(array, Vec))
+                        : v != Vector4.zero ? Vec(v) : block.GetFloat(n).ToString("F3", Invariant));
+                }
+                if (sb.Length > 0)
+                    Console.WriteLine(head + r.Command + " " + r.Target + sb);
+            }
+        }
+
+        static string Vec(Vector4 v) => "(" + string.Join(" ", Array.ConvertAll(new[] { v.x, v.y, v.z, v.w }, f => f.ToString("F3", Invariant))) + ")";
 
         static bool IsDraw(DrawRecord r)
         {
