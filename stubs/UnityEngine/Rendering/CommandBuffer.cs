@@ -171,6 +171,7 @@ namespace UnityEngine.Rendering
             {
                 string target = c.Run != null ? c.Run(ctx) : c.Target;
                 DrawLog.Add(ctx.CameraName, name, c.Kind, target ?? c.Target, c.Material, c.Pass);
+                DrawLog.Frame[DrawLog.Frame.Count - 1].Arguments = c.Arguments;
             }
         }
 

@@ -17,6 +17,8 @@ namespace UnityEngine.Rendering
         /// <summary>The material's shader name, or "" without a material.</summary>
         public string Shader;
         public int Pass;
+        /// <summary>The recorded command's arguments (renderer, mesh, material, property block...), or null.</summary>
+        public object[] Arguments;
 
         public override string ToString() =>
             Camera + " | " + Buffer + " | " + Command + " " + Target + (Shader != "" ? " [" + Shader + " pass " + Pass + "]" : "");

@@ -12,6 +12,8 @@ namespace UnityEngine
 
         public void Clear() => Properties.Clear();
 
+        public bool HasProperty(string name) => Properties.Has(Shader.PropertyToID(name));
+
         public void SetFloat(string name, float value) => Properties.SetFloat(Shader.PropertyToID(name), value);
         public void SetFloat(int nameID, float value) => Properties.SetFloat(nameID, value);
         public void SetInt(string name, int value) => Properties.SetFloat(Shader.PropertyToID(name), value);
