@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Reflection;
 using UnityEngine;
+using static Host.Flight;
 
 namespace Host
 {
@@ -19,7 +20,7 @@ namespace Host
     public class Flight
     {
         public float seconds = 60f, menuSeconds = 2f, cameraDistance = 60f, sunElevation = 45f;
-        public List<string> mods = new List<string>(), show = new List<string>();
+        public List<string> mods, show;
         public ConfigNode body, vessel;
         public FloatCurve ascent = new FloatCurve();
         public List<FlightAction> actions = new List<FlightAction>();
@@ -34,12 +35,8 @@ namespace Host
             f.menuSeconds = Num(root, "menuSeconds", f.menuSeconds);
             f.cameraDistance = Num(root, "cameraDistance", f.cameraDistance);
             f.sunElevation = Num(root, "sunElevation", f.sunElevation);
-            foreach (string m in (root.GetValue("mods") ?? "").Split(','))
-                if (m.Trim().Length > 0)
-                    f.mods.Add(m.Trim());
-            foreach (string m in (root.GetValue("show") ?? "").Split(','))
-                if (m.Trim().Length > 0)
-                    f.show.Add(m.Trim());
+            f.mods = Names(root, "mods");
+            f.show = Names(root, "show");
             f.body = root.GetNode("BODY") ?? throw new Exception("the flight file has no BODY");
             f.vessel = root.GetNode("VESSEL") ?? throw new Exception("the flight file has no VESSEL");
             if (root.HasNode("ASCENT"))
@@ -49,6 +46,9 @@ namespace Host
             f.actions.Sort((a, b) => a.time.CompareTo(b.time));
             return f;
         }
+
+        static List<string> Names(ConfigNode n, string name) =>
+            new List<string>(Array.FindAll(Array.ConvertAll((n.GetValue(name) ?? "").Split(','), m => m.Trim()), m => m.Length > 0));
 
         public static float Num(ConfigNode n, string name, float fallback)
         {
@@ -65,11 +65,8 @@ namespace Host
         public static Vector3 Vec(ConfigNode n, string name, Vector3 fallback)
         {
             string s = n.GetValue(name);
-            if (s == null)
-                return fallback;
-            string[] p = s.Split(',');
-            return new Vector3(float.Parse(p[0], CultureInfo.InvariantCulture), float.Parse(p[1], CultureInfo.InvariantCulture),
-                float.Parse(p[2], CultureInfo.InvariantCulture));
+            float[] p = s == null ? null : Array.ConvertAll(s.Split(','), x => float.Parse(x, CultureInfo.InvariantCulture));
+            return p == null ? fallback : new Vector3(p[0], p[1], p[2]);
         }
     }
 
@@ -117,30 +114,28 @@ namespace Host
         public static FlightWorld Build(Flight f)
         {
             var w = new FlightWorld(f);
-            w.startTime = w.launchTime = Time.time;
+            w.startTime = Time.time;
             w.BuildBody();
-            w.BuildSunAndCamera();
-            w.BuildVessel();
-            w.Step();
+            w.Relaunch();
             return w;
         }
 
         void BuildBody()
         {
             ConfigNode b = flight.body;
-            double radius = Flight.Num(b, "radius", 600000f), pad = Flight.Num(b, "padAltitude", 0f);
+            double radius = Num(b, "radius", 600000f), pad = Num(b, "padAltitude", 0f);
             body = CelestialBody.Create(b.GetValue("name") ?? "Home", radius, 0.0, Up * -(radius + pad));
-            body.atmosphereDepth = Flight.Num(b, "atmosphereDepth", 0f);
+            body.atmosphereDepth = Num(b, "atmosphereDepth", 0f);
             body.atmosphere = body.atmosphereDepth > 0.0;
-            body.atmosphereContainsOxygen = Flight.Flag(b, "oxygen", body.atmosphere);
-            body.atmospherePressureSeaLevel = Flight.Num(b, "seaLevelPressure", 101.325f);
-            body.atmosphereTemperatureSeaLevel = Flight.Num(b, "seaLevelTemperature", 288.15f);
-            body.atmosphereMolarMass = Flight.Num(b, "molarMass", 0.0289644f);
+            body.atmosphereContainsOxygen = Flag(b, "oxygen", body.atmosphere);
+            body.atmospherePressureSeaLevel = Num(b, "seaLevelPressure", 101.325f);
+            body.atmosphereTemperatureSeaLevel = Num(b, "seaLevelTemperature", 288.15f);
+            body.atmosphereMolarMass = Num(b, "molarMass", 0.0289644f);
             // gravity from the scale height H = R*T0 / (M*g0)
-            double scaleHeight = Flight.Num(b, "scaleHeight", 5600f);
+            double scaleHeight = Num(b, "scaleHeight", 5600f);
             gravity = CelestialBody.GasConstant * body.atmosphereTemperatureSeaLevel / (body.atmosphereMolarMass * scaleHeight);
             body.gravParameter = gravity * radius * radius;
-            body.rotationPeriod = Flight.Num(b, "rotationPeriod", 0f);
+            body.rotationPeriod = Num(b, "rotationPeriod", 0f);
             body.rotates = body.rotationPeriod > 0.0;
             body.groundAltitude = pad;
             // North along +z, so the pad (straight up, +y) is on the equator.
@@ -161,7 +156,7 @@ namespace Host
             ground.AddComponent<SphereCollider>().radius = (float)(radius + pad);
         }
 
-        /// <summary>After a scene change back into the flight: a new vessel, sun and camera; the flight file's times start again now.</summary>
+        /// <summary>A new vessel, sun and camera (again after a scene change back into the flight); the flight file's times start now.</summary>
         public void Relaunch()
         {
             launchTime = Time.time;
@@ -212,14 +207,14 @@ namespace Host
                 if (parentId != null && !partsById.TryGetValue(parentId, out parent))
                     throw new Exception("part " + pn.GetValue("id") + ": no part " + parentId + " before it");
                 Part part = Part.Create(vessel, new AvailablePart(name, pn.GetValue("title") ?? name), parent);
-                part.transform.localPosition = Flight.Vec(pn, "position", Vector3.zero);
-                part.mass = Flight.Num(pn, "mass", 1f);
+                part.transform.localPosition = Vec(pn, "position", Vector3.zero);
+                part.mass = Num(pn, "mass", 1f);
                 partsById[pn.GetValue("id") ?? name] = part;
                 bool wantsWaterfall = false;
                 foreach (ConfigNode en in pn.GetNodes("ENGINE"))
                 {
                     AddEngine(part, pn.GetValue("id") ?? name, en);
-                    wantsWaterfall |= Flight.Flag(en, "waterfall", false);
+                    wantsWaterfall |= Flag(en, "waterfall", false);
                 }
                 if (wantsWaterfall && waterfall != null)
                 {
@@ -238,19 +233,19 @@ namespace Host
         {
             ModuleEngines e = en.GetValue("module") == "ModuleEnginesFX" ? part.AddModule<ModuleEnginesFX>() : part.AddModule<ModuleEngines>();
             e.engineID = en.GetValue("engineID") ?? e.engineID;
-            e.maxThrust = Flight.Num(en, "maxThrust", 100f);
-            e.atmosphereCurve.Add(0f, Flight.Num(en, "ispVac", 300f));
-            e.atmosphereCurve.Add(1f, Flight.Num(en, "ispAsl", 250f));
+            e.maxThrust = Num(en, "maxThrust", 100f);
+            e.atmosphereCurve.Add(0f, Num(en, "ispVac", 300f));
+            e.atmosphereCurve.Add(1f, Num(en, "ispAsl", 250f));
             foreach (ConfigNode pn in en.GetNodes("PROPELLANT"))
-                e.propellants.Add(new Propellant(pn.GetValue("name"), Flight.Num(pn, "ratio", 1f)));
+                e.propellants.Add(new Propellant(pn.GetValue("name"), Num(pn, "ratio", 1f)));
             ConfigNode[] nozzles = en.GetNodes("NOZZLE");
-            bool smoke = Flight.Flag(en, "smoke", false);
+            bool smoke = Flag(en, "smoke", false);
             foreach (ConfigNode nn in nozzles)
             {
                 var t = new GameObject(e.thrustVectorTransformName).transform;
                 t.parent = part.transform;
-                t.localPosition = Flight.Vec(nn, "position", Vector3.zero);
-                t.localRotation = Quaternion.LookRotation(Flight.Vec(nn, "direction", Vector3.down));
+                t.localPosition = Vec(nn, "position", Vector3.zero);
+                t.localRotation = Quaternion.LookRotation(Vec(nn, "direction", Vector3.down));
                 e.thrustTransforms.Add(t);
                 e.thrustTransformMultipliers.Add(1f / nozzles.Length);
                 if (smoke)
@@ -261,8 +256,8 @@ namespace Host
                     s.AddComponent<ParticleSystemRenderer>();
                 }
             }
-            var run = new EngineRun { engine = e, partId = partId, ignite = Flight.Num(en, "ignite", 0f), burnTime = Flight.Num(en, "burnTime", 1e9f) };
-            run.throttle = Flight.Num(en, "throttle", 1f);
+            var run = new EngineRun { engine = e, partId = partId, ignite = Num(en, "ignite", 0f), burnTime = Num(en, "burnTime", 1e9f) };
+            run.throttle = Num(en, "throttle", 1f);
             if (en.HasNode("THROTTLE"))
             {
                 run.throttleCurve = new FloatCurve();

@@ -103,14 +103,10 @@ namespace Host
             foreach (Light l in UnityEngine.Object.FindObjectsOfType<Light>())
                 if (l.name.StartsWith("PlumeTrails.EngineLight", StringComparison.Ordinal) && l.enabled && seen.Add(Rgb(l.color)))
                     sb.Append(", engine light ").Append(Rgb(l.color));
-            var block = new MaterialPropertyBlock();
-            foreach (MeshRenderer r in UnityEngine.Object.FindObjectsOfType<MeshRenderer>())
+            foreach (var (r, block) in Blocks("PlumeTrails.Plume"))
             {
-                if (r.name != "PlumeTrails.Plume")
-                    continue;
-                r.GetPropertyBlock(block);
                 Vector3 s = r.transform.localScale;
-                string plume = (s.x.ToString("F1", Invariant) + "x" + s.y.ToString("F1", Invariant)) + " m core " + Rgb(block.GetColor("_PlumeCoreCol")) + " rim " + Rgb(block.GetColor("_PlumeRimCol"));
+                string plume = s.x.ToString("F1", Invariant) + "x" + s.y.ToString("F1", Invariant) + " m core " + Rgb(block.GetColor("_PlumeCoreCol")) + " rim " + Rgb(block.GetColor("_PlumeRimCol"));
                 if (seen.Add(plume))
                     sb.Append(", plume ").Append(plume);
             }
@@ -119,7 +115,24 @@ namespace Host
 
         static readonly System.Globalization.CultureInfo Invariant = System.Globalization.CultureInfo.InvariantCulture;
 
-        static string Rgb(Color c) => "(" + c.r.ToString("F2", Invariant) + " " + c.g.ToString("F2", Invariant) + " " + c.b.ToString("F2", Invariant) + ")";
+        static string Nums(string format, params float[] f) => "(" + string.Join(" ", Array.ConvertAll(f, x => x.ToString(format, Invariant))) + ")";
+
+        static string Rgb(Color c) => Nums("F2", c.r, c.g, c.b);
+
+        static string Vec(Vector4 v) => Nums("F3", v.x, v.y, v.z, v.w);
+
+        /// <summary>The live mesh renderers of that name, each with its property block.</summary>
+        static IEnumerable<(MeshRenderer, MaterialPropertyBlock)> Blocks(string name)
+        {
+            foreach (MeshRenderer r in UnityEngine.Object.FindObjectsOfType<MeshRenderer>())
+            {
+                if (r.name != name)
+                    continue;
+                var block = new MaterialPropertyBlock();
+                r.GetPropertyBlock(block);
+                yield return (r, block);
+            }
+        }
 
         string modsShown = "";
 
@@ -152,24 +165,14 @@ namespace Host
         static int TrailLamps()
         {
             int lamps = 0;
-            var block = new MaterialPropertyBlock();
-            foreach (MeshRenderer mr in UnityEngine.Object.FindObjectsOfType<MeshRenderer>())
-            {
-                if (mr.name != "PlumeTrails.CapsuleTrail")
-                    continue;
-                mr.GetPropertyBlock(block);
+            foreach (var (_, block) in Blocks("PlumeTrails.CapsuleTrail"))
                 foreach (Vector4 c in block.GetVectorArray("_TrLampCol") ?? new Vector4[0])
                     if (c.x + c.y + c.z > 0f)
                         lamps++;
-            }
             return lamps;
         }
 
-        /// <summary>
-        /// The flight file's `show` names: a name starting with '_' is a shader property, printed with its value for each of
-        /// this frame's draws whose property block (or renderer's block) has it; any other name is a GameObject name,
-        /// printed with how many such objects exist.
-        /// </summary>
+        /// <summary>The flight file's `show` names: a `_Prop` with its value in each of this frame's draws that has it; any other name: how many GameObjects have it.</summary>
         public void PrintShow(int second, List<string> names)
         {
             string head = "[SHOW t=" + second + "s] ";
@@ -202,8 +205,6 @@ namespace Host
                     Console.WriteLine(head + r.Command + " " + r.Target + sb);
             }
         }
-
-        static string Vec(Vector4 v) => "(" + string.Join(" ", Array.ConvertAll(new[] { v.x, v.y, v.z, v.w }, f => f.ToString("F3", Invariant))) + ")";
 
         static bool IsDraw(DrawRecord r)
         {

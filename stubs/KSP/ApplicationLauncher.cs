@@ -1,5 +1,4 @@
 // Stand-in for the game's toolbar (KSP.UI.Screens.ApplicationLauncher and ApplicationLauncherButton): mods add toggle buttons; the host clicks them.
-using System;
 using System.Collections.Generic;
 using UnityEngine;
 
@@ -7,17 +6,9 @@ namespace KSP.UI.Screens
 {
     public class ApplicationLauncher : MonoBehaviour
     {
-        [Flags]
         public enum AppScenes
         {
-            NEVER = 0,
-            SPACECENTER = 1,
-            FLIGHT = 2,
-            MAPVIEW = 4,
-            VAB = 8,
-            SPH = 16,
-            TRACKSTATION = 32,
-            ALWAYS = 63
+            FLIGHT = 2
         }
 
         /// <summary>Made at the first scene that has the toolbar, then kept through scene changes.</summary>
@@ -53,10 +44,8 @@ namespace KSP.UI.Screens
 
         void Update()
         {
-            if (!shown || Ready)
-                return;
-            Ready = true;
-            GameEvents.onGUIApplicationLauncherReady.Fire();
+            if (shown)
+                Ready = true;
         }
 
         public ApplicationLauncherButton AddModApplication(Callback onTrue, Callback onFalse, Callback onHover,
@@ -67,12 +56,7 @@ namespace KSP.UI.Screens
             var button = go.AddComponent<ApplicationLauncherButton>();
             button.onTrue = onTrue;
             button.onFalse = onFalse;
-            button.onHover = onHover;
-            button.onHoverOut = onHoverOut;
-            button.onEnable = onEnable;
             button.onDisable = onDisable;
-            button.VisibleInScenes = visibleInScenes;
-            button.texture = texture;
             Callback any = onTrue ?? onFalse;
             button.Mod = any != null && any.Method.DeclaringType != null ? any.Method.DeclaringType.Assembly.GetName().Name : "";
             Buttons.Add(button);
@@ -93,37 +77,21 @@ namespace KSP.UI.Screens
 
     public class ApplicationLauncherButton : MonoBehaviour
     {
-        internal Callback onTrue, onFalse, onHover, onHoverOut, onEnable, onDisable;
+        internal Callback onTrue, onFalse, onDisable;
 
-        public ApplicationLauncher.AppScenes VisibleInScenes;
-        public Texture texture;
         /// <summary>Stand-in only: the name of the assembly (mod) whose code added the button.</summary>
         public string Mod;
 
         /// <summary>Stand-in only: whether the toggle is on.</summary>
         public bool IsOn { get; private set; }
 
-        public void SetTrue(bool makeCall = true)
-        {
-            IsOn = true;
-            if (makeCall && onTrue != null)
-                onTrue();
-        }
-
-        public void SetFalse(bool makeCall = true)
-        {
-            IsOn = false;
-            if (makeCall && onFalse != null)
-                onFalse();
-        }
-
         /// <summary>Stand-in only: the player's click, which toggles the button and makes its call.</summary>
         public void Click()
         {
-            if (IsOn)
-                SetFalse();
-            else
-                SetTrue();
+            IsOn = !IsOn;
+            Callback call = IsOn ? onTrue : onFalse;
+            if (call != null)
+                call();
         }
     }
 }

@@ -1,4 +1,4 @@
-// Stand-in for the game's CelestialBody: a round body with gravity, rotation and an atmosphere whose pressure, temperature and density follow altitude.
+// Stand-in for the game's CelestialBody: a round body with gravity and an atmosphere whose pressure, temperature and density follow altitude.
 using System;
 using UnityEngine;
 
@@ -15,7 +15,7 @@ public class CelestialBody : MonoBehaviour
     public int flightGlobalsIndex;
 
     public bool rotates;
-    /// <summary>s per turn about the body's up (north) axis.</summary>
+    /// <summary>s per turn about the body's up (north) axis; the stand-in does not turn the body.</summary>
     public double rotationPeriod;
 
     public bool atmosphere;
@@ -38,10 +38,7 @@ public class CelestialBody : MonoBehaviour
 
     Vector3d worldPosition;
 
-    /// <summary>
-    /// Stand-in factory: a body on its own GameObject, listed in FlightGlobals.Bodies. Set the
-    /// atmosphere and rotation fields afterwards.
-    /// </summary>
+    /// <summary>Stand-in factory: a body on its own GameObject, listed in FlightGlobals.Bodies.</summary>
     public static CelestialBody Create(string bodyName, double radius, double gravParameter, Vector3d position)
     {
         var go = new GameObject(bodyName);
@@ -68,19 +65,6 @@ public class CelestialBody : MonoBehaviour
 
     public Transform bodyTransform => transform;
 
-    /// <summary>rad/s about the body's up axis, zero when it does not rotate.</summary>
-    public Vector3d angularVelocity
-    {
-        get
-        {
-            if (!rotates || rotationPeriod <= 0.0)
-                return new Vector3d(0, 0, 0);
-            Vector3 up = transform.up;
-            double w = 2.0 * Math.PI / rotationPeriod;
-            return new Vector3d(up.x * w, up.y * w, up.z * w);
-        }
-    }
-
     /// <summary>kg/m³ at sea level.</summary>
     public double atmDensityASL => atmosphere ? GetDensity(GetPressure(0.0), GetTemperature(0.0)) : 0.0;
 
@@ -90,10 +74,7 @@ public class CelestialBody : MonoBehaviour
         return Math.Sqrt(dx * dx + dy * dy + dz * dz) - Radius;
     }
 
-    /// <summary>
-    /// kPa: sea-level pressure falling exponentially with the isothermal scale height R·T0/(M·g0);
-    /// zero above the atmosphere or without one.
-    /// </summary>
+    /// <summary>kPa: sea-level pressure falling exponentially with the isothermal scale height R·T0/(M·g0).</summary>
     public double GetPressure(double altitude)
     {
         if (!atmosphere || altitude > atmosphereDepth)
@@ -117,22 +98,6 @@ public class CelestialBody : MonoBehaviour
         if (pressure <= 0.0 || temperature <= 0.0)
             return 0.0;
         return pressure * 1000.0 * atmosphereMolarMass / (GasConstant * temperature);
-    }
-
-    /// <summary>Unit vector from the centre through (lat, lon) degrees; the body's up axis is the north pole.</summary>
-    public Vector3d GetSurfaceNVector(double lat, double lon)
-    {
-        double la = lat * Math.PI / 180.0, lo = lon * Math.PI / 180.0;
-        var local = new Vector3((float)(Math.Cos(la) * Math.Cos(lo)), (float)Math.Sin(la), (float)(Math.Cos(la) * Math.Sin(lo)));
-        Vector3 world = transform.rotation * local;
-        return new Vector3d(world.x, world.y, world.z);
-    }
-
-    public Vector3d GetWorldSurfacePosition(double lat, double lon, double alt)
-    {
-        Vector3d n = GetSurfaceNVector(lat, lon);
-        double r = Radius + alt;
-        return new Vector3d(worldPosition.x + n.x * r, worldPosition.y + n.y * r, worldPosition.z + n.z * r);
     }
 
     public double GetLatitude(Vector3d worldPos)
@@ -160,14 +125,6 @@ public class CelestialBody : MonoBehaviour
     public double TerrainAltitude(double lat, double lon)
     {
         return groundAltitude;
-    }
-
-    /// <summary>Velocity of the rotating surface frame at a world position: ω × r.</summary>
-    public Vector3d getRFrmVel(Vector3d worldPos)
-    {
-        Vector3d w = angularVelocity;
-        double rx = worldPos.x - worldPosition.x, ry = worldPos.y - worldPosition.y, rz = worldPos.z - worldPosition.z;
-        return new Vector3d(w.y * rz - w.z * ry, w.z * rx - w.x * rz, w.x * ry - w.y * rx);
     }
 
     void OnDestroy()

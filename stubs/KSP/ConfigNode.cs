@@ -23,18 +23,10 @@ public class ConfigNode
     public List<Value> values = new List<Value>();
     public List<ConfigNode> nodes = new List<ConfigNode>();
 
-    public ConfigNode()
-    {
-        name = "";
-    }
-
-    public ConfigNode(string name)
+    public ConfigNode(string name = "")
     {
         this.name = name;
     }
-
-    public int CountValues => values.Count;
-    public int CountNodes => nodes.Count;
 
     /// <summary>
     /// Reads a file; the returned node holds the file's top-level values and nodes.
@@ -42,14 +34,10 @@ public class ConfigNode
     /// </summary>
     public static ConfigNode Load(string path)
     {
-        if (!File.Exists(path))
-            return null;
-        ConfigNode root = Parse(File.ReadAllText(path));
-        root.name = "root";
-        return root;
+        return File.Exists(path) ? Parse(File.ReadAllText(path)) : null;
     }
 
-    public static ConfigNode Parse(string text)
+    static ConfigNode Parse(string text)
     {
         var root = new ConfigNode("root");
         var stack = new Stack<ConfigNode>();
@@ -107,11 +95,6 @@ public class ConfigNode
         }
     }
 
-    public bool Save(string path)
-    {
-        return Save(path, null);
-    }
-
     /// <summary>
     /// Writes this node's values and nodes (not the node itself) to a file, after a `// header` line.
     /// </summary>
@@ -166,51 +149,6 @@ public class ConfigNode
         return values.FindAll(v => v.name == name).ConvertAll(v => v.value).ToArray();
     }
 
-    public bool TryGetValue(string name, ref string value)
-    {
-        string s = GetValue(name);
-        if (s == null)
-            return false;
-        value = s;
-        return true;
-    }
-
-    public bool TryGetValue(string name, ref bool value)
-    {
-        string s = GetValue(name);
-        if (s == null || !bool.TryParse(s, out bool parsed))
-            return false;
-        value = parsed;
-        return true;
-    }
-
-    public bool TryGetValue(string name, ref int value)
-    {
-        string s = GetValue(name);
-        if (s == null || !int.TryParse(s, NumberStyles.Integer, CultureInfo.InvariantCulture, out int parsed))
-            return false;
-        value = parsed;
-        return true;
-    }
-
-    public bool TryGetValue(string name, ref float value)
-    {
-        string s = GetValue(name);
-        if (s == null || !float.TryParse(s, NumberStyles.Float, CultureInfo.InvariantCulture, out float parsed))
-            return false;
-        value = parsed;
-        return true;
-    }
-
-    public bool TryGetValue(string name, ref double value)
-    {
-        string s = GetValue(name);
-        if (s == null || !double.TryParse(s, NumberStyles.Float, CultureInfo.InvariantCulture, out double parsed))
-            return false;
-        value = parsed;
-        return true;
-    }
-
     public void AddValue(string name, string value)
     {
         values.Add(new Value(name, value ?? ""));
@@ -238,11 +176,6 @@ public class ConfigNode
         return true;
     }
 
-    public bool SetValue(string name, object newValue, bool createIfNotFound = false)
-    {
-        return SetValue(name, Format(newValue), createIfNotFound);
-    }
-
     static string Format(object value)
     {
         if (value == null)
@@ -250,13 +183,6 @@ public class ConfigNode
         if (value is IFormattable f)
             return f.ToString(null, CultureInfo.InvariantCulture);
         return value.ToString();
-    }
-
-    public void RemoveValue(string name)
-    {
-        int i = values.FindIndex(v => v.name == name);
-        if (i >= 0)
-            values.RemoveAt(i);
     }
 
     public bool HasNode(string name)
@@ -274,34 +200,10 @@ public class ConfigNode
         return nodes.FindAll(n => n.name == name).ToArray();
     }
 
-    public ConfigNode[] GetNodes()
-    {
-        return nodes.ToArray();
-    }
-
     public ConfigNode AddNode(string name)
     {
         var n = new ConfigNode(name);
         nodes.Add(n);
         return n;
-    }
-
-    public ConfigNode AddNode(ConfigNode node)
-    {
-        nodes.Add(node);
-        return node;
-    }
-
-    public void RemoveNode(string name)
-    {
-        int i = nodes.FindIndex(n => n.name == name);
-        if (i >= 0)
-            nodes.RemoveAt(i);
-    }
-
-    public void ClearData()
-    {
-        values.Clear();
-        nodes.Clear();
     }
 }

@@ -31,9 +31,4 @@ public static class FlightGlobals
     {
         ActiveVessel = vessel;
     }
-
-    public static double getAltitudeAtPos(Vector3d position, CelestialBody body)
-    {
-        return body.GetAltitude(position);
-    }
 }

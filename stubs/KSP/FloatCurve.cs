@@ -13,9 +13,6 @@ public class FloatCurve
 
     readonly List<Key> keys = new List<Key>();
 
-    public float minTime => keys.Count > 0 ? keys[0].time : 0f;
-    public float maxTime => keys.Count > 0 ? keys[keys.Count - 1].time : 0f;
-
     /// <summary>A key with smooth tangents taken from its neighbours (a straight line for two keys).</summary>
     public void Add(float time, float value)
     {

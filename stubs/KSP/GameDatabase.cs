@@ -7,15 +7,7 @@ public class GameDatabase
 {
     static GameDatabase instance;
 
-    public static GameDatabase Instance
-    {
-        get
-        {
-            if (instance == null)
-                instance = new GameDatabase();
-            return instance;
-        }
-    }
+    public static GameDatabase Instance => instance ??= new GameDatabase();
 
     public UrlDir root = new UrlDir("GameData", "");
 
@@ -33,48 +25,22 @@ public class GameDatabase
             string rel = Path.GetRelativePath(root.path, file).Replace('\\', '/');
             if (Array.IndexOf(rel.Split('/'), "PluginData") >= 0)
                 continue;
-            ConfigNode fileNode = ConfigNode.Load(file);
-            string fileUrl = rel.Substring(0, rel.Length - ".cfg".Length);
-            foreach (ConfigNode node in fileNode.nodes)
-                root.AllConfigs.Add(new UrlDir.UrlConfig(fileUrl, node));
+            root.configs.AddRange(ConfigNode.Load(file).nodes);
         }
-    }
-
-    public UrlDir.UrlConfig[] GetConfigs(string typeName)
-    {
-        return root.AllConfigs.FindAll(c => c.type == typeName).ToArray();
     }
 
     public ConfigNode[] GetConfigNodes(string typeName)
     {
-        return root.AllConfigs.FindAll(c => c.type == typeName).ConvertAll(c => c.config).ToArray();
+        return root.configs.FindAll(c => c.name == typeName).ToArray();
     }
 }
 
 public class UrlDir
 {
-    public class UrlConfig
-    {
-        /// <summary>The node's `name` value, or its type when it has none.</summary>
-        public string name;
-        /// <summary>The node's own name, e.g. RPT_ENGINE.</summary>
-        public string type;
-        /// <summary>File path under GameData without extension, then the node's name.</summary>
-        public string url;
-        public ConfigNode config;
-
-        public UrlConfig(string fileUrl, ConfigNode config)
-        {
-            this.config = config;
-            type = config.name;
-            name = config.GetValue("name") ?? config.name;
-            url = fileUrl + "/" + name;
-        }
-    }
-
     public string name;
     public string path;
-    public List<UrlConfig> AllConfigs = new List<UrlConfig>();
+    /// <summary>The top-level nodes of every file read, in path order.</summary>
+    internal readonly List<ConfigNode> configs = new List<ConfigNode>();
 
     public UrlDir(string name, string path)
     {

@@ -13,7 +13,6 @@ public class ModuleEngines : PartModule
     public List<float> thrustTransformMultipliers = new List<float>();
     /// <summary>kN.</summary>
     public float maxThrust;
-    public float minThrust;
     /// <summary>kN, this step.</summary>
     public float finalThrust;
     /// <summary>s, this step.</summary>
@@ -27,17 +26,12 @@ public class ModuleEngines : PartModule
     public float requestedThrottle;
     public bool EngineIgnited;
     public bool flameout;
-
-    public bool isOperational => EngineIgnited && !flameout;
-
-    public bool getIgnitionState => EngineIgnited;
 }
 
 public class ModuleEnginesFX : ModuleEngines
 {
     /// <summary>The part effect driven by thrust, e.g. a solid's smoke.</summary>
     public string powerEffectName = "";
-    public string runningEffectName = "";
 }
 
 public class Propellant

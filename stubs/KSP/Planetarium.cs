@@ -9,11 +9,6 @@ public class Planetarium : MonoBehaviour
     /// <summary>Universal time, s; advances with each physics step.</summary>
     public double time;
 
-    public static double GetUniversalTime()
-    {
-        return fetch != null ? fetch.time : 0.0;
-    }
-
     void Awake()
     {
         fetch = this;

@@ -11,7 +11,6 @@ public class Vessel : MonoBehaviour
 
     public string vesselName;
     public VesselType vesselType = VesselType.Ship;
-    public Guid id;
     public uint persistentId;
     public bool loaded;
     public bool packed;
@@ -27,20 +26,15 @@ public class Vessel : MonoBehaviour
     public double terrainAltitude;
     public double latitude;
     public double longitude;
-    /// <summary>Velocity relative to the surface (the world frame turns with the body).</summary>
+    /// <summary>Velocity relative to the surface.</summary>
     public Vector3d srf_velocity;
     public double srfSpeed;
     public double verticalSpeed;
-    public double horizontalSrfSpeed;
-    /// <summary>Velocity relative to the body's centre, not turning with it.</summary>
-    public Vector3d obt_velocity;
-    public double obt_speed;
     public double staticPressurekPa;
     /// <summary>kg/m³.</summary>
     public double atmDensity;
     /// <summary>K.</summary>
     public double atmosphericTemperature;
-    public double externalTemperature;
     /// <summary>Centre of mass of the parts (their positions weighted by Part.mass).</summary>
     public Vector3 CoM;
 
@@ -58,7 +52,6 @@ public class Vessel : MonoBehaviour
         var vessel = go.AddComponent<Vessel>();
         vessel.vesselName = vesselName;
         vessel.mainBody = body;
-        vessel.id = Guid.NewGuid();
         vessel.persistentId = nextPersistentId++;
         vessel.loaded = true;
         vessel.packed = false;
@@ -67,8 +60,6 @@ public class Vessel : MonoBehaviour
         VesselModule.AddModules(vessel);
         return vessel;
     }
-
-    public bool isActiveVessel => FlightGlobals.ActiveVessel == this;
 
     public Vector3d GetWorldPos3D()
     {
@@ -96,7 +87,7 @@ public class Vessel : MonoBehaviour
     }
 
     /// <summary>Position, velocities and the air at the vessel, from its transform, velocity and body.</summary>
-    public void UpdatePosVel()
+    void UpdatePosVel()
     {
         UpdateCoM();
         if (mainBody == null)
@@ -119,15 +110,10 @@ public class Vessel : MonoBehaviour
         srf_velocity = worldVelocity;
         srfSpeed = Math.Sqrt(worldVelocity.x * worldVelocity.x + worldVelocity.y * worldVelocity.y + worldVelocity.z * worldVelocity.z);
         verticalSpeed = worldVelocity.x * ux + worldVelocity.y * uy + worldVelocity.z * uz;
-        horizontalSrfSpeed = Math.Sqrt(Math.Max(0.0, srfSpeed * srfSpeed - verticalSpeed * verticalSpeed));
-        Vector3d frame = mainBody.getRFrmVel(pos);
-        obt_velocity = new Vector3d(worldVelocity.x + frame.x, worldVelocity.y + frame.y, worldVelocity.z + frame.z);
-        obt_speed = Math.Sqrt(obt_velocity.x * obt_velocity.x + obt_velocity.y * obt_velocity.y + obt_velocity.z * obt_velocity.z);
 
         staticPressurekPa = mainBody.GetPressure(altitude);
         atmosphericTemperature = mainBody.GetTemperature(altitude);
         atmDensity = mainBody.GetDensity(staticPressurekPa, atmosphericTemperature);
-        externalTemperature = atmosphericTemperature;
     }
 
     void UpdateCoM()

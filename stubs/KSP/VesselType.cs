@@ -2,6 +2,5 @@
 public enum VesselType
 {
     Debris = 0,
-    Probe = 2,
     Ship = 5
 }

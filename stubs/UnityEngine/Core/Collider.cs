@@ -4,25 +4,17 @@ using System.Collections.Generic;
 
 namespace UnityEngine
 {
-    public class Collider : Component
+    public abstract class Collider : Component
     {
         /// <summary>Every live collider, in creation order.</summary>
         internal static readonly List<Collider> All = new List<Collider>();
-
-        public bool enabled = true;
-        public bool isTrigger;
 
         internal override void Attached() => All.Add(this);
 
         protected internal override void OnObjectDestroyed() => All.Remove(this);
 
         /// <summary>Distance along the ray (normalised direction) to where it enters the shape, or false.</summary>
-        internal virtual bool Intersect(Vector3 origin, Vector3 direction, out double distance, out Vector3 normal)
-        {
-            distance = 0;
-            normal = Vector3.zero;
-            return false;
-        }
+        internal abstract bool Intersect(Vector3 origin, Vector3 direction, out double distance, out Vector3 normal);
 
         protected static double Dot(Vector3 a, Vector3 b) => (double)a.x * b.x + (double)a.y * b.y + (double)a.z * b.z;
     }
@@ -89,10 +81,8 @@ namespace UnityEngine
             // Missed, behind, or starting inside the box.
             if (axis < 0 || tEnter > tExit || tEnter < 0) return false;
             distance = tEnter;
-            var n = Vector3.zero;
-            n[axis] = (float)sign;
-            Vector3 s = transform.lossyScale;
-            if (s[axis] < 0) n = -n;
+            if (transform.lossyScale[axis] < 0) sign = -sign;
+            var n = new Vector3(axis == 0 ? (float)sign : 0f, axis == 1 ? (float)sign : 0f, axis == 2 ? (float)sign : 0f);
             normal = (transform.rotation * n).normalized;
             return true;
         }

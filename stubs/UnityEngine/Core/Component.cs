@@ -3,44 +3,25 @@ namespace UnityEngine
 {
     public class Component : Object
     {
-        GameObject owner;
+        public GameObject gameObject { get; internal set; }
 
-        public GameObject gameObject
-        {
-            get => owner;
-            internal set => owner = value;
-        }
+        public Transform transform => gameObject?.transform;
 
-        public Transform transform => owner?.transform;
-
-        public string tag
-        {
-            get => owner.tag;
-            set => owner.tag = value;
-        }
-
-        public bool CompareTag(string tag) => owner.tag == tag;
-
-        internal override string GetObjectName() => owner != null ? owner.name : base.GetObjectName();
+        internal override string GetObjectName() => gameObject != null ? gameObject.name : base.GetObjectName();
         internal override void SetObjectName(string value)
         {
-            if (owner != null) owner.name = value;
+            if (gameObject != null) gameObject.name = value;
             else base.SetObjectName(value);
         }
 
         /// <summary>Stand-in hook: called once right after the component joined its GameObject (before Awake).</summary>
         internal virtual void Attached() { }
 
-        public T GetComponent<T>() => owner.GetComponent<T>();
-        public Component GetComponent(System.Type type) => owner.GetComponent(type);
-        public T[] GetComponents<T>() => owner.GetComponents<T>();
-        public Component[] GetComponents(System.Type type) => owner.GetComponents(type);
-        public T GetComponentInChildren<T>() => owner.GetComponentInChildren<T>();
-        public T GetComponentInChildren<T>(bool includeInactive) => owner.GetComponentInChildren<T>(includeInactive);
-        public T[] GetComponentsInChildren<T>() => owner.GetComponentsInChildren<T>();
-        public T[] GetComponentsInChildren<T>(bool includeInactive) => owner.GetComponentsInChildren<T>(includeInactive);
-        public T GetComponentInParent<T>() => owner.GetComponentInParent<T>();
-        public T GetComponentInParent<T>(bool includeInactive) => owner.GetComponentInParent<T>(includeInactive);
+        public T GetComponent<T>() => gameObject.GetComponent<T>();
+        public T[] GetComponents<T>() => gameObject.GetComponents<T>();
+        public T GetComponentInChildren<T>() => gameObject.GetComponentInChildren<T>();
+        public T[] GetComponentsInChildren<T>(bool includeInactive) => gameObject.GetComponentsInChildren<T>(includeInactive);
+        public T GetComponentInParent<T>() => gameObject.GetComponentInParent<T>();
 
         internal void DestroyNow()
         {
@@ -57,7 +38,7 @@ namespace UnityEngine
                 PlayerLoop.Unregister(mb);
             }
             destroyed = true;
-            owner?.RemoveComponent(this);
+            gameObject?.components.Remove(this);
             InvokeDestroyedHook();
         }
     }

@@ -23,18 +23,8 @@ namespace UnityEngine
         }
 
         public static void Log(object message) => Write("[LOG] ", message, Verbose);
-        public static void Log(object message, Object context) => Log(message);
-        public static void LogFormat(string format, params object[] args) => Log(string.Format(format, args));
-
         public static void LogWarning(object message) => Write("[WRN] ", message, true);
-        public static void LogWarning(object message, Object context) => LogWarning(message);
-        public static void LogWarningFormat(string format, params object[] args) => LogWarning(string.Format(format, args));
-
         public static void LogError(object message) => Write("[ERR] ", message, true);
-        public static void LogError(object message, Object context) => LogError(message);
-        public static void LogErrorFormat(string format, params object[] args) => LogError(string.Format(format, args));
-
         public static void LogException(Exception exception) => Write("[ERR] ", exception, true);
-        public static void LogException(Exception exception, Object context) => LogException(exception);
     }
 }

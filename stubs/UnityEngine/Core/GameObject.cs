@@ -17,8 +17,6 @@ namespace UnityEngine
         public int layer;
         public string tag = "Untagged";
 
-        public GameObject() : this("New Game Object") { }
-
         public GameObject(string name)
         {
             this.name = name;
@@ -29,14 +27,7 @@ namespace UnityEngine
             All.Add(this);
         }
 
-        public GameObject(string name, params Type[] components) : this(name)
-        {
-            foreach (Type type in components) AddComponent(type);
-        }
-
         public Transform transform { get; }
-
-        public GameObject gameObject => this;
 
         public bool activeSelf => active;
 
@@ -51,9 +42,7 @@ namespace UnityEngine
         }
 
         /// <summary>The scene the object lives in; invalid once it is destroyed.</summary>
-        public Scene scene => new Scene(destroyed ? 0 : transform.root.gameObject.keptOnLoad ? Scene.KeptHandle : Scene.LoadedHandle);
-
-        public bool CompareTag(string tag) => this.tag == tag;
+        public Scene scene => new Scene(!destroyed);
 
         public void SetActive(bool value)
         {
@@ -83,17 +72,6 @@ namespace UnityEngine
 
         public Component AddComponent(Type componentType)
         {
-            if (destroyed) throw new InvalidOperationException("AddComponent on a destroyed GameObject");
-            if (componentType == null || !typeof(Component).IsAssignableFrom(componentType) || componentType.IsAbstract)
-            {
-                Debug.LogError("AddComponent: " + (componentType == null ? "null" : componentType.FullName) + " is not a component type that can be added");
-                return null;
-            }
-            if (componentType == typeof(Transform))
-            {
-                Debug.LogError("AddComponent: a GameObject already has a Transform");
-                return transform;
-            }
             var c = (Component)Activator.CreateInstance(componentType, true);
             c.gameObject = this;
             components.Add(c);
@@ -106,13 +84,11 @@ namespace UnityEngine
             return c;
         }
 
-        public T GetComponent<T>() => (T)(object)GetComponent(typeof(T));
-
-        public Component GetComponent(Type type)
+        public T GetComponent<T>()
         {
             foreach (Component c in components)
-                if (!c.destroyed && type.IsInstanceOfType(c)) return c;
-            return null;
+                if (!c.destroyed && c is T t) return t;
+            return default;
         }
 
         public T[] GetComponents<T>()
@@ -123,78 +99,46 @@ namespace UnityEngine
             return list.ToArray();
         }
 
-        public Component[] GetComponents(Type type)
+        public T GetComponentInChildren<T>()
         {
-            var list = new List<Component>();
-            foreach (Component c in components)
-                if (!c.destroyed && type.IsInstanceOfType(c)) list.Add(c);
-            return list.ToArray();
+            T[] all = GetComponentsInChildren<T>(false);
+            return all.Length > 0 ? all[0] : default;
         }
-
-        public T GetComponentInChildren<T>() => GetComponentInChildren<T>(false);
-
-        public T GetComponentInChildren<T>(bool includeInactive)
-        {
-            var list = new List<T>();
-            CollectInChildren(list, includeInactive, true);
-            return list.Count > 0 ? list[0] : default;
-        }
-
-        public T[] GetComponentsInChildren<T>() => GetComponentsInChildren<T>(false);
 
         public T[] GetComponentsInChildren<T>(bool includeInactive)
         {
             var list = new List<T>();
-            CollectInChildren(list, includeInactive, false);
+            CollectInChildren(list, includeInactive);
             return list.ToArray();
         }
 
         // Depth first, this object before its children; inactive objects only when asked for.
-        bool CollectInChildren<T>(List<T> list, bool includeInactive, bool firstOnly)
+        void CollectInChildren<T>(List<T> list, bool includeInactive)
         {
-            if (!includeInactive && !activeInHierarchy) return false;
+            if (!includeInactive && !activeInHierarchy) return;
             foreach (Component c in components)
-            {
-                if (!c.destroyed && c is T t)
-                {
-                    list.Add(t);
-                    if (firstOnly) return true;
-                }
-            }
-            foreach (Transform child in transform.ChildrenCopy())
-                if (child.gameObject.CollectInChildren(list, includeInactive, firstOnly) && firstOnly) return true;
-            return false;
+                if (!c.destroyed && c is T t) list.Add(t);
+            foreach (Transform child in transform.ChildrenCopy()) child.gameObject.CollectInChildren(list, includeInactive);
         }
 
-        public T GetComponentInParent<T>() => GetComponentInParent<T>(false);
-
-        public T GetComponentInParent<T>(bool includeInactive)
+        public T GetComponentInParent<T>()
         {
             for (Transform t = transform; t != null; t = t.parent)
             {
                 GameObject go = t.gameObject;
-                if (!includeInactive && !go.activeInHierarchy) continue;
+                if (!go.activeInHierarchy) continue;
                 foreach (Component c in go.components)
                     if (!c.destroyed && c is T found) return found;
             }
             return default;
         }
 
-        /// <summary>
-        /// Stand-in hook for the renderer: calls the named message (e.g. OnPreCull, OnPostRender,
-        /// OnRenderImage with its arguments) on every enabled MonoBehaviour of the object, in
-        /// component order; exceptions are logged. Returns how many behaviours had the message.
-        /// </summary>
-        internal static int SendToBehaviours(GameObject go, string message, params object[] args)
+        /// <summary>Stand-in hook for the renderer: calls the message on every enabled MonoBehaviour of the object.</summary>
+        internal static void SendToBehaviours(GameObject go, string message)
         {
-            if (go == null || !go.activeInHierarchy) return 0;
-            int count = 0;
+            if (go == null || !go.activeInHierarchy) return;
             foreach (Component c in go.components.ToArray())
-            {
-                if (c is MonoBehaviour mb && !mb.destroyed && mb.enabled && mb.awoken)
-                    if (Messages.Send(mb, message, args)) count++;
-            }
-            return count;
+                if (c is MonoBehaviour mb && !mb.destroyed && mb.enabled && mb.awoken) Messages.Send(mb, message);
         }
 
         internal void DestroyNow()
@@ -230,7 +174,5 @@ namespace UnityEngine
             tree.Add(this);
             foreach (Transform child in transform.ChildrenCopy()) child.gameObject.CollectTree(tree);
         }
-
-        internal void RemoveComponent(Component c) => components.Remove(c);
     }
 }

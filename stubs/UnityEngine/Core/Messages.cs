@@ -8,41 +8,31 @@ namespace UnityEngine
 {
     internal static class Messages
     {
-        static readonly Dictionary<(Type, string, int), MethodInfo> cache = new Dictionary<(Type, string, int), MethodInfo>();
+        static readonly Dictionary<(Type, string), MethodInfo> cache = new Dictionary<(Type, string), MethodInfo>();
 
-        internal static MethodInfo Find(Type type, string message, int argCount)
+        static MethodInfo Find(Type type, string message)
         {
-            var key = (type, message, argCount);
-            if (cache.TryGetValue(key, out MethodInfo found)) return found;
+            if (cache.TryGetValue((type, message), out MethodInfo found)) return found;
             const BindingFlags flags = BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly;
-            for (Type t = type; t != null && t != typeof(MonoBehaviour); t = t.BaseType)
-            {
+            for (Type t = type; t != null && t != typeof(MonoBehaviour) && found == null; t = t.BaseType)
                 foreach (MethodInfo m in t.GetMethods(flags))
-                {
-                    if (m.Name == message && !m.IsGenericMethodDefinition && m.GetParameters().Length == argCount)
+                    if (m.Name == message && !m.IsGenericMethodDefinition && m.GetParameters().Length == 0)
                     {
                         found = m;
                         break;
                     }
-                }
-                if (found != null) break;
-            }
-            cache[key] = found;
-            return found;
+            return cache[(type, message)] = found;
         }
 
-        internal static bool Has(MonoBehaviour mb, string message) => Find(mb.GetType(), message, 0) != null;
-
         /// <summary>Calls the message if the behaviour has it; an exception is logged and the caller goes on.</summary>
-        internal static bool Send(MonoBehaviour mb, string message, object[] args = null)
+        internal static void Send(MonoBehaviour mb, string message)
         {
-            MethodInfo m = Find(mb.GetType(), message, args == null ? 0 : args.Length);
-            if (m == null) return false;
+            MethodInfo m = Find(mb.GetType(), message);
+            if (m == null) return;
             try
             {
-                object result = m.Invoke(mb, args == null || args.Length == 0 ? null : args);
                 // A message written as a coroutine (e.g. IEnumerator Start) is started as one.
-                if (result is IEnumerator routine && !mb.destroyed && mb.gameObject.activeInHierarchy)
+                if (m.Invoke(mb, null) is IEnumerator routine && !mb.destroyed && mb.gameObject.activeInHierarchy)
                     Coroutines.Start(mb, routine);
             }
             catch (TargetInvocationException e)
@@ -53,7 +43,6 @@ namespace UnityEngine
             {
                 Debug.LogException(e);
             }
-            return true;
         }
     }
 }

@@ -13,11 +13,6 @@ namespace UnityEngine
 
         public Coroutine StartCoroutine(IEnumerator routine)
         {
-            if (routine == null)
-            {
-                Debug.LogError("StartCoroutine: routine is null");
-                return null;
-            }
             if (destroyed || !gameObject.activeInHierarchy)
             {
                 Debug.LogError("Coroutine couldn't be started because the game object '" + name + "' is inactive!");
@@ -25,18 +20,6 @@ namespace UnityEngine
             }
             return Coroutines.Start(this, routine);
         }
-
-        public void StopCoroutine(Coroutine routine)
-        {
-            if (routine != null && routine.owner == this) Coroutines.Stop(routine);
-        }
-
-        public void StopCoroutine(IEnumerator routine)
-        {
-            if (routine != null) Coroutines.Stop(this, routine);
-        }
-
-        public void StopAllCoroutines() => Coroutines.StopAll(this);
 
         /// <summary>The GameObject became active in the hierarchy (or the component was added to an active one).</summary>
         internal void Activate()
@@ -48,37 +31,27 @@ namespace UnityEngine
                 Messages.Send(this, "Awake");
                 if (destroyed || !gameObject.activeInHierarchy) return;
             }
-            if (enabled && !running)
-            {
-                running = true;
-                Messages.Send(this, "OnEnable");
-            }
+            if (enabled) SetRunning(true);
         }
 
         /// <summary>The GameObject went inactive or is being destroyed: OnDisable, and its coroutines end.</summary>
         internal void Deactivate()
         {
-            if (running)
-            {
-                running = false;
-                Messages.Send(this, "OnDisable");
-            }
+            SetRunning(false);
             Coroutines.StopAll(this);
         }
 
         internal override void EnabledChanged()
         {
-            if (destroyed || !awoken || !gameObject.activeInHierarchy) return;
-            if (enabled && !running)
-            {
-                running = true;
-                Messages.Send(this, "OnEnable");
-            }
-            else if (!enabled && running)
-            {
-                running = false;
-                Messages.Send(this, "OnDisable");
-            }
+            if (!destroyed && awoken && gameObject.activeInHierarchy) SetRunning(enabled);
+        }
+
+        // OnEnable or OnDisable when the running state changes.
+        void SetRunning(bool on)
+        {
+            if (running == on) return;
+            running = on;
+            Messages.Send(this, on ? "OnEnable" : "OnDisable");
         }
     }
 }

@@ -8,16 +8,7 @@ namespace UnityEngine
     public class Object
     {
         static int lastInstanceId;
-        // Every object that is not a GameObject or a Component, weakly, in creation order
-        // (GameObjects and their components are listed by GameObject.All).
-        static readonly List<WeakReference<Object>> others = new List<WeakReference<Object>>();
-        static readonly List<PendingDestroy> pending = new List<PendingDestroy>();
-
-        struct PendingDestroy
-        {
-            public Object obj;
-            public double due;
-        }
+        static readonly List<Object> pending = new List<Object>();
 
         readonly int instanceId;
         string objectName = "";
@@ -28,16 +19,6 @@ namespace UnityEngine
         public Object()
         {
             instanceId = Interlocked.Increment(ref lastInstanceId);
-            if (!(this is GameObject) && !(this is Component))
-            {
-                lock (others)
-                {
-                    // Entries of collected objects are dropped now and then.
-                    if (others.Count >= 1024 && (others.Count & 1023) == 0)
-                        others.RemoveAll(w => !w.TryGetTarget(out Object o) || o.destroyed);
-                    others.Add(new WeakReference<Object>(this));
-                }
-            }
         }
 
         public string name
@@ -77,11 +58,10 @@ namespace UnityEngine
 
         public static implicit operator bool(Object o) => !IsNull(o);
 
-        /// <summary>Destroys the object at the end of the frame (or t seconds later).</summary>
-        public static void Destroy(Object obj, float t = 0f)
+        /// <summary>Destroys the object at the end of the frame.</summary>
+        public static void Destroy(Object obj)
         {
-            if (IsNull(obj)) return;
-            pending.Add(new PendingDestroy { obj = obj, due = Time.timeExact + Math.Max(0f, t) });
+            if (!IsNull(obj)) pending.Add(obj);
         }
 
         public static void DestroyImmediate(Object obj) => DestroyImmediate(obj, false);
@@ -104,16 +84,14 @@ namespace UnityEngine
             catch (Exception e) { Debug.LogException(e); }
         }
 
-        /// <summary>Carries out the Destroy calls that are due (end of frame).</summary>
+        /// <summary>Carries out the Destroy calls (end of frame); those made by OnDestroy handlers too.</summary>
         internal static void RunPendingDestroys()
         {
-            // Destroy calls made by OnDestroy handlers are carried out in the same pass.
-            for (int i = 0; i < pending.Count; i++)
+            while (pending.Count > 0)
             {
-                var p = pending[i];
-                if (p.due > Time.timeExact) continue;
-                pending.RemoveAt(i--);
-                DestroyImmediate(p.obj);
+                Object o = pending[0];
+                pending.RemoveAt(0);
+                DestroyImmediate(o);
             }
         }
 
@@ -126,51 +104,20 @@ namespace UnityEngine
             go.transform.root.gameObject.keptOnLoad = true;
         }
 
-        public static T[] FindObjectsOfType<T>() where T : Object
-        {
-            var list = new List<T>();
-            foreach (Object o in Collect(typeof(T), false)) list.Add((T)o);
-            return list.ToArray();
-        }
+        public static T[] FindObjectsOfType<T>() where T : Object => Collect<T>(false);
 
-        public static Object[] FindObjectsOfType(Type type) => Collect(type, false).ToArray();
-
-        public static T FindObjectOfType<T>() where T : Object
+        /// <summary>Live GameObjects and components of the type; includeInactive also returns those on inactive GameObjects.</summary>
+        internal static T[] Collect<T>(bool includeInactive) where T : Object
         {
-            List<Object> all = Collect(typeof(T), false);
-            return all.Count > 0 ? (T)all[0] : null;
-        }
-
-        /// <summary>Live objects of the type; includeInactive also returns those on inactive GameObjects.</summary>
-        internal static List<Object> Collect(Type type, bool includeInactive)
-        {
-            var result = new List<Object>();
-            if (typeof(GameObject).IsAssignableFrom(type) || typeof(Component).IsAssignableFrom(type) || type.IsAssignableFrom(typeof(Component)))
+            var result = new List<T>();
+            foreach (GameObject go in GameObject.All.ToArray())
             {
-                foreach (GameObject go in GameObject.All.ToArray())
-                {
-                    if (go.destroyed || (!includeInactive && !go.activeInHierarchy)) continue;
-                    if (type.IsInstanceOfType(go)) result.Add(go);
-                    foreach (Component c in go.components)
-                        if (!c.destroyed && type.IsInstanceOfType(c)) result.Add(c);
-                }
+                if (go.destroyed || (!includeInactive && !go.activeInHierarchy)) continue;
+                if (go is T g) result.Add(g);
+                foreach (Component c in go.components)
+                    if (!c.destroyed && c is T t) result.Add(t);
             }
-            if (!typeof(GameObject).IsAssignableFrom(type) && !typeof(Component).IsAssignableFrom(type))
-            {
-                lock (others)
-                {
-                    for (int i = 0; i < others.Count; i++)
-                    {
-                        if (!others[i].TryGetTarget(out Object o) || o.destroyed)
-                        {
-                            others.RemoveAt(i--);
-                            continue;
-                        }
-                        if (type.IsInstanceOfType(o)) result.Add(o);
-                    }
-                }
-            }
-            return result;
+            return result.ToArray();
         }
     }
 }

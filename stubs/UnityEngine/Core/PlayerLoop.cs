@@ -1,5 +1,4 @@
 // Stand-in for Unity's script runner: keeps the live MonoBehaviours in execution order and sends them the loop's messages.
-using System;
 using System.Collections.Generic;
 using System.Reflection;
 
@@ -9,18 +8,6 @@ namespace UnityEngine
     {
         // Ordered by DefaultExecutionOrder, then creation (instance id).
         static readonly List<MonoBehaviour> behaviours = new List<MonoBehaviour>();
-        static readonly Dictionary<Type, int> orders = new Dictionary<Type, int>();
-
-        static int OrderOf(Type type)
-        {
-            if (!orders.TryGetValue(type, out int order))
-            {
-                var attr = type.GetCustomAttribute<DefaultExecutionOrderAttribute>(true);
-                order = attr != null ? attr.order : 0;
-                orders[type] = order;
-            }
-            return order;
-        }
 
         static int Compare(MonoBehaviour a, MonoBehaviour b)
         {
@@ -30,7 +17,7 @@ namespace UnityEngine
 
         internal static void Register(MonoBehaviour mb)
         {
-            mb.executionOrder = OrderOf(mb.GetType());
+            mb.executionOrder = mb.GetType().GetCustomAttribute<DefaultExecutionOrderAttribute>(true)?.order ?? 0;
             int lo = 0, hi = behaviours.Count;
             while (lo < hi)
             {

@@ -1,18 +1,15 @@
-// Stand-in for Unity's SceneManagement.Scene: the scene a GameObject lives in (the loaded one or the kept-on-load one).
+// Stand-in for Unity's SceneManagement.Scene: the scene a GameObject lives in (valid while the object lives).
 namespace UnityEngine.SceneManagement
 {
     public struct Scene
     {
-        internal const int LoadedHandle = 1;
-        internal const int KeptHandle = 2;
+        readonly bool valid;
 
-        readonly int handle;
-
-        internal Scene(int handle)
+        internal Scene(bool valid)
         {
-            this.handle = handle;
+            this.valid = valid;
         }
 
-        public bool IsValid() => handle != 0;
+        public bool IsValid() => valid;
     }
 }

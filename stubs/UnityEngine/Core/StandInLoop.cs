@@ -9,11 +9,7 @@ namespace UnityEngine
         /// <summary>Raised once per fixed step, after every FixedUpdate.</summary>
         public static event Action PhysicsStep;
 
-        /// <summary>
-        /// One frame: time advances; fixed steps (FixedUpdate, PhysicsStep, WaitForFixedUpdate
-        /// coroutines) until fixed time catches up; Start for new behaviours; Update; coroutines;
-        /// LateUpdate; camera rendering; WaitForEndOfFrame coroutines; OnGUI; pending destroys.
-        /// </summary>
+        /// <summary>One frame: time advances; fixed steps (FixedUpdate, PhysicsStep) until fixed time catches up; Start for new behaviours; Update; coroutines; LateUpdate; camera rendering; OnGUI; pending destroys.</summary>
         public static void RunFrame(float deltaTime = 0.04f)
         {
             Time.BeginFrame(deltaTime);
@@ -36,8 +32,6 @@ namespace UnityEngine
                     {
                         Debug.LogException(e);
                     }
-                    Coroutines.fixedSteps++;
-                    Coroutines.Run(Coroutines.Phase.FixedUpdate);
                 }
                 finally
                 {
@@ -47,11 +41,10 @@ namespace UnityEngine
 
             PlayerLoop.RunStarts();
             PlayerLoop.Send("Update");
-            Coroutines.Run(Coroutines.Phase.Update);
+            Coroutines.Run();
             PlayerLoop.Send("LateUpdate");
 
             Camera.RenderAll();
-            Coroutines.Run(Coroutines.Phase.EndOfFrame);
 
             GUI.BeginFrame();
             PlayerLoop.Send("OnGUI");

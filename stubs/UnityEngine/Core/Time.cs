@@ -7,7 +7,6 @@ namespace UnityEngine
         static double fixedTimeValue;
         static double unscaledTimeValue;
         static float frameDelta;
-        static float unscaledDelta;
         static bool inFixedStep;
 
         internal static double timeExact => inFixedStep ? fixedTimeValue : frameTime;
@@ -24,8 +23,6 @@ namespace UnityEngine
 
         public static float unscaledTime => (float)unscaledTimeValue;
 
-        public static float unscaledDeltaTime => unscaledDelta;
-
         /// <summary>Stand-in: advances with the frames (unscaled), so runs are repeatable.</summary>
         public static float realtimeSinceStartup => (float)unscaledTimeValue;
 
@@ -33,12 +30,9 @@ namespace UnityEngine
 
         public static int frameCount { get; private set; }
 
-        public static bool inFixedTimeStep => inFixedStep;
-
         internal static void BeginFrame(float unscaledDeltaTime)
         {
             frameCount++;
-            unscaledDelta = unscaledDeltaTime;
             unscaledTimeValue += unscaledDeltaTime;
             frameDelta = unscaledDeltaTime * timeScale;
             frameTime += frameDelta;

@@ -21,18 +21,13 @@ namespace UnityEngine
         public delegate void WindowFunction(int id);
 
         public static Color color = Color.white;
-        public static Color backgroundColor = Color.white;
-        public static Color contentColor = Color.white;
-        public static bool enabled = true;
-        public static bool changed;
-        public static int depth;
         public static GUISkin skin = new GUISkin();
 
         /// <summary>The windows of the last finished frame (stand-in only).</summary>
         public static List<GuiWindow> LastFrame = new List<GuiWindow>();
 
-        /// <summary>Id of the pseudo-window that holds controls drawn outside any window.</summary>
-        public const int LooseWindowId = int.MinValue;
+        // Id of the pseudo-window that holds controls drawn outside any window.
+        const int LooseWindowId = int.MinValue;
 
         static List<GuiWindow> frame = new List<GuiWindow>();
         static readonly Stack<WindowPass> passes = new Stack<WindowPass>();
@@ -52,74 +47,23 @@ namespace UnityEngine
         public static void EndFrame()
         {
             LastFrame = frame;
-            passes.Clear();
-            loose = null;
+            BeginFrame();
         }
 
         /// <summary>The next Button/Toggle drawn with exactly this label reports a click, once (stand-in only).</summary>
-        public static void QueueClick(string label)
-        {
-            queuedClicks.Add(label);
-        }
+        public static void QueueClick(string label) => queuedClicks.Add(label);
 
         /// <summary>The next TextField drawn after a Label with this text (same window) returns <paramref name="text"/>, once (stand-in only).</summary>
-        public static void QueueText(string label, string text)
-        {
-            queuedTexts.Add(new KeyValuePair<string, string>(label, text));
-        }
-
-        // ---- windows --------------------------------------------------------------------------
-
-        public static Rect Window(int id, Rect clientRect, WindowFunction func, string text)
-        {
-            return DoWindow(id, clientRect, func, text, skin.window, false);
-        }
-
-        public static Rect Window(int id, Rect clientRect, WindowFunction func, string text, GUIStyle style)
-        {
-            return DoWindow(id, clientRect, func, text, style, false);
-        }
-
-        public static Rect Window(int id, Rect clientRect, WindowFunction func, GUIContent content)
-        {
-            return DoWindow(id, clientRect, func, content.text, skin.window, false);
-        }
+        public static void QueueText(string label, string text) => queuedTexts.Add(new KeyValuePair<string, string>(label, text));
 
         public static void DragWindow(Rect position)
         {
             if (passes.Count > 0) passes.Peek().Window.DragRect = position;
         }
 
-        public static void DragWindow()
-        {
-            if (passes.Count > 0)
-            {
-                var r = passes.Peek().Window.Rect;
-                passes.Peek().Window.DragRect = new Rect(0, 0, r.width, r.height);
-            }
-        }
-
-        // ---- controls -------------------------------------------------------------------------
-
         public static void Label(Rect position, string text) => DoLabel(text);
-        public static void Label(Rect position, string text, GUIStyle style) => DoLabel(text);
-        public static void Label(Rect position, GUIContent content) => DoLabel(content.text);
-        public static void Label(Rect position, GUIContent content, GUIStyle style) => DoLabel(content.text);
 
         public static bool Button(Rect position, string text) => DoButton(text);
-        public static bool Button(Rect position, string text, GUIStyle style) => DoButton(text);
-        public static bool Button(Rect position, GUIContent content) => DoButton(content.text);
-        public static bool Button(Rect position, GUIContent content, GUIStyle style) => DoButton(content.text);
-
-        public static bool Toggle(Rect position, bool value, string text) => DoToggle(value, text);
-        public static bool Toggle(Rect position, bool value, string text, GUIStyle style) => DoToggle(value, text);
-
-        public static string TextField(Rect position, string text) => DoTextField(text, -1);
-        public static string TextField(Rect position, string text, int maxLength) => DoTextField(text, maxLength);
-        public static string TextField(Rect position, string text, GUIStyle style) => DoTextField(text, -1);
-
-        public static void Box(Rect position, string text) => Record("box: " + (text ?? ""));
-        public static void Box(Rect position, string text, GUIStyle style) => Record("box: " + (text ?? ""));
 
         public static void DrawTexture(Rect position, Texture image)
         {
@@ -135,7 +79,6 @@ namespace UnityEngine
             public float CursorX, CursorY;
             public float ExtentW, ExtentH;
             public float FixedHeight;
-            public int Flexible;
         }
 
         internal sealed class WindowPass
@@ -168,10 +111,12 @@ namespace UnityEngine
             }
         }
 
-        internal static Rect DoWindow(int id, Rect rect, WindowFunction func, string title, GUIStyle style, bool layout)
+        /// <summary>Runs a layout window's function; the window grows to hold its content.</summary>
+        internal static Rect DoWindow(int id, Rect rect, WindowFunction func, string title)
         {
             var w = new GuiWindow { Id = id, Title = title ?? "", Rect = rect };
-            var pass = new WindowPass(w, style.padding.left, style.padding.top, rect.width - style.padding.horizontal);
+            RectOffset pad = skin.window.padding;
+            var pass = new WindowPass(w, pad.left, pad.top, rect.width - pad.horizontal);
             passes.Push(pass);
             try
             {
@@ -181,13 +126,8 @@ namespace UnityEngine
             {
                 passes.Pop();
             }
-            if (layout)
-            {
-                // A layout window grows to hold its content.
-                float needed = pass.Root.ExtentH + style.padding.vertical;
-                if (needed > rect.height) rect.height = needed;
-                w.Rect = rect;
-            }
+            rect.height = Mathf.Max(rect.height, pass.Root.ExtentH + pad.vertical);
+            w.Rect = rect;
             // A window function may run several times a frame: keep the last pass only.
             int i = frame.FindIndex(x => x.Id == id && x.Id != LooseWindowId);
             if (i >= 0) frame[i] = w;
@@ -195,10 +135,7 @@ namespace UnityEngine
             return rect;
         }
 
-        internal static void Record(string line)
-        {
-            Current.Window.Lines.Add(line);
-        }
+        static void Record(string line) => Current.Window.Lines.Add(line);
 
         internal static void DoLabel(string text)
         {
@@ -217,42 +154,26 @@ namespace UnityEngine
         internal static bool DoToggle(bool value, string text)
         {
             text = text ?? "";
-            if (TakeClick(text))
-            {
-                value = !value;
-                changed = true;
-            }
+            if (TakeClick(text)) value = !value;
             Record((value ? "[x] " : "[ ] ") + text);
             return value;
         }
 
-        internal static string DoTextField(string text, int maxLength)
+        internal static string DoTextField(string text)
         {
             text = text ?? "";
             var pass = Current;
-            if (enabled && pass.LastLabel != null)
+            int i = pass.LastLabel == null ? -1 : queuedTexts.FindIndex(p => p.Key == pass.LastLabel);
+            if (i >= 0)
             {
-                int i = queuedTexts.FindIndex(p => p.Key == pass.LastLabel);
-                if (i >= 0)
-                {
-                    if (queuedTexts[i].Value != text) changed = true;
-                    text = queuedTexts[i].Value ?? "";
-                    queuedTexts.RemoveAt(i);
-                }
+                text = queuedTexts[i].Value ?? "";
+                queuedTexts.RemoveAt(i);
             }
             pass.LastLabel = null;
-            if (maxLength >= 0 && text.Length > maxLength) text = text.Substring(0, maxLength);
             Record("field: " + text);
             return text;
         }
 
-        static bool TakeClick(string label)
-        {
-            if (!enabled) return false;
-            int i = queuedClicks.IndexOf(label);
-            if (i < 0) return false;
-            queuedClicks.RemoveAt(i);
-            return true;
-        }
+        static bool TakeClick(string label) => queuedClicks.Remove(label);
     }
 }

@@ -1,23 +1,14 @@
 // Stand-in for Unity's Matrix4x4: a column-major 4x4 float matrix (index = row + column * 4).
 using System;
-using System.Globalization;
 
 namespace UnityEngine
 {
-    public struct Matrix4x4 : IEquatable<Matrix4x4>
+    public struct Matrix4x4
     {
         public float m00, m01, m02, m03;
         public float m10, m11, m12, m13;
         public float m20, m21, m22, m23;
         public float m30, m31, m32, m33;
-
-        public Matrix4x4(Vector4 column0, Vector4 column1, Vector4 column2, Vector4 column3)
-        {
-            m00 = column0.x; m01 = column1.x; m02 = column2.x; m03 = column3.x;
-            m10 = column0.y; m11 = column1.y; m12 = column2.y; m13 = column3.y;
-            m20 = column0.z; m21 = column1.z; m22 = column2.z; m23 = column3.z;
-            m30 = column0.w; m31 = column1.w; m32 = column2.w; m33 = column3.w;
-        }
 
         public float this[int row, int column]
         {
@@ -25,51 +16,24 @@ namespace UnityEngine
             set => this[row + column * 4] = value;
         }
 
-        public float this[int index]
+        float this[int index]
         {
-            get
+            get => index switch
             {
-                switch (index)
-                {
-                    case 0: return m00;
-                    case 1: return m10;
-                    case 2: return m20;
-                    case 3: return m30;
-                    case 4: return m01;
-                    case 5: return m11;
-                    case 6: return m21;
-                    case 7: return m31;
-                    case 8: return m02;
-                    case 9: return m12;
-                    case 10: return m22;
-                    case 11: return m32;
-                    case 12: return m03;
-                    case 13: return m13;
-                    case 14: return m23;
-                    case 15: return m33;
-                    default: throw new IndexOutOfRangeException("Invalid matrix index!");
-                }
-            }
+                0 => m00, 1 => m10, 2 => m20, 3 => m30,
+                4 => m01, 5 => m11, 6 => m21, 7 => m31,
+                8 => m02, 9 => m12, 10 => m22, 11 => m32,
+                12 => m03, 13 => m13, 14 => m23, 15 => m33,
+                _ => throw new IndexOutOfRangeException("Invalid matrix index!")
+            };
             set
             {
                 switch (index)
                 {
-                    case 0: m00 = value; break;
-                    case 1: m10 = value; break;
-                    case 2: m20 = value; break;
-                    case 3: m30 = value; break;
-                    case 4: m01 = value; break;
-                    case 5: m11 = value; break;
-                    case 6: m21 = value; break;
-                    case 7: m31 = value; break;
-                    case 8: m02 = value; break;
-                    case 9: m12 = value; break;
-                    case 10: m22 = value; break;
-                    case 11: m32 = value; break;
-                    case 12: m03 = value; break;
-                    case 13: m13 = value; break;
-                    case 14: m23 = value; break;
-                    case 15: m33 = value; break;
+                    case 0: m00 = value; break; case 1: m10 = value; break; case 2: m20 = value; break; case 3: m30 = value; break;
+                    case 4: m01 = value; break; case 5: m11 = value; break; case 6: m21 = value; break; case 7: m31 = value; break;
+                    case 8: m02 = value; break; case 9: m12 = value; break; case 10: m22 = value; break; case 11: m32 = value; break;
+                    case 12: m03 = value; break; case 13: m13 = value; break; case 14: m23 = value; break; case 15: m33 = value; break;
                     default: throw new IndexOutOfRangeException("Invalid matrix index!");
                 }
             }
@@ -79,71 +43,43 @@ namespace UnityEngine
 
         public static Matrix4x4 identity => new Matrix4x4 { m00 = 1f, m11 = 1f, m22 = 1f, m33 = 1f };
 
-        public Vector4 GetColumn(int index) => new Vector4(this[0, index], this[1, index], this[2, index], this[3, index]);
         public Vector4 GetRow(int index) => new Vector4(this[index, 0], this[index, 1], this[index, 2], this[index, 3]);
 
-        public void SetColumn(int index, Vector4 column)
-        {
-            this[0, index] = column.x;
-            this[1, index] = column.y;
-            this[2, index] = column.z;
-            this[3, index] = column.w;
-        }
-
-        public void SetRow(int index, Vector4 row)
-        {
-            this[index, 0] = row.x;
-            this[index, 1] = row.y;
-            this[index, 2] = row.z;
-            this[index, 3] = row.w;
-        }
-
-        public Matrix4x4 transpose
+        /// <summary>The inverse; the zero matrix when this one is singular.</summary>
+        public Matrix4x4 inverse
         {
             get
             {
-                var t = new Matrix4x4();
-                for (int r = 0; r < 4; r++)
-                    for (int c = 0; c < 4; c++)
-                        t[r, c] = this[c, r];
-                return t;
-            }
-        }
-
-        /// <summary>The inverse; the zero matrix when this one is singular.</summary>
-        public Matrix4x4 inverse => Inverse(this);
-
-        public static Matrix4x4 Inverse(Matrix4x4 m)
-        {
-            // Gauss-Jordan elimination with partial pivoting, in double precision.
-            var a = new double[4, 8];
-            for (int r = 0; r < 4; r++)
-            {
-                for (int c = 0; c < 4; c++) a[r, c] = m[r, c];
-                a[r, 4 + r] = 1.0;
-            }
-            for (int col = 0; col < 4; col++)
-            {
-                int pivot = col;
-                for (int r = col + 1; r < 4; r++)
-                    if (Math.Abs(a[r, col]) > Math.Abs(a[pivot, col])) pivot = r;
-                if (Math.Abs(a[pivot, col]) < 1e-30) return zero;
-                if (pivot != col)
-                    for (int c = 0; c < 8; c++) (a[col, c], a[pivot, c]) = (a[pivot, c], a[col, c]);
-                double inv = 1.0 / a[col, col];
-                for (int c = 0; c < 8; c++) a[col, c] *= inv;
+                // Gauss-Jordan elimination with partial pivoting, in double precision.
+                var a = new double[4, 8];
                 for (int r = 0; r < 4; r++)
                 {
-                    if (r == col || a[r, col] == 0.0) continue;
-                    double f = a[r, col];
-                    for (int c = 0; c < 8; c++) a[r, c] -= f * a[col, c];
+                    for (int c = 0; c < 4; c++) a[r, c] = this[r, c];
+                    a[r, 4 + r] = 1.0;
                 }
+                for (int col = 0; col < 4; col++)
+                {
+                    int pivot = col;
+                    for (int r = col + 1; r < 4; r++)
+                        if (Math.Abs(a[r, col]) > Math.Abs(a[pivot, col])) pivot = r;
+                    if (Math.Abs(a[pivot, col]) < 1e-30) return zero;
+                    if (pivot != col)
+                        for (int c = 0; c < 8; c++) (a[col, c], a[pivot, c]) = (a[pivot, c], a[col, c]);
+                    double inv = 1.0 / a[col, col];
+                    for (int c = 0; c < 8; c++) a[col, c] *= inv;
+                    for (int r = 0; r < 4; r++)
+                    {
+                        if (r == col || a[r, col] == 0.0) continue;
+                        double f = a[r, col];
+                        for (int c = 0; c < 8; c++) a[r, c] -= f * a[col, c];
+                    }
+                }
+                var result = new Matrix4x4();
+                for (int r = 0; r < 4; r++)
+                    for (int c = 0; c < 4; c++)
+                        result[r, c] = (float)a[r, 4 + c];
+                return result;
             }
-            var result = new Matrix4x4();
-            for (int r = 0; r < 4; r++)
-                for (int c = 0; c < 4; c++)
-                    result[r, c] = (float)a[r, 4 + c];
-            return result;
         }
 
         public static Matrix4x4 Translate(Vector3 vector)
@@ -215,32 +151,12 @@ namespace UnityEngine
                 m10 * p.x + m11 * p.y + m12 * p.z + m13,
                 m20 * p.x + m21 * p.y + m22 * p.z + m23);
 
-        /// <summary>Transforms a direction (no translation).</summary>
-        public Vector3 MultiplyVector(Vector3 v) =>
-            new Vector3(
-                m00 * v.x + m01 * v.y + m02 * v.z,
-                m10 * v.x + m11 * v.y + m12 * v.z,
-                m20 * v.x + m21 * v.y + m22 * v.z);
-
         public static Matrix4x4 operator *(Matrix4x4 a, Matrix4x4 b)
         {
             var m = new Matrix4x4();
-            m.m00 = a.m00 * b.m00 + a.m01 * b.m10 + a.m02 * b.m20 + a.m03 * b.m30;
-            m.m01 = a.m00 * b.m01 + a.m01 * b.m11 + a.m02 * b.m21 + a.m03 * b.m31;
-            m.m02 = a.m00 * b.m02 + a.m01 * b.m12 + a.m02 * b.m22 + a.m03 * b.m32;
-            m.m03 = a.m00 * b.m03 + a.m01 * b.m13 + a.m02 * b.m23 + a.m03 * b.m33;
-            m.m10 = a.m10 * b.m00 + a.m11 * b.m10 + a.m12 * b.m20 + a.m13 * b.m30;
-            m.m11 = a.m10 * b.m01 + a.m11 * b.m11 + a.m12 * b.m21 + a.m13 * b.m31;
-            m.m12 = a.m10 * b.m02 + a.m11 * b.m12 + a.m12 * b.m22 + a.m13 * b.m32;
-            m.m13 = a.m10 * b.m03 + a.m11 * b.m13 + a.m12 * b.m23 + a.m13 * b.m33;
-            m.m20 = a.m20 * b.m00 + a.m21 * b.m10 + a.m22 * b.m20 + a.m23 * b.m30;
-            m.m21 = a.m20 * b.m01 + a.m21 * b.m11 + a.m22 * b.m21 + a.m23 * b.m31;
-            m.m22 = a.m20 * b.m02 + a.m21 * b.m12 + a.m22 * b.m22 + a.m23 * b.m32;
-            m.m23 = a.m20 * b.m03 + a.m21 * b.m13 + a.m22 * b.m23 + a.m23 * b.m33;
-            m.m30 = a.m30 * b.m00 + a.m31 * b.m10 + a.m32 * b.m20 + a.m33 * b.m30;
-            m.m31 = a.m30 * b.m01 + a.m31 * b.m11 + a.m32 * b.m21 + a.m33 * b.m31;
-            m.m32 = a.m30 * b.m02 + a.m31 * b.m12 + a.m32 * b.m22 + a.m33 * b.m32;
-            m.m33 = a.m30 * b.m03 + a.m31 * b.m13 + a.m32 * b.m23 + a.m33 * b.m33;
+            for (int r = 0; r < 4; r++)
+                for (int c = 0; c < 4; c++)
+                    m[r, c] = a[r, 0] * b[0, c] + a[r, 1] * b[1, c] + a[r, 2] * b[2, c] + a[r, 3] * b[3, c];
             return m;
         }
 
@@ -250,40 +166,5 @@ namespace UnityEngine
                 a.m10 * v.x + a.m11 * v.y + a.m12 * v.z + a.m13 * v.w,
                 a.m20 * v.x + a.m21 * v.y + a.m22 * v.z + a.m23 * v.w,
                 a.m30 * v.x + a.m31 * v.y + a.m32 * v.z + a.m33 * v.w);
-
-        public static bool operator ==(Matrix4x4 lhs, Matrix4x4 rhs) =>
-            lhs.GetColumn(0) == rhs.GetColumn(0) && lhs.GetColumn(1) == rhs.GetColumn(1)
-            && lhs.GetColumn(2) == rhs.GetColumn(2) && lhs.GetColumn(3) == rhs.GetColumn(3);
-
-        public static bool operator !=(Matrix4x4 lhs, Matrix4x4 rhs) => !(lhs == rhs);
-
-        public bool Equals(Matrix4x4 other)
-        {
-            for (int i = 0; i < 16; i++)
-                if (!this[i].Equals(other[i])) return false;
-            return true;
-        }
-
-        public override bool Equals(object other) => other is Matrix4x4 m && Equals(m);
-
-        public override int GetHashCode() =>
-            GetColumn(0).GetHashCode() ^ (GetColumn(1).GetHashCode() << 2) ^ (GetColumn(2).GetHashCode() >> 2) ^ (GetColumn(3).GetHashCode() >> 1);
-
-        public override string ToString() => ToString("F5");
-
-        public string ToString(string format)
-        {
-            var sb = new System.Text.StringBuilder();
-            for (int r = 0; r < 4; r++)
-            {
-                for (int c = 0; c < 4; c++)
-                {
-                    if (c > 0) sb.Append('\t');
-                    sb.Append(this[r, c].ToString(format, CultureInfo.InvariantCulture));
-                }
-                sb.Append('\n');
-            }
-            return sb.ToString();
-        }
     }
 }

@@ -4,10 +4,9 @@ using System.Globalization;
 
 namespace UnityEngine
 {
-    public struct Vector3 : IEquatable<Vector3>
+    public struct Vector3
     {
         public const float kEpsilon = 1e-5f;
-        public const float kEpsilonNormalSqrt = 1e-15f;
 
         public float x;
         public float y;
@@ -20,66 +19,30 @@ namespace UnityEngine
             this.z = z;
         }
 
-        public Vector3(float x, float y)
-        {
-            this.x = x;
-            this.y = y;
-            z = 0f;
-        }
-
-        public float this[int index]
-        {
-            get
-            {
-                switch (index)
-                {
-                    case 0: return x;
-                    case 1: return y;
-                    case 2: return z;
-                    default: throw new IndexOutOfRangeException("Invalid Vector3 index!");
-                }
-            }
-            set
-            {
-                switch (index)
-                {
-                    case 0: x = value; break;
-                    case 1: y = value; break;
-                    case 2: z = value; break;
-                    default: throw new IndexOutOfRangeException("Invalid Vector3 index!");
-                }
-            }
-        }
+        public float this[int index] => index == 0 ? x : index == 1 ? y : index == 2 ? z : throw new IndexOutOfRangeException("Invalid Vector3 index!");
 
         public static Vector3 zero => new Vector3(0f, 0f, 0f);
         public static Vector3 one => new Vector3(1f, 1f, 1f);
         public static Vector3 up => new Vector3(0f, 1f, 0f);
         public static Vector3 down => new Vector3(0f, -1f, 0f);
-        public static Vector3 left => new Vector3(-1f, 0f, 0f);
         public static Vector3 right => new Vector3(1f, 0f, 0f);
         public static Vector3 forward => new Vector3(0f, 0f, 1f);
-        public static Vector3 back => new Vector3(0f, 0f, -1f);
 
         public float sqrMagnitude => x * x + y * y + z * z;
         public float magnitude => MathF.Sqrt(x * x + y * y + z * z);
-        public Vector3 normalized => Normalize(this);
+
+        public Vector3 normalized
+        {
+            get
+            {
+                float mag = magnitude;
+                return mag > kEpsilon ? this / mag : zero;
+            }
+        }
 
         public void Normalize()
         {
-            this = Normalize(this);
-        }
-
-        public static Vector3 Normalize(Vector3 value)
-        {
-            float mag = value.magnitude;
-            return mag > kEpsilon ? value / mag : zero;
-        }
-
-        public void Scale(Vector3 scale)
-        {
-            x *= scale.x;
-            y *= scale.y;
-            z *= scale.z;
+            this = normalized;
         }
 
         public static Vector3 Scale(Vector3 a, Vector3 b) => new Vector3(a.x * b.x, a.y * b.y, a.z * b.z);
@@ -91,68 +54,35 @@ namespace UnityEngine
 
         public static float Distance(Vector3 a, Vector3 b) => (a - b).magnitude;
 
-        public static Vector3 Lerp(Vector3 a, Vector3 b, float t) => LerpUnclamped(a, b, Mathf.Clamp01(t));
-
-        public static Vector3 LerpUnclamped(Vector3 a, Vector3 b, float t) =>
-            new Vector3(a.x + (b.x - a.x) * t, a.y + (b.y - a.y) * t, a.z + (b.z - a.z) * t);
-
-        public static Vector3 Slerp(Vector3 a, Vector3 b, float t) => SlerpUnclamped(a, b, Mathf.Clamp01(t));
+        public static Vector3 Lerp(Vector3 a, Vector3 b, float t)
+        {
+            t = Mathf.Clamp01(t);
+            return new Vector3(a.x + (b.x - a.x) * t, a.y + (b.y - a.y) * t, a.z + (b.z - a.z) * t);
+        }
 
         /// <summary>Turns the direction along the great circle and interpolates the length linearly.</summary>
-        public static Vector3 SlerpUnclamped(Vector3 a, Vector3 b, float t)
+        public static Vector3 Slerp(Vector3 a, Vector3 b, float t)
         {
+            t = Mathf.Clamp01(t);
             float ma = a.magnitude, mb = b.magnitude;
-            if (ma < kEpsilon || mb < kEpsilon) return LerpUnclamped(a, b, t);
+            if (ma < kEpsilon || mb < kEpsilon) return a + (b - a) * t;
             Vector3 da = a / ma, db = b / mb;
             float dot = Mathf.Clamp(Dot(da, db), -1f, 1f);
             float len = ma + (mb - ma) * t;
-            if (dot > 0.9995f) return LerpUnclamped(da, db, t).normalized * len;
-            float theta = MathF.Acos(dot);
-            Vector3 axis;
-            if (dot < -0.9995f)
-            {
-                // Opposite directions: any perpendicular turns half a circle.
-                axis = Cross(da, Mathf.Abs(da.x) < 0.9f ? right : up).normalized;
-            }
-            else
-            {
-                axis = Cross(da, db).normalized;
-            }
-            Vector3 dir = Quaternion.AngleAxis(theta * t * Mathf.Rad2Deg, axis) * da;
-            return dir * len;
+            if (dot > 0.9995f) return (da + (db - da) * t).normalized * len;
+            // Opposite directions: any perpendicular turns half a circle.
+            Vector3 axis = dot < -0.9995f ? Cross(da, Mathf.Abs(da.x) < 0.9f ? right : up) : Cross(da, db);
+            return Quaternion.AngleAxis(MathF.Acos(dot) * t * Mathf.Rad2Deg, axis.normalized) * da * len;
         }
 
         public static Vector3 Min(Vector3 a, Vector3 b) => new Vector3(Math.Min(a.x, b.x), Math.Min(a.y, b.y), Math.Min(a.z, b.z));
         public static Vector3 Max(Vector3 a, Vector3 b) => new Vector3(Math.Max(a.x, b.x), Math.Max(a.y, b.y), Math.Max(a.z, b.z));
-
-        public static Vector3 Project(Vector3 vector, Vector3 onNormal)
-        {
-            float sqr = Dot(onNormal, onNormal);
-            if (sqr < Mathf.Epsilon) return zero;
-            return onNormal * (Dot(vector, onNormal) / sqr);
-        }
 
         public static Vector3 ProjectOnPlane(Vector3 vector, Vector3 planeNormal)
         {
             float sqr = Dot(planeNormal, planeNormal);
             if (sqr < Mathf.Epsilon) return vector;
             return vector - planeNormal * (Dot(vector, planeNormal) / sqr);
-        }
-
-        /// <summary>The unsigned angle in degrees between two vectors.</summary>
-        public static float Angle(Vector3 from, Vector3 to)
-        {
-            float denominator = MathF.Sqrt(from.sqrMagnitude * to.sqrMagnitude);
-            if (denominator < kEpsilonNormalSqrt) return 0f;
-            float dot = Mathf.Clamp(Dot(from, to) / denominator, -1f, 1f);
-            return MathF.Acos(dot) * Mathf.Rad2Deg;
-        }
-
-        public static Vector3 ClampMagnitude(Vector3 vector, float maxLength)
-        {
-            float sqr = vector.sqrMagnitude;
-            if (sqr > maxLength * maxLength) return vector / MathF.Sqrt(sqr) * maxLength;
-            return vector;
         }
 
         public static Vector3 operator +(Vector3 a, Vector3 b) => new Vector3(a.x + b.x, a.y + b.y, a.z + b.z);
@@ -166,14 +96,9 @@ namespace UnityEngine
         public static bool operator ==(Vector3 lhs, Vector3 rhs) => (lhs - rhs).sqrMagnitude < kEpsilon * kEpsilon;
         public static bool operator !=(Vector3 lhs, Vector3 rhs) => !(lhs == rhs);
 
-        public bool Equals(Vector3 other) => x.Equals(other.x) && y.Equals(other.y) && z.Equals(other.z);
-        public override bool Equals(object other) => other is Vector3 v && Equals(v);
+        public override bool Equals(object other) => other is Vector3 v && x.Equals(v.x) && y.Equals(v.y) && z.Equals(v.z);
         public override int GetHashCode() => x.GetHashCode() ^ (y.GetHashCode() << 2) ^ (z.GetHashCode() >> 2);
 
-        public override string ToString() => ToString("F1");
-
-        public string ToString(string format) =>
-            "(" + x.ToString(format, CultureInfo.InvariantCulture) + ", " + y.ToString(format, CultureInfo.InvariantCulture) + ", "
-            + z.ToString(format, CultureInfo.InvariantCulture) + ")";
+        public override string ToString() => string.Format(CultureInfo.InvariantCulture, "({0:F1}, {1:F1}, {2:F1})", x, y, z);
     }
 }

@@ -1,9 +1,7 @@
 // Stand-in for Unity's AssetBundle: reads the text placeholder that stands in for a built bundle. After `#`
-// comment lines, each line is one asset, `<Type> <name> [numbers]`: `Shader <name> [passCount]`,
-// `Texture2D <name> [width height]`, `Texture3D <name> [width height depth]`.
+// comment lines, each line is one asset, `Shader <name> [passCount]`.
 using System;
 using System.Collections.Generic;
-using System.Globalization;
 using System.IO;
 using System.Linq;
 
@@ -15,7 +13,6 @@ namespace UnityEngine
 
         readonly string path;
         readonly List<Object> assets = new List<Object>();
-        bool unloaded;
 
         AssetBundle(string path)
         {
@@ -45,108 +42,26 @@ namespace UnityEngine
                 string line = raw.Trim();
                 if (line.Length == 0 || line.StartsWith("#")) continue;
                 var parts = line.Split((char[])null, StringSplitOptions.RemoveEmptyEntries);
-                var asset = parts.Length >= 2 ? Create(parts) : null;
-                if (asset == null)
-                {
+                int passes = 1;
+                if (parts[0] != "Shader" || parts.Length < 2 || (parts.Length > 2 && (!int.TryParse(parts[2], out passes) || passes < 1)))
                     Debug.LogWarning("AssetBundle " + bundle.name + " line " + lineNo + ": cannot read asset '" + line + "'");
-                    continue;
-                }
-                bundle.assets.Add(asset);
+                else
+                    bundle.assets.Add(new Shader(parts[1], passes));
             }
             loadedBundles.Add(bundle);
             return bundle;
         }
 
-        static Object Create(string[] parts)
-        {
-            var numbers = new List<int>();
-            for (int i = 2; i < parts.Length; i++)
-            {
-                if (!int.TryParse(parts[i], NumberStyles.Integer, CultureInfo.InvariantCulture, out int n) || n < 1) return null;
-                numbers.Add(n);
-            }
-            int At(int i, int fallback) => i < numbers.Count ? numbers[i] : fallback;
-            switch (parts[0])
-            {
-                case "Shader":
-                    return new Shader(parts[1], At(0, 1));
-                case "Texture2D":
-                {
-                    var t = new Texture2D(At(0, 1), At(1, 1), TextureFormat.RGBA32, false) { name = parts[1] };
-                    t.Apply(false, false);
-                    return t;
-                }
-                case "Texture3D":
-                {
-                    var t = new Texture3D(At(0, 1), At(1, 1), At(2, 1), TextureFormat.RGBA32, false) { name = parts[1] };
-                    t.Apply(false, false);
-                    return t;
-                }
-                default:
-                    return null;
-            }
-        }
-
-        public static IEnumerable<AssetBundle> GetAllLoadedAssetBundles() => loadedBundles.ToArray();
-
-        public string[] GetAllAssetNames() => unloaded ? new string[0] : assets.Select(a => a.name.ToLowerInvariant()).ToArray();
-
-        public bool Contains(string name) => Find(name, typeof(Object)) != null;
-
-        Object Find(string assetName, Type type)
-        {
-            if (unloaded || assetName == null) return null;
-            foreach (var a in assets)
-            {
-                if (a == null || !type.IsInstanceOfType(a)) continue;
-                string n = a.name;
-                string shortName = n.Substring(n.LastIndexOf('/') + 1);
-                if (string.Equals(n, assetName, StringComparison.OrdinalIgnoreCase)
-                    || string.Equals(shortName, assetName, StringComparison.OrdinalIgnoreCase))
-                    return Loaded(a);
-            }
-            return null;
-        }
-
-        /// <summary>A loaded shader becomes visible to Shader.Find.</summary>
-        static Object Loaded(Object asset)
-        {
-            if (asset is Shader s && !Shader.Loaded.Contains(s)) Shader.Loaded.Add(s);
-            return asset;
-        }
-
-        public T LoadAsset<T>(string name) where T : Object => Find(name, typeof(T)) as T;
-
-        public Object LoadAsset(string name) => Find(name, typeof(Object));
-
-        public Object LoadAsset(string name, Type type) => Find(name, type);
-
-        public T[] LoadAllAssets<T>() where T : Object => LoadAllAssets(typeof(T)).Cast<T>().ToArray();
-
-        public Object[] LoadAllAssets() => LoadAllAssets(typeof(Object));
-
-        public Object[] LoadAllAssets(Type type)
-        {
-            if (unloaded) return new Object[0];
-            return assets.Where(a => a != null && type.IsInstanceOfType(a)).Select(Loaded).ToArray();
-        }
+        public T[] LoadAllAssets<T>() where T : Object => assets.OfType<T>().Where(a => a != null).ToArray();
 
         /// <summary>Frees the bundle; with unloadAllLoadedObjects its assets are destroyed too.</summary>
         public void Unload(bool unloadAllLoadedObjects)
         {
-            if (unloaded) return;
-            unloaded = true;
             loadedBundles.Remove(this);
             if (unloadAllLoadedObjects)
-                foreach (var a in assets)
-                    if (a != null) DestroyImmediate(a, true);
+                foreach (var a in assets) DestroyImmediate(a, true);
             assets.Clear();
             DestroyImmediate(this);
-        }
-
-        public static void UnloadAllAssetBundles(bool unloadAllObjects)
-        {
-            foreach (var b in loadedBundles.ToArray()) b.Unload(unloadAllObjects);
         }
     }
 }

@@ -19,9 +19,6 @@ namespace UnityEngine.Rendering
         public int Pass;
         /// <summary>The recorded command's arguments (renderer, mesh, material, property block...), or null.</summary>
         public object[] Arguments;
-
-        public override string ToString() =>
-            Camera + " | " + Buffer + " | " + Command + " " + Target + (Shader != "" ? " [" + Shader + " pass " + Pass + "]" : "");
     }
 
     public static class DrawLog
@@ -30,12 +27,12 @@ namespace UnityEngine.Rendering
 
         public static void BeginFrame() => Frame.Clear();
 
-        internal static void Add(string camera, string buffer, string command, string target, Material material, int pass)
+        internal static void Add(Camera camera, string buffer, string command, string target, Material material, int pass, object[] args = null)
         {
             Frame.Add(new DrawRecord
             {
-                Camera = camera ?? "", Buffer = buffer ?? "", Command = command, Target = target ?? "",
-                Shader = material != null && material.shader != null ? material.shader.name : "", Pass = pass
+                Camera = camera != null ? camera.name : "", Buffer = buffer ?? "", Command = command, Target = target ?? "",
+                Shader = material != null && material.shader != null ? material.shader.name : "", Pass = pass, Arguments = args
             });
         }
     }

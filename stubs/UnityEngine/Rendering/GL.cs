@@ -7,9 +7,9 @@ namespace UnityEngine
     {
         /// <summary>Fills RenderTexture.active with backgroundColor when clearColor is set (the screen keeps no
         /// pixels).</summary>
-        public static void Clear(bool clearDepth, bool clearColor, Color backgroundColor, float depth = 1f)
+        public static void Clear(bool clearDepth, bool clearColor, Color backgroundColor)
         {
-            if (clearColor && RenderTexture.active != null) CommandContext.Fill(RenderTexture.active, backgroundColor);
+            if (clearColor) CommandContext.Fill(RenderTexture.active, backgroundColor);
         }
 
         /// <summary>The stand-in device is Direct3D-like: reversed depth in 0..1 and, when rendering into a texture,
@@ -17,12 +17,11 @@ namespace UnityEngine
         public static Matrix4x4 GetGPUProjectionMatrix(Matrix4x4 proj, bool renderIntoTexture)
         {
             var m = proj;
-            if (renderIntoTexture && SystemInfo.graphicsUVStartsAtTop)
-                for (int c = 0; c < 4; c++) m[1, c] = -m[1, c];
-            if (SystemInfo.usesReversedZBuffer)
-                for (int c = 0; c < 4; c++) m[2, c] = -0.5f * m[2, c] + 0.5f * m[3, c];
-            else
-                for (int c = 0; c < 4; c++) m[2, c] = 0.5f * m[2, c] + 0.5f * m[3, c];
+            for (int c = 0; c < 4; c++)
+            {
+                if (renderIntoTexture) m[1, c] = -m[1, c];
+                m[2, c] = -0.5f * m[2, c] + 0.5f * m[3, c];
+            }
             return m;
         }
     }

@@ -6,24 +6,12 @@ namespace UnityEngine
 {
     public static class Graphics
     {
-        public static void Blit(Texture source, RenderTexture dest) => Blit(source, dest, null, -1);
-
-        public static void Blit(Texture source, RenderTexture dest, Material mat, int pass = -1)
+        public static void Blit(Texture source, RenderTexture dest, Material mat, int pass)
         {
             CommandContext.Copy(source, dest);
             // A blit leaves its destination active; null is the screen.
             RenderTexture.active = dest;
-            DrawLog.Add(Camera.current != null ? Camera.current.name : "", "", "Blit",
-                dest != null ? new RenderTargetIdentifier(dest).ToString() : "screen", mat, pass);
-        }
-
-        public static void Blit(Texture source, Material mat, int pass = -1) => Blit(source, null, mat, pass);
-
-        public static void CopyTexture(Texture src, Texture dst)
-        {
-            CommandContext.Copy(src, dst);
-            DrawLog.Add(Camera.current != null ? Camera.current.name : "", "", "CopyTexture",
-                new RenderTargetIdentifier(dst).ToString(), null, 0);
+            DrawLog.Add(Camera.current, "", "Blit", dest != null ? new RenderTargetIdentifier(dest).ToString() : "screen", mat, pass);
         }
 
         public static void ExecuteCommandBuffer(CommandBuffer buffer)

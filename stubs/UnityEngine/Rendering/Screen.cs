@@ -1,18 +1,9 @@
-// Stand-in for Unity's Screen: a 1920 x 1080 window unless SetResolution changes it.
+// Stand-in for Unity's Screen: a 1920 x 1080 window.
 namespace UnityEngine
 {
     public static class Screen
     {
-        public static int width { get; private set; } = 1920;
-        public static int height { get; private set; } = 1080;
-        public static bool fullScreen { get; set; }
-        public static float dpi => 96f;
-
-        public static void SetResolution(int width, int height, bool fullscreen)
-        {
-            Screen.width = width;
-            Screen.height = height;
-            fullScreen = fullscreen;
-        }
+        public static int width => 1920;
+        public static int height => 1080;
     }
 }
