@@ -48,7 +48,7 @@ namespace RaymarchedPlumeTrails
             if (h > body.atmosphereDepth) return Color.white;
             // Cache by body, 100-500 m height bucket, 1/300 cosine bucket.
             long key = (((long)body.flightGlobalsIndex) << 40)
-                ^ ((long)(h / (h < 3000 ? 100 : 500)) << 20)
+                ^ ((long)(h < 3000 ? h / 100 : 30 + h / 500) << 20)
                 ^ (long)(Math.Round(mu * 300) + 400);
             // round(mu·300) + 400 lies in 100..700, inside the low 20 bits; the body index starts
             // at bit 40.

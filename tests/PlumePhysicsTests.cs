@@ -175,5 +175,31 @@ namespace Tests
             Assert.Equal(1.2f, PuffPhysics.Ground(ref rising, 0f, Vector3.up, Vector3.right, 0.1f, p), 5);
             Assert.Equal(new Vector3(0, 3, 0), rising.vel);
         }
+
+        [Fact]
+        public void SunTintIsKeptPerHeightBandWithoutMixingLowAndHighBands()
+        {
+            CelestialBody body = CelestialBody.Create("tint test body", 600000, 3.5316e12, new Vector3d(0, -600000, 0));
+            body.atmosphere = true;
+            body.atmosphereDepth = 70000;
+            body.flightGlobalsIndex = 77;
+            Vessel vessel = Vessel.Create("tint test", body, new Vector3d(0, 0, 0));
+            FlightGlobals.SetActiveVessel(vessel);
+            // A low sun, 3 degrees above the horizon.
+            Shader.SetGlobalVector("_SmokeSunDir", new Vector4(0.9986f, 0.0523f, 0f, 0f));
+            try
+            {
+                Color low = ScattererSun.TintAt(new Vector3(0f, 650f, 0f));
+                Color high = ScattererSun.TintAt(new Vector3(0f, 3200f, 0f));
+                // Less air toward the sun from higher up: less reddened.
+                Assert.True(high.b > low.b + 0.05f, low + " " + high);
+            }
+            finally
+            {
+                Shader.SetGlobalVector("_SmokeSunDir", Vector4.zero);
+                UnityEngine.Object.DestroyImmediate(vessel.gameObject);
+                UnityEngine.Object.DestroyImmediate(body.gameObject);
+            }
+        }
     }
 }
