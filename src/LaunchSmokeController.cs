@@ -575,8 +575,8 @@ namespace RaymarchedPlumeTrails
                 if (g.smoothFlame > 0.5f)
                 {
                     hazeLen = Mathf.Clamp(g.smoothFlame * SmokeTuning.WaterfallHazeLength, dDia * 3f, 80f);
-                    hazeR0 = Mathf.Clamp(wfWidth * 0.2f, dDia * 0.4f, 4f);
-                    hazeR1 = Mathf.Clamp(wfWidth * 0.4f, hazeR0 * 1.6f, 9f);
+                    hazeR0 = Mathf.Clamp(g.smoothFlameW * 0.2f, dDia * 0.4f, 4f);
+                    hazeR1 = Mathf.Clamp(g.smoothFlameW * 0.4f, hazeR0 * 1.6f, 9f);
                 }
                 HeatHazeRegistry.Report((int)vessel.persistentId * 31 + g.id, centroid, nozzleForward,
                     hazeLen, hazeR0, hazeR1, aggThrottle * hazeRho * SmokeTuning.HeatHazeStrength);
