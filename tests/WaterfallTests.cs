@@ -76,6 +76,20 @@ ACTION { time = 11.5
             Assert.True(HeadLength(mod) < 5f, "head " + HeadLength(mod));
         }
 
+        [Fact]
+        public void HazeNarrowsGraduallyWhenTheFlameIsNoLongerMeasured()
+        {
+            // Integration off at 2.8 s: the measured flame width goes to 0, the haze's far radius (_HazeC.y)
+            // follows the smoothed width down, 0.2 s later still above the floor that it reaches at 4 s.
+            string output = HostRun.Run(HostRun.NewGame(), HostRun.Sample(4, "Waterfall", @"show = _HazeC
+ACTION { time = 0.5
+ app = RaymarchedPlumeTrails }
+ACTION { time = 2.8
+ click = WaterfallIntegration }"));
+            Func<string, float> r1 = head => float.Parse(Line(output, head).Split("_HazeC=(")[1].Split(' ')[1]);
+            Assert.True(r1("[SHOW t=3s]") > r1("[SHOW t=4s]") + 0.1f, Line(output, "[SHOW t=3s]"));
+        }
+
         // The bridge on the Waterfall stand-in, loaded as the game would (the bridge looks once: it is told to look again).
         static void WithWaterfall(Action<Part, Func<string, PartModule>> body)
         {
