@@ -417,6 +417,7 @@ namespace RaymarchedPlumeTrails
                     // Cleared so the next ignition starts from the current target, not a stale
                     // offset.
                     group.smoothedJetOffset = null;
+                    HeatHazeRegistry.Clear((int)vessel.persistentId * 31 + group.id);
                     continue;
                 }
 

@@ -89,7 +89,7 @@ namespace Tests
             string parts = "PART\n{\n name = hub\n id = 1\n position = 0, 0, 0\n}\n";
             for (int k = 0; k < 9; k++)
                 parts += "PART\n{\n name = pod\n id = " + (k + 2) + "\n parent = 1\n position = " + (k * 5 - 20) + ", -2, 0\n"
-                    + "ENGINE\n{\n module = ModuleEngines\n engineID = e\n maxThrust = 100\n ispVac = 300\n ispAsl = 270\n ignite = 0.5\n burnTime = 3\n"
+                    + "ENGINE\n{\n module = ModuleEngines\n engineID = e\n maxThrust = 100\n ispVac = 300\n ispAsl = 270\n ignite = 0.5\n burnTime = 3.4\n"
                     + " throttle = " + (k == 4 ? "0.3" : "1") + "\n PROPELLANT\n {\n name = LiquidFuel\n ratio = 1\n }\n PROPELLANT\n {\n name = Oxidizer\n ratio = 1\n }\n"
                     + " NOZZLE\n {\n position = 0, -1, 0\n direction = 0, -1, 0\n }\n}\n}\n";
             string sample = HostRun.Sample(5, "", "show = _HazeCount, _HazeC\n");
@@ -101,7 +101,8 @@ namespace Tests
             // All eight drawn are the full-throttle ones.
             float[] strengths = haze.Groups[2].Value.Split(") (").Select(v => float.Parse(v.Trim('(', ')').Split(' ')[0], CultureInfo.InvariantCulture)).ToArray();
             Assert.True(strengths.Min() > 0.5f * strengths.Max(), haze.Value);
-            // Nothing once the engines are out.
+            // Nothing from the moment the engines are out (3.9 s).
+            Assert.Matches(@"\[DRAW t=4s\] trail \d, plumes \d, haze 0,", output);
             Assert.Matches(@"\[DRAW t=5s\] trail \d, plumes 0, haze 0,", output);
             Assert.DoesNotContain("[SHOW t=5s] DrawMesh RaymarchedPlumeTrails haze", output);
         }
