@@ -115,18 +115,22 @@ namespace RaymarchedPlumeTrails
         {
             into.Clear();
             if (!IsWaterfall(module)) return;
-            IEnumerable effects = Get(module, "allFX") as IEnumerable;
-            if (effects == null) return;
-            foreach (object effect in effects)
+            foreach (object o in EffectItems(module, "effectRenderers"))
             {
-                IEnumerable renderers = Get(effect, "effectRenderers") as IEnumerable;
-                if (renderers == null) continue;
-                foreach (object o in renderers)
-                {
-                    Renderer r = o as Renderer;
-                    if (r != null && (r.enabled || hiddenRenderers.Contains(r))) into.Add(r);
-                }
+                Renderer r = o as Renderer;
+                if (r != null && (r.enabled || hiddenRenderers.Contains(r))) into.Add(r);
             }
+        }
+
+        /// <summary>The items of one list (effectRenderers or effectLights) of every effect of a Waterfall module.</summary>
+        private static IEnumerable<object> EffectItems(PartModule module, string list)
+        {
+            IEnumerable effects = Get(module, "allFX") as IEnumerable;
+            if (effects == null) yield break;
+            foreach (object effect in effects)
+                if (Get(effect, list) is IEnumerable items)
+                    foreach (object o in items)
+                        yield return o;
         }
 
         private static readonly List<Renderer> rendererScratch = new List<Renderer>();
@@ -235,30 +239,23 @@ namespace RaymarchedPlumeTrails
             foreach (PartModule module in part.Modules)
             {
                 if (!IsWaterfall(module)) continue;
-                IEnumerable effects = Get(module, "allFX") as IEnumerable;
-                if (effects == null) continue;
-                foreach (object effect in effects)
+                foreach (object o in EffectItems(module, "effectLights"))
                 {
-                    IEnumerable lights = Get(effect, "effectLights") as IEnumerable;
-                    if (lights == null) continue;
-                    foreach (object o in lights)
+                    Light light = o as Light;
+                    if (light == null || !(light.enabled || lightsOff.Contains(light))) continue;
+                    if (count == 0) firstColor = light.color;
+                    sum += light.color * light.intensity;
+                    intensity += light.intensity;
+                    range = Mathf.Max(range, light.range);
+                    count++;
+                    if (takeOver && light.enabled)
                     {
-                        Light light = o as Light;
-                        if (light == null || !(light.enabled || lightsOff.Contains(light))) continue;
-                        if (count == 0) firstColor = light.color;
-                        sum += light.color * light.intensity;
-                        intensity += light.intensity;
-                        range = Mathf.Max(range, light.range);
-                        count++;
-                        if (takeOver && light.enabled)
-                        {
-                            light.enabled = false;
-                            lightsOff.Add(light);
-                        }
-                        else if (!takeOver && lightsOff.Remove(light))
-                        {
-                            light.enabled = true;
-                        }
+                        light.enabled = false;
+                        lightsOff.Add(light);
+                    }
+                    else if (!takeOver && lightsOff.Remove(light))
+                    {
+                        light.enabled = true;
                     }
                 }
             }
