@@ -214,64 +214,33 @@ namespace RaymarchedPlumeTrails
         public static float ShadowCastDebug = 0f;
 
         /// <summary>Trail density of an engine kind; 0 means it leaves no trail.</summary>
-        public static float TrailDensity(PlumeKind kind)
-        {
-            if (TrailOnlySolid && kind != PlumeKind.Solid)
-                return 0f;
-            switch (kind)
-            {
-                case PlumeKind.Solid: return TrailDensitySolid;
-                case PlumeKind.Kerolox: return TrailDensityKerolox;
-                case PlumeKind.Hydrolox: return TrailDensityHydrolox;
-                case PlumeKind.Methalox: return TrailDensityMethalox;
-                case PlumeKind.Hypergolic: return TrailDensityHypergolic;
-                case PlumeKind.Nuclear: return TrailDensityNuclear;
-                default: return 0f;
-            }
-        }
+        public static float TrailDensity(PlumeKind kind) => TrailOnlySolid && kind != PlumeKind.Solid ? 0f
+            : PerKind(kind, TrailDensitySolid, TrailDensityKerolox, TrailDensityHydrolox, TrailDensityMethalox, TrailDensityHypergolic, TrailDensityNuclear, 0f);
 
         /// <summary>Trail radius of an engine kind, relative to a solid motor's.</summary>
-        public static float TrailSize(PlumeKind kind)
-        {
-            switch (kind)
-            {
-                case PlumeKind.Solid: return TrailSizeSolid;
-                case PlumeKind.Kerolox: return TrailSizeKerolox;
-                case PlumeKind.Hydrolox: return TrailSizeHydrolox;
-                case PlumeKind.Methalox: return TrailSizeMethalox;
-                case PlumeKind.Hypergolic: return TrailSizeHypergolic;
-                case PlumeKind.Nuclear: return TrailSizeNuclear;
-                default: return 1f;
-            }
-        }
+        public static float TrailSize(PlumeKind kind) =>
+            PerKind(kind, TrailSizeSolid, TrailSizeKerolox, TrailSizeHydrolox, TrailSizeMethalox, TrailSizeHypergolic, TrailSizeNuclear, 1f);
 
         /// <summary>How far an engine kind's trail spreads, as a share of NewTrailMaxRadius.</summary>
-        public static float TrailSpread(PlumeKind kind)
-        {
-            switch (kind)
-            {
-                case PlumeKind.Solid: return TrailSpreadSolid;
-                case PlumeKind.Kerolox: return TrailSpreadKerolox;
-                case PlumeKind.Hydrolox: return TrailSpreadHydrolox;
-                case PlumeKind.Methalox: return TrailSpreadMethalox;
-                case PlumeKind.Hypergolic: return TrailSpreadHypergolic;
-                case PlumeKind.Nuclear: return TrailSpreadNuclear;
-                default: return 1f;
-            }
-        }
+        public static float TrailSpread(PlumeKind kind) =>
+            PerKind(kind, TrailSpreadSolid, TrailSpreadKerolox, TrailSpreadHydrolox, TrailSpreadMethalox, TrailSpreadHypergolic, TrailSpreadNuclear, 1f);
 
         /// <summary>How long an engine kind's trail lasts, as a share of NewTrailLife.</summary>
-        public static float TrailPersistence(PlumeKind kind)
+        public static float TrailPersistence(PlumeKind kind) =>
+            PerKind(kind, TrailPersistenceSolid, TrailPersistenceKerolox, TrailPersistenceHydrolox, TrailPersistenceMethalox, TrailPersistenceHypergolic, TrailPersistenceNuclear, 1f);
+
+        /// <summary>The value for an engine kind; other is for None.</summary>
+        static float PerKind(PlumeKind kind, float solid, float kerolox, float hydrolox, float methalox, float hypergolic, float nuclear, float other)
         {
             switch (kind)
             {
-                case PlumeKind.Solid: return TrailPersistenceSolid;
-                case PlumeKind.Kerolox: return TrailPersistenceKerolox;
-                case PlumeKind.Hydrolox: return TrailPersistenceHydrolox;
-                case PlumeKind.Methalox: return TrailPersistenceMethalox;
-                case PlumeKind.Hypergolic: return TrailPersistenceHypergolic;
-                case PlumeKind.Nuclear: return TrailPersistenceNuclear;
-                default: return 1f;
+                case PlumeKind.Solid: return solid;
+                case PlumeKind.Kerolox: return kerolox;
+                case PlumeKind.Hydrolox: return hydrolox;
+                case PlumeKind.Methalox: return methalox;
+                case PlumeKind.Hypergolic: return hypergolic;
+                case PlumeKind.Nuclear: return nuclear;
+                default: return other;
             }
         }
 
