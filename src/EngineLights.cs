@@ -84,10 +84,13 @@ namespace RaymarchedPlumeTrails
             lamp.light.enabled = intensity > 0f && range > 0f;
         }
 
-        /// <summary>Removes the lights no longer reported, or all of them when the lights are off.</summary>
+        /// <summary>Removes the lights no longer reported, or all of them when the lights are off; then
+        /// Waterfall's own lights shine again.</summary>
         public static void Sweep()
         {
             bool wanted = Wanted;
+            if (!wanted)
+                WaterfallBridge.RestoreLights();
             dead.Clear();
             foreach (var pair in lamps)
                 if (!wanted || Stale(pair.Value))

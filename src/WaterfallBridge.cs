@@ -137,7 +137,8 @@ namespace RaymarchedPlumeTrails
 
         /// <summary>
         /// The flame's reach along the exhaust axis from the nozzle and its width across it, from
-        /// the bounds of its renderers. False when the module shows no flame.
+        /// the bounds of its renderers' meshes in their own frames (the world box only for a
+        /// renderer without a mesh). False when the module shows no flame.
         /// </summary>
         public static bool Measure(PartModule module, Vector3 nozzle, Vector3 axis, out float length, out float width)
         {
@@ -150,15 +151,19 @@ namespace RaymarchedPlumeTrails
             bool any = false;
             for (int i = 0; i < rendererScratch.Count; i++)
             {
-                Bounds b = rendererScratch[i].bounds;
+                Renderer r = rendererScratch[i];
+                MeshFilter filter = r.GetComponent<MeshFilter>();
+                bool own = filter != null && filter.sharedMesh != null;
+                Bounds b = own ? filter.sharedMesh.bounds : r.bounds;
+                Matrix4x4 toWorld = own ? r.transform.localToWorldMatrix : Matrix4x4.identity;
                 if (b.size.sqrMagnitude < 1e-8f) continue;
                 Vector3 lo = b.min, hi = b.max;
-                // The eight corners of the world box, each split into along-axis and across-axis
+                // The eight corners of the box, each split into along-axis and across-axis
                 // distances from the nozzle.
                 for (int c = 0; c < 8; c++)
                 {
-                    Vector3 corner = new Vector3((c & 1) == 0 ? lo.x : hi.x,
-                        (c & 2) == 0 ? lo.y : hi.y, (c & 4) == 0 ? lo.z : hi.z) - nozzle;
+                    Vector3 corner = toWorld.MultiplyPoint3x4(new Vector3((c & 1) == 0 ? lo.x : hi.x,
+                        (c & 2) == 0 ? lo.y : hi.y, (c & 4) == 0 ? lo.z : hi.z)) - nozzle;
                     float along = Vector3.Dot(corner, u);
                     reach = Mathf.Max(reach, along);
                     radial = Mathf.Max(radial, (corner - u * along).magnitude);
@@ -224,8 +229,7 @@ namespace RaymarchedPlumeTrails
         /// <summary>
         /// The part's Waterfall lights: intensity-weighted colour, summed intensity and largest
         /// range. With takeOver the lights are switched off, as EngineLights shines in their
-        /// place; without it the lights this bridge switched off are given back. False when the
-        /// part has no Waterfall light.
+        /// place. False when the part has no Waterfall light.
         /// </summary>
         public static bool ReadLight(Part part, bool takeOver, out Color color, out float intensity, out float range)
         {
@@ -252,10 +256,6 @@ namespace RaymarchedPlumeTrails
                     {
                         light.enabled = false;
                         lightsOff.Add(light);
-                    }
-                    else if (!takeOver && lightsOff.Remove(light))
-                    {
-                        light.enabled = true;
                     }
                 }
             }

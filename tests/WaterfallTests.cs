@@ -13,12 +13,21 @@ namespace Tests
     // With the Waterfall mod its flames size, colour and light the plumes and the trail; without it nothing of that runs.
     public class WaterfallTests
     {
-        // Settings open, a short jet (so only the flame can push the release out), a trail dump, plumes off and on, engines off.
+        // Settings open, a short jet (so only the flame can push the release out), engine lights off and on, the mod off and on,
+        // a trail dump, plumes off and on, engines off.
         const string Actions = @"
 ACTION { time = 0.5
  app = RaymarchedPlumeTrails }
 ACTION { time = 0.6
  type = SpawnOffset | 2 }
+ACTION { time = 2.1
+ click = EngineLights }
+ACTION { time = 3.1
+ click = EngineLights }
+ACTION { time = 5.1
+ click = Mod enabled }
+ACTION { time = 6.1
+ click = Mod enabled }
 ACTION { time = 8
  click = Dump trail }
 ACTION { time = 9
@@ -56,6 +65,11 @@ ACTION { time = 11.5
             string firing = Line(output, "[WATERFALL t=5s]");
             Assert.Contains("flames shown 0/4, lights on 0/4, engine light (1.00 0.60 0.30)", firing);
             Assert.Contains("plume 12.0x4.9 m core (1.00 0.55 0.20) rim (0.83 0.33 1.00)", firing);
+            // Engine lights off, or the mod off: Waterfall's lights (and flames) are given back; on again: taken over again.
+            Assert.StartsWith("[WATERFALL t=3s] flames shown 0/4, lights on 4/4", Line(output, "[WATERFALL t=3s]"));
+            Assert.StartsWith("[WATERFALL t=4s] flames shown 0/4, lights on 0/4, engine light", Line(output, "[WATERFALL t=4s]"));
+            Assert.StartsWith("[WATERFALL t=6s] flames shown 4/4, lights on 4/4", Line(output, "[WATERFALL t=6s]"));
+            Assert.StartsWith("[WATERFALL t=7s] flames shown 0/4, lights on 0/4, engine light", Line(output, "[WATERFALL t=7s]"));
             // Plumes switched off: every flame shows at once; on again: hidden again.
             Assert.Contains("plumes 0,", Line(output, "[DRAW t=10s]"));
             Assert.StartsWith("[WATERFALL t=10s] flames shown 4/4", Line(output, "[WATERFALL t=10s]"));
@@ -163,6 +177,12 @@ ACTION { time = 2.8
                 Assert.Equal(10f, length, 3);
                 Assert.Equal(2f * Mathf.Sqrt(2f), width, 3);
                 Assert.False(WaterfallBridge.Measure(other, Vector3.zero, Vector3.down, out _, out _));
+                // Canted 22 degrees, measured along its own axis: as long and as wide as straight.
+                Quaternion cant = Quaternion.AngleAxis(22f, Vector3.forward);
+                (flame.transform.rotation, flame.transform.position) = (cant, cant * new Vector3(0f, -5f, 0f));
+                Assert.True(WaterfallBridge.Measure(main, Vector3.zero, cant * Vector3.down, out length, out width));
+                Assert.Equal(10f, length, 3);
+                Assert.Equal(2f * Mathf.Sqrt(2f), width, 3);
 
                 Assert.False(WaterfallBridge.ReadLook(main).valid);
                 flame.material.SetColor("_StartTint", new Color(1f, 0.5f, 0f, 1f));
@@ -196,9 +216,6 @@ ACTION { time = 2.8
                     Assert.False(red.enabled || blue.enabled);
                 }
                 WaterfallBridge.RestoreLights();
-                Assert.True(red.enabled && blue.enabled && !dark.enabled);
-                WaterfallBridge.ReadLight(part, true, out _, out _, out _);
-                WaterfallBridge.ReadLight(part, false, out _, out _, out _);
                 Assert.True(red.enabled && blue.enabled && !dark.enabled);
             });
         }

@@ -161,14 +161,21 @@ namespace Host
             Console.WriteLine("[MODS t=" + second + "s] " + modsShown);
         }
 
-        /// <summary>How many of the trail's lamps (its _TrLampCol values) are lit.</summary>
+        /// <summary>How many of the lamps (_TrLampCol values) of this frame's trail draws are lit.</summary>
         static int TrailLamps()
         {
             int lamps = 0;
-            foreach (var (_, block) in Blocks("PlumeTrails.CapsuleTrail"))
-                foreach (Vector4 c in block.GetVectorArray("_TrLampCol") ?? new Vector4[0])
-                    if (c.x + c.y + c.z > 0f)
-                        lamps++;
+            var block = new MaterialPropertyBlock();
+            foreach (DrawRecord r in DrawLog.Frame)
+                foreach (object a in r.Target == "PlumeTrails.CapsuleTrail" ? r.Arguments ?? new object[0] : new object[0])
+                {
+                    if (!(a is Renderer trail) || trail == null)
+                        continue;
+                    trail.GetPropertyBlock(block);
+                    foreach (Vector4 c in block.GetVectorArray("_TrLampCol") ?? new Vector4[0])
+                        if (c.x + c.y + c.z > 0f)
+                            lamps++;
+                }
             return lamps;
         }
 
