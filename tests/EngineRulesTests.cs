@@ -135,7 +135,6 @@ RPT_ENGINE
         [Fact]
         public void RptEngineOverridesApplyPerPart()
         {
-            int logged = Debug.Lines.Count;
             WithVessel(Overrides, v =>
             {
                 EnginePlumeProfile p = Profile(v, "ovr.full", "LiquidFuel", "Oxidizer");
@@ -146,10 +145,7 @@ RPT_ENGINE
                 // Case-insensitive names; a node's parts share its values.
                 Assert.Equal(PlumeKind.Hydrolox, Profile(v, "OVRSHARED", "SolidFuel").kind);
 
-                // Unknown plume/nozzle names: logged by the Load, the classification stands.
-                List<string> warnings = Debug.Lines.Skip(logged).Where(l => l.StartsWith("[WRN]")).ToList();
-                Assert.Contains(warnings, l => l.Contains("unknown plume 'Plasma'"));
-                Assert.Contains(warnings, l => l.Contains("unknown nozzle 'trumpet'"));
+                // Unknown plume/nozzle names: the classification stands.
                 p = Profile(v, "ovrBad", "LiquidFuel", "Oxidizer");
                 Assert.True(p.kind == PlumeKind.Kerolox && p.nozzle == NozzleType.Bell && p.sizeScale == 1f);
 

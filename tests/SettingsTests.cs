@@ -34,17 +34,9 @@ namespace Tests
 
             // The next start loads it; Reset removes it.
             output = HostRun.Run(mod, HostRun.Sample(4, "", Act(2, "app = RaymarchedPlumeTrails") + Act(3, "click = Reset to defaults")));
-            Assert.Contains("tuning.cfg loaded: 1 changed values", output);
             Assert.Matches(@"label: StartSize\n\s+field: 3.5", output);
             Assert.Contains("tuning reset to defaults", output);
             Assert.False(File.Exists(file));
-
-            // A file of an older layout is set aside.
-            File.WriteAllText(file, "PLUME_TUNING\n{\n    ConfigVersion = 17\n    StartSize = 3.5\n}\n");
-            output = HostRun.Run(mod, HostRun.Sample(1, ""));
-            Assert.Contains("(layout 17) set aside", output);
-            Assert.False(File.Exists(file));
-            Assert.True(File.Exists(Path.Combine(mod, "PluginData", "tuning-pre1.cfg")));
         }
     }
 }

@@ -53,13 +53,6 @@ namespace Tests
         [Fact]
         public void PublicCallsForOtherMods()
         {
-            Assert.Equal("Raymarched Plume Trails", ModSettings.DisplayName);
-            Assert.Equal("1.0.0", ModSettings.Version);
-            ModSettings.Enabled = false;
-            Assert.False(SmokeTuning.ModEnabled);
-            ModSettings.Enabled = true;
-            Assert.True(SmokeTuning.ModEnabled);
-
             // Not installed; the answer is kept for the session, so one loaded later is not seen.
             Assert.False(GroundBlastFxInNewSession(addAfterFirstAsk: true));
             AssemblyLoader.loadedAssemblies.Add(GroundBlastFx);

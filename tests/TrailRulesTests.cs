@@ -136,8 +136,10 @@ namespace Tests
         [Fact]
         public void SurfaceProbeReturnsNearestHitBeyondHalfAMetre()
         {
+            // The ground as the host puts it: a wide box, its top face at 0.
             var ground = new GameObject("probe ground");
-            ground.AddComponent<PlaneCollider>();
+            ground.transform.position = new Vector3(0, -5, 0);
+            ground.AddComponent<BoxCollider>().size = new Vector3(2000, 10, 2000);
             var box = new GameObject("probe box");
             box.transform.position = new Vector3(0, 5, 0);
             box.AddComponent<BoxCollider>(); // unit cube: top face at 5.5

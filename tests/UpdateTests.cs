@@ -11,7 +11,7 @@ using Xunit;
 namespace Tests
 {
     // The update checker in the main menu: a local release feed, the window's buttons, the download and the
-    // install that runs after the game exits; and the rules for which asset it offers.
+    // install that runs after the game exits; and the rules for whether and which asset it offers.
     public class UpdateTests
     {
         const BindingFlags Private = BindingFlags.NonPublic | BindingFlags.Static | BindingFlags.Instance;
@@ -84,7 +84,7 @@ namespace Tests
         }
 
         /// <summary>Runs the release check on a release file; the asset address it offers, or null when the window stays closed.</summary>
-        static string Offer(string release, bool localFeed = false, string skip = "")
+        static string Offer(string release, bool localFeed = false, string skip = "", string local = "1.0.0")
         {
             string json = Path.Combine(Path.GetTempPath(), "rpt-release-" + Guid.NewGuid().ToString("N") + ".json");
             File.WriteAllText(json, release);
@@ -92,7 +92,7 @@ namespace Tests
             try
             {
                 UpdateChecker checker = go.AddComponent<UpdateChecker>();
-                typeof(UpdateChecker).GetField("localVer", Private).SetValue(checker, "1.0.0");
+                typeof(UpdateChecker).GetField("localVer", Private).SetValue(checker, local);
                 typeof(UpdateChecker).GetField("allowFileUrls", Private).SetValue(checker, localFeed);
                 var run = (IEnumerator)typeof(UpdateChecker).GetMethod("Check", Private)
                     .Invoke(checker, new object[] { new Uri(json).AbsoluteUri, skip, "owner", "repo" });
@@ -118,6 +118,15 @@ namespace Tests
             Assert.Null(Offer(Release("v1.1.0", "a.tar.gz", Repo + "a.tar.gz")));
             Assert.Null(Offer(Release("v1.1.0", "a.zip", Repo + "a.zip"), skip: "1.1.0"));
             Assert.Null(Offer(Release("v1.1.0", "a.zip", Repo + "a.zip").Replace("\"draft\": false", "\"draft\": true")));
+        }
+
+        [Fact]
+        public void OnlyANewerReleaseOpensTheWindow()
+        {
+            Assert.Null(Offer(Release("v1.2.3", "a.zip", Repo + "a.zip"), local: "1.2.3"));
+            Assert.Null(Offer(Release("v1.2.2", "a.zip", Repo + "a.zip"), local: "1.2.3"));
+            // Numbers compare as numbers: 1.10.0 is newer than 1.2.3.
+            Assert.NotNull(Offer(Release("v1.10.0", "a.zip", Repo + "a.zip"), local: "1.2.3"));
         }
 
         [Fact]

@@ -1,4 +1,4 @@
-// Stand-in for Unity's Collider, BoxCollider and SphereCollider (plus a stand-in-only PlaneCollider): shapes the raycasts hit.
+// Stand-in for Unity's Collider, BoxCollider and SphereCollider: shapes the raycasts hit.
 using System;
 using System.Collections.Generic;
 
@@ -15,8 +15,6 @@ namespace UnityEngine
 
         /// <summary>Distance along the ray (normalised direction) to where it enters the shape, or false.</summary>
         internal abstract bool Intersect(Vector3 origin, Vector3 direction, out double distance, out Vector3 normal);
-
-        protected static double Dot(Vector3 a, Vector3 b) => (double)a.x * b.x + (double)a.y * b.y + (double)a.z * b.z;
     }
 
     public class SphereCollider : Collider
@@ -84,24 +82,6 @@ namespace UnityEngine
             if (transform.lossyScale[axis] < 0) sign = -sign;
             var n = new Vector3(axis == 0 ? (float)sign : 0f, axis == 1 ? (float)sign : 0f, axis == 2 ? (float)sign : 0f);
             normal = (transform.rotation * n).normalized;
-            return true;
-        }
-    }
-
-    /// <summary>
-    /// Stand-in only: an endless flat ground through the object's position, facing its up
-    /// direction, hit from above (e.g. a launch pad or the terrain around it).
-    /// </summary>
-    public class PlaneCollider : Collider
-    {
-        internal override bool Intersect(Vector3 origin, Vector3 direction, out double distance, out Vector3 normal)
-        {
-            distance = 0;
-            normal = transform.up;
-            double height = Dot(origin - transform.position, normal);
-            double toward = Dot(direction, normal);
-            if (height <= 0 || toward >= 0) return false;
-            distance = -height / toward;
             return true;
         }
     }
