@@ -165,18 +165,30 @@ namespace Host
         static int TrailLamps()
         {
             int lamps = 0;
-            var block = new MaterialPropertyBlock();
+            var own = new MaterialPropertyBlock();
             foreach (DrawRecord r in DrawLog.Frame)
-                foreach (object a in r.Target == "PlumeTrails.CapsuleTrail" ? r.Arguments ?? new object[0] : new object[0])
-                {
-                    if (!(a is Renderer trail) || trail == null)
-                        continue;
-                    trail.GetPropertyBlock(block);
-                    foreach (Vector4 c in block.GetVectorArray("_TrLampCol") ?? new Vector4[0])
-                        if (c.x + c.y + c.z > 0f)
-                            lamps++;
-                }
+            {
+                MaterialPropertyBlock block = r.Target == "PlumeTrails.CapsuleTrail" ? BlockOf(r, own) : null;
+                foreach (Vector4 c in block?.GetVectorArray("_TrLampCol") ?? new Vector4[0])
+                    if (c.x + c.y + c.z > 0f)
+                        lamps++;
+            }
             return lamps;
+        }
+
+        /// <summary>The property block a draw used: its own argument, or its renderer's (read into own); null without either.</summary>
+        static MaterialPropertyBlock BlockOf(DrawRecord r, MaterialPropertyBlock own)
+        {
+            MaterialPropertyBlock block = null;
+            foreach (object a in r.Arguments ?? new object[0])
+                if (a is MaterialPropertyBlock b)
+                    block = b;
+                else if (a is Renderer rr && rr != null)
+                {
+                    rr.GetPropertyBlock(own);
+                    block = own;
+                }
+            return block;
         }
 
         /// <summary>The flight file's `show` names: a `_Prop` with its value in each of this frame's draws that has it; any other name: how many GameObjects have it.</summary>
@@ -189,15 +201,7 @@ namespace Host
             var own = new MaterialPropertyBlock();
             foreach (DrawRecord r in DrawLog.Frame)
             {
-                MaterialPropertyBlock block = null;
-                foreach (object a in r.Arguments ?? new object[0])
-                    if (a is MaterialPropertyBlock b)
-                        block = b;
-                    else if (a is Renderer rr && rr != null)
-                    {
-                        rr.GetPropertyBlock(own);
-                        block = own;
-                    }
+                MaterialPropertyBlock block = BlockOf(r, own);
                 var sb = new StringBuilder();
                 foreach (string n in names)
                 {
