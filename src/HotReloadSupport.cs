@@ -134,8 +134,12 @@ namespace RaymarchedPlumeTrails
         if (!module.gameObject.scene.IsValid())
           continue; // prefab, not running
         var m = module;
+        // An object that holds only this DLL's modules goes with them; on another's object (a
+        // camera) only the module goes.
+        UnityEngine.Object gone = Array.TrueForAll(m.GetComponents<Component>(),
+          c => c is Transform || c.GetType().Assembly == mine) ? m.gameObject : (UnityEngine.Object)m;
         // Immediate destruction, so they are gone before StartModules runs in the same call.
-        Step(m.GetType().Name, () => UnityEngine.Object.DestroyImmediate(m));
+        Step(m.GetType().Name, () => UnityEngine.Object.DestroyImmediate(gone));
       }
 
       Step("Waterfall lights", WaterfallBridge.RestoreLights);

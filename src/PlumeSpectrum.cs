@@ -42,7 +42,7 @@ namespace RaymarchedPlumeTrails
             double z = (l - mu) / sigma;
             // 2.5 is about sqrt(2π), so each line has roughly unit area and narrower lines peak
             // higher.
-            return Math.Exp(-0.5 * z * z) / sigma * 2.5;
+            return Math.Exp(-0.5 * z * z) / (sigma * 2.5);
         }
 
         public static double Spectrum(Mix m, double l)

@@ -72,7 +72,7 @@ try {
   Start-Sleep -Seconds 3
   Add-Type -AssemblyName System.IO.Compression.FileSystem
   $prefix = 'GameData/RaymarchedPlumeTrails/'
-  $tmp = Join-Path ([IO.Path]::GetTempPath()) ('rpt_update_' + [guid]::NewGuid())
+  $tmp = [IO.Path]::GetFullPath((Join-Path ([IO.Path]::GetTempPath()) ('rpt_update_' + [guid]::NewGuid())))
   New-Item -ItemType Directory -Path $tmp | Out-Null
   $za = [IO.Compression.ZipFile]::OpenRead($Zip)
   $n = 0

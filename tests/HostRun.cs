@@ -49,7 +49,7 @@ namespace Tests
         }
 
         /// <summary>Runs the flight (flight file text) in the game folder of mod; returns what the host printed.</summary>
-        public static string Run(string mod, string flight, bool verbose = true)
+        public static string Run(string mod, string flight, bool verbose = true, string tempDir = null)
         {
             string game = Path.GetDirectoryName(Path.GetDirectoryName(mod));
             string file = Path.Combine(game, "flight.cfg");
@@ -64,6 +64,7 @@ namespace Tests
             foreach (string arg in new[] { host, file, "--game", game })
                 psi.ArgumentList.Add(arg);
             if (verbose) psi.ArgumentList.Add("--verbose");
+            if (tempDir != null) psi.Environment["TMPDIR"] = tempDir;
             using (Process p = Process.Start(psi))
             {
                 var err = p.StandardError.ReadToEndAsync();

@@ -126,8 +126,13 @@ namespace Tests
             // Hydrolox: blue continuum, blue peak.
             Assert.True(hydro[2] == 1 && hydro[0] < hydro[1] && hydro[1] < hydro[2]);
             Assert.Equal(1, hydroAfterVac[2]);
-            // In air the sodium line yellows its afterburn: red overtakes blue.
-            Assert.True(hydroAfterAir[0] > hydroAfterAir[2]);
+            // In air the sodium line yellows its afterburn: red and green rise against the blue.
+            Assert.True(hydroAfterAir[0] > hydroAfterVac[0] + 0.3f && hydroAfterAir[1] > hydroAfterVac[1]);
+            // A line has unit area: an H-alpha weight of 1 sums to 1 over the wavelengths.
+            double area = 0;
+            for (double l = 640; l <= 672; l += 0.1)
+                area += PlumeSpectrum.Spectrum(new PlumeSpectrum.Mix { hAlpha = 1 }, l) * 0.1;
+            Assert.Equal(1, area, 1);
         }
 
         static PuffPhysics.Ambient Air() => new PuffPhysics.Ambient { T = 288, P = 101325, rho = 101325 / (PuffPhysics.RAir * 288) };

@@ -58,14 +58,15 @@ namespace Tests
                 "RaymarchedPlumeTrails-1.1.0.zip", new Uri(zip).AbsoluteUri, "Notes.zip", new Uri(page).AbsoluteUri));
 
             string output = HostRun.Run(mod, HostRun.Sample(1, "", MenuClicks("0.3", "Open release page", "0.4", "Hide",
-                "0.5", "Plume Trails: update v1.1.0 available", "0.6", "Download")));
+                "0.5", "Plume Trails: update v1.1.0 available", "0.6", "Download")), tempDir: Path.GetTempPath() + "./");
             Assert.Contains("update available: 1.0.0 -> 1.1.0", output);
             Assert.Contains("[URL] https://example.org/r/v1.1.0", output);
             Assert.Contains("    [button] Plume Trails: update v1.1.0 available", output);
             Assert.Contains("Downloaded.</color> v1.1.0 installs automatically", output);
             Assert.True(File.Exists(Path.Combine(update, "RaymarchedPlumeTrails-1.1.0.zip")));
 
-            // The staged script waits for the host to exit, then installs the zip's files and leaves a marker.
+            // The staged script waits for the host to exit, then installs the zip's files and leaves a marker, also
+            // from a temp folder written in another form than its full path.
             string marker = Path.Combine(update, "updated.txt");
             Stopwatch clock = Stopwatch.StartNew();
             while (!File.Exists(marker) && clock.Elapsed.TotalSeconds < 30)
