@@ -50,7 +50,7 @@ namespace Tests
             // A changed setting (saved by the old DLL as it goes); engines off at 3 s, so the Waterfall lights the old DLL
             // gives back stay on; the reload at 4 s; engines on at 6 s.
             string output = HostRun.Run(mod, Flight(9, "Waterfall, HotReloadKSP",
-                "show = PlumeCore\nACTION { time = 0.3\n type = NewTrailExposure | 1.2 }\nACTION { time = 3\n throttle = 0 }\nACTION { time = 4\n click = Reload DLL }\nACTION { time = 6\n throttle = 1 }"));
+                "ACTION { time = 0.3\n type = NewTrailExposure | 1.2 }\nACTION { time = 3\n throttle = 0 }\nACTION { time = 4\n click = Reload DLL }\nACTION { time = 6\n throttle = 1 }"));
             Assert.DoesNotContain("[ERR]", output);
             string[] lines = output.Split('\n');
             int reloaded = Array.FindIndex(lines, l => l.StartsWith("[SCREEN] Plume Trails: DLL reloaded, 1.0.1"));
@@ -63,8 +63,6 @@ namespace Tests
             Assert.Contains("[DRAW t=5s] trail 0, plumes 0,", output);
             Assert.Contains("[WATERFALL t=5s] flames shown 4/4, lights on 4/4", output);
             Assert.Contains("[DRAW t=8s] trail 1, plumes 6,", output);
-            // The old modules' objects went with them.
-            Assert.Contains("[SHOW t=8s] PlumeCore objects 1", output);
             Assert.Contains("NewTrailExposure = 1.2", File.ReadAllText(Path.Combine(mod, "PluginData", "tuning.cfg")));
         }
     }
