@@ -177,13 +177,13 @@ namespace RaymarchedPlumeTrails
             isp = samples.Count > 0 ? isp / samples.Count : 0f;
             // Isp in seconds times standard gravity gives exhaust speed in m/s. A missing Isp
             // falls back to 2500 m/s.
-            float ve = isp > 1f ? isp * 9.80665f : 2500f;
+            float ve = isp > 1f ? isp * PuffPhysics.G0 : 2500f;
 
             Vector3 airVelocity = v.srf_velocity;
             float va = airVelocity.magnitude;
             Vector3 nozzleVelocity = exhaustDir * ve;
-            Vector3 additional = airVelocity + nozzleVelocity;
-            airSpeed = additional.magnitude;
+            Vector3 combinedFlow = airVelocity + nozzleVelocity;
+            airSpeed = combinedFlow.magnitude;
 
             // Lee side of the vessel's own motion; at a standstill the nozzle axis itself.
             Vector3 refAxis = va > 1f ? -airVelocity / va : exhaustDir;
@@ -200,16 +200,16 @@ namespace RaymarchedPlumeTrails
                 : exhaustDir;
 
             // Ratio of the combined flow speed to the exhaust speed.
-            float turnPast = Mathf.Clamp01(airSpeed / ve);
+            float speedRatio = Mathf.Clamp01(airSpeed / ve);
 
             float airDensity = RelativeAirDensity(v);
 
             // 1/sqrt(rho) stretches the jet in thin air, up to 8 times; at sea-level density it adds nothing.
             float rhoStretch = airDensity > 0.0001f
-                ? Mathf.Clamp(1f / Mathf.Sqrt(airDensity), 1f, 8f)
-                : 8f;
+                ? Mathf.Clamp(1f / Mathf.Sqrt(airDensity), 1f, MaxThinAirStretch)
+                : MaxThinAirStretch;
             // Never shorter than 3 m. Zero flow speed still yields a jet.
-            jetLength = Mathf.Max(SmokeTuning.SpawnOffset * turnPast * rhoStretch, 3f);
+            jetLength = Mathf.Max(SmokeTuning.SpawnOffset * speedRatio * rhoStretch, MinJetLength);
 
             if (SmokeTuning.PhysicalJetBend && va > 3f && airSpeed > 10f)
             {
@@ -223,7 +223,7 @@ namespace RaymarchedPlumeTrails
                     arealD += d * d;
                 }
                 float d0 = Mathf.Clamp(Mathf.Sqrt(arealD), 0.6f, 8f);
-                Vector3 em = additional / airSpeed;
+                Vector3 em = combinedFlow / airSpeed;
                 float k = Mathf.Max(SmokeTuning.SrbCrossflowBend, 0f) * 0.5f;
                 float lo = 0f;
                 float hi = Mathf.Min(jetLength * 40f, 4000f);
@@ -323,10 +323,10 @@ namespace RaymarchedPlumeTrails
             }
             float pa = amb.x, Ta = amb.y;
             // Ideal-gas density with the specific gas constant of air, 287.05 J/(kg·K).
-            float rhoA = Mathf.Max(pa / (287.05f * Ta), 1e-6f);
+            float rhoA = Mathf.Max(pa / (PuffPhysics.RAir * Ta), 1e-6f);
 
             float exhaustTemp = SmokeTuning.PhysExhaustTemp;
-            float rhoJet = pa / (354f * exhaustTemp);
+            float rhoJet = pa / (PuffPhysics.RExhaust * exhaustTemp);
             // Column diameter from mass flow = ρ·v·πd²/4. Mass flow is floored at 1 kg/s and
             // exhaust speed at 100 m/s.
             float jetDiameter = Mathf.Sqrt(4f * Mathf.Max(mdot0, 1f) / (Mathf.PI * rhoJet * Mathf.Max(ve, 100f)));
@@ -487,10 +487,9 @@ namespace RaymarchedPlumeTrails
 
             Vector3 avgForward = EngineClusterUtils.ComputeAverageForward(groupSamples);
 
-            const float spawnForwardSmoothRate = SpawnForwardSmoothRate;
             Vector3 nozzleForward = g.smoothedForward == null
                 ? avgForward
-                : Vector3.Slerp(g.smoothedForward.Value, avgForward, 1f - Mathf.Exp(-dt * spawnForwardSmoothRate));
+                : Vector3.Slerp(g.smoothedForward.Value, avgForward, 1f - Mathf.Exp(-dt * SpawnForwardSmoothRate));
             g.smoothedForward = nozzleForward;
 
             Vector3 targetOffsetDir;
@@ -506,7 +505,7 @@ namespace RaymarchedPlumeTrails
                 : Vector3.Lerp(g.smoothedJetOffset.Value, targetOffset, turnAlpha);
 
             Vector3 smoothedOffset = g.smoothedJetOffset.Value;
-            float offsetDistance = Mathf.Max(smoothedOffset.magnitude, 3f);
+            float offsetDistance = Mathf.Max(smoothedOffset.magnitude, MinJetLength);
             Vector3 offsetDir = smoothedOffset.sqrMagnitude > 1e-6f
                 ? smoothedOffset.normalized
                 : targetOffsetDir;
@@ -600,10 +599,10 @@ namespace RaymarchedPlumeTrails
                     forceSum += groupSamples[si].thrustKN * 1000f;
                 }
                 float ispAvg = ispSum / groupSamples.Count;
-                float ve = ispAvg > 1f ? ispAvg * 9.80665f : 2500f;
+                float ve = ispAvg > 1f ? ispAvg * PuffPhysics.G0 : 2500f;
                 // Thrust over exhaust speed is mass flow: 1000 kN at 2500 m/s is 400 kg/s.
                 float physRadius = PhysicalJetRadius(offsetPoint, ve,
-                    Mathf.Max(offsetDistance, 3f), forceSum / ve, factorW);
+                    Mathf.Max(offsetDistance, MinJetLength), forceSum / ve, factorW);
                 if (physRadius > 0.05f) currentRadius = physRadius;
             }
 
@@ -637,7 +636,7 @@ namespace RaymarchedPlumeTrails
                 float tf = groupSamples[j].thrustFraction > 0f ? groupSamples[j].thrustFraction : aggThrottle;
                 // Half of thrust times exhaust speed is the jet's kinetic power in watts. Isp is
                 // floored at 150 s.
-                float power = 0.5f * groupSamples[j].thrustKN * 1000f * Mathf.Max(groupSamples[j].isp, 150f) * 9.80665f;
+                float power = 0.5f * groupSamples[j].thrustKN * 1000f * Mathf.Max(groupSamples[j].isp, 150f) * PuffPhysics.G0;
                 powerW += power * weight * Mathf.Clamp01(tf);
             }
             if (powerW <= 0f) return;
@@ -685,18 +684,18 @@ namespace RaymarchedPlumeTrails
 
             // Same key scheme as the heat haze, persistentId·31 plus the group id. The second
             // light adds 100003 so the two never share a key.
-            int lkey = (int)vessel.persistentId * 31 + g.id;
+            int lightKey = (int)vessel.persistentId * 31 + g.id;
             // At least 2 m along the axis, otherwise 40% of the smoothed flame length.
-            EngineLights.Report(lkey, centroid + avgForward * Mathf.Max(g.smoothFlame * 0.4f, 2f),
+            EngineLights.Report(lightKey, centroid + avgForward * Mathf.Max(g.smoothFlame * 0.4f, 2f),
                 flameRgb, lightRange, lightIntensity);
 
             if (surfaceClamped && surfDist > 2f)
             {
                 // A second light just short of the surface the jet runs into.
                 Vector3 coneLight = centroid + offsetDir * Mathf.Max(surfDist - 1.5f, 1f);
-                float coneRange = Mathf.Clamp(Mathf.Max(lightRange * 0.85f, SpawnForwardSmoothRate * Mathf.Max(sizeFactor, 0.3f)), 45f, 360f);
+                float coneRange = Mathf.Clamp(Mathf.Max(lightRange * 0.85f, 16f * Mathf.Max(sizeFactor, 0.3f)), 45f, 360f);
                 Color coneRgb = Color.Lerp(flameRgb, new Color(1f, 0.92f, 0.78f), 0.4f);
-                EngineLights.Report(lkey + 100003, coneLight, coneRgb, coneRange,
+                EngineLights.Report(lightKey + 100003, coneLight, coneRgb, coneRange,
                     lightIntensity);
             }
         }
@@ -750,8 +749,7 @@ namespace RaymarchedPlumeTrails
 
                 Vector3 rel = s.position - centroid;
                 Vector3 nozzleFwd = s.forward.normalized;
-                float nozzleIsp = s.isp;
-                float nozzleVe = nozzleIsp > 1f ? nozzleIsp * 9.80665f : 2500f;
+                float nozzleVe = s.isp > 1f ? s.isp * PuffPhysics.G0 : 2500f;
                 // This is a visual anchor movement, not a force-preserving part/engine solver.
                 // Quaternion.FromToRotation's minimal tilt keeps off-axis parts from tipping as
                 // the whole nozzle group turns.
@@ -759,22 +757,22 @@ namespace RaymarchedPlumeTrails
                 // Near the surface each nozzle releases beside the clamped spawn point.
                 if (trailNearSurface)
                     nozzlePos = spawnPos + rel;
-                float nozzleRadius2 = Mathf.Max(nCap * 1.6f, 1.2f);
+                float startRadius = Mathf.Max(nCap * 1.6f, 1.2f);
                 CapsuleTrail.TrailMotion nozzleJet = JetMotion(av, nozzleFwd, nozzleVe, s.nozzleDiameter * 0.5f,
                     Vector3.Distance(s.position, nozzlePos), push);
 
                 // AddSample receives the jet motion by ref, so Push must come after it to carry
                 // any change it makes.
-                bool mergeTwin = trailMerges.AddSample(s.nozzleId, s.kind, nozzlePos, ref nozzleJet, nDensity, nozzleRadius2);
+                bool mergeTwin = trailMerges.AddSample(s.nozzleId, s.kind, nozzlePos, ref nozzleJet, nDensity, startRadius);
 
                 trail.Push(key, vessel.mainBody, nozzlePos, nCap, nDensity,
-                    false, nozzleRadius2, nozzleJet, s.kind, mergeTwin ? CapsuleTrail.TrailPhase.Nozzle : CapsuleTrail.TrailPhase.Independent, 1f);
+                    false, startRadius, nozzleJet, s.kind, mergeTwin ? CapsuleTrail.TrailPhase.Nozzle : CapsuleTrail.TrailPhase.Independent, 1f);
                 if (newTrailRoot) JetCurve(vessel, nozzleFwd, centroid + rel, nozzlePos, 7, jetPts);
                 else { jetPts.Clear(); jetPts.Add(nozzlePos); }
                 if (trail.TrySetHead(key, jetPts,
                         nozzleRadius, nCap,
                         nDensity, flameRgb * jetScale,
-                        nozzleRadius2,
+                        startRadius,
                         g.smoothFlame > 0.5f))
                     // A replacement is live: the stock cone is a solid white behind the translucent trail.
                     StockSmokeHider.ReportReplacement(s.partId);
@@ -884,7 +882,7 @@ namespace RaymarchedPlumeTrails
             }
 
             sn.jetRadius = s.nozzleDiameter * 0.5f;
-            sn.exhaustSpeed = s.isp > 1f ? s.isp * 9.80665f : 2500f;
+            sn.exhaustSpeed = s.isp > 1f ? s.isp * PuffPhysics.G0 : 2500f;
             sn.key = key;
             sn.capRadius = capRadius;
             sn.nozzleRadius = nozzleRadius;
@@ -958,7 +956,7 @@ namespace RaymarchedPlumeTrails
                     flameWidth = sn.flameWidth * Mathf.Lerp(0.7f, 0.35f, progress);
                 }
 
-                float releaseDistance = Mathf.Max(flameLength * SmokeTuning.WaterfallHandoff, 3f);
+                float releaseDistance = Mathf.Max(flameLength * SmokeTuning.WaterfallHandoff, MinJetLength);
                 float startRadius = flameWidth > 0.1f
                     ? Mathf.Clamp(flameWidth * 0.3f, 0.4f, Mathf.Max(sn.startRadius, 0.4f))
                     : sn.startRadius * Mathf.Lerp(0.8f, 0.5f, progress);

@@ -87,8 +87,8 @@ namespace RaymarchedPlumeTrails
             if (!float.IsPositiveInfinity(absorb))
                 age = Math.Max(age, absorb);
             else
-                age = Math.Max(age, 3f);
-            return Math.Min(Math.Max(age, HandoffMin), 3f);
+                age = Math.Max(age, HandoffMax);
+            return Math.Min(Math.Max(age, HandoffMin), HandoffMax);
         }
 
         // end of the member span after the handoff
@@ -96,7 +96,7 @@ namespace RaymarchedPlumeTrails
         {
             // The span after handoff is a third of the handoff age, at least 0.2 s: handoff 3 s
             // ends at 4 s, handoff 0.3 s at 0.5 s.
-            return handoffAge + Math.Max(Entrainment, 0.33f * handoffAge);
+            return handoffAge + Math.Max(0.2f, 0.33f * handoffAge);
         }
 
         // the part [u0,u1] of an edge where age >= limit (from-age edges) or age < limit

@@ -119,7 +119,7 @@ namespace RaymarchedPlumeTrails
                 float radius = Mathf.Clamp(s.nozzleDiameter * 0.5f, 0.2f, 8.0f);
                 // Specific impulse times standard gravity gives exhaust speed: isp 300 gives about
                 // 2942 m/s. Without a usable isp, 2500 m/s is assumed.
-                TrailJet jet = TrailJet.Make(radius, s.isp > 1.0f ? s.isp * 9.80665f : 2.5e3f, 0.0f);
+                TrailJet jet = TrailJet.Make(radius, s.isp > 1.0f ? s.isp * PuffPhysics.G0 : 2500f, 0.0f);
                 // The group takes the largest member age.
                 group.handoff = Mathf.Max(group.handoff, jet.HandoffAge(Mathf.Sqrt(pitch), 1.65f * radius));
             }
@@ -241,7 +241,7 @@ namespace RaymarchedPlumeTrails
                 // zero volume and are skipped.
                 if (g.volume <= 0.0f) continue;
                 // Volume-equivalent radius: radii 1 and 2 give 9^(1/3), about 2.08.
-                float ms = Mathf.Pow(g.volume, 1.0f / 3.0f);
+                float radius = Mathf.Pow(g.volume, 1.0f / 3.0f);
                 // Spread is combined the same way, capped at 1, and taken relative to the dominant
                 // kind's spread, floored at 0.01.
                 float spread = Mathf.Min(1.0f, Mathf.Pow(g.expandedVolume, 1.0f / 3.0f)) / Mathf.Max(SmokeTuning.TrailSpread(g.kind), 0.01f);
@@ -257,8 +257,8 @@ namespace RaymarchedPlumeTrails
                 // AddSample.
                 motion.window = g.handoff;
                 motion.enclose = g.enclose;
-                trail.Push(g.key, body, g.position * inverse, ms, g.density * inverse, false,
-                    ms, motion, g.kind, CapsuleTrail.TrailPhase.Group, spread);
+                trail.Push(g.key, body, g.position * inverse, radius, g.density * inverse, false,
+                    radius, motion, g.kind, CapsuleTrail.TrailPhase.Group, spread);
             }
         }
     }
