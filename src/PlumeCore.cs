@@ -192,9 +192,9 @@ namespace RaymarchedPlumeTrails
                 // Very small or missing vacuum Isp falls back to 300 s, which also keeps the
                 // mass-flow divisor away from zero.
                 if (ispVac < 50.0) ispVac = 300.0;
-                double p0 = v.mainBody != null && v.mainBody.atmosphere
+                double ambientPa = v.mainBody != null && v.mainBody.atmosphere
                     ? v.staticPressurekPa * 1000.0 : 0.0;
-                if (double.IsNaN(p0) || p0 < 0) p0 = 0.0;
+                if (double.IsNaN(ambientPa) || ambientPa < 0) ambientPa = 0.0;
 
                 // Mass flow is this nozzle's thrust over vacuum exhaust velocity: 200 kN over 2
                 // nozzles gives 100000 N each, and at 300 s Isp about 34 kg/s.
@@ -202,7 +202,7 @@ namespace RaymarchedPlumeTrails
                 {
                     kind = Kind(c.prof.kind),
                     thrust = c.thrustN,
-                    mdot = c.thrustN / (ispVac * 9.80665),
+                    mdot = c.thrustN / (ispVac * PlumePhysics.G0),
                     throttle = throttle,
                     chamberPressure = c.prof.chamberPressure,
                     expansionRatio = c.prof.expansionRatio,
@@ -229,7 +229,7 @@ namespace RaymarchedPlumeTrails
                     spec.noOxygen = true;
                 }
 
-                PlumeState st = PlumePhysics.Compute(spec, p0);
+                PlumeState st = PlumePhysics.Compute(spec, ambientPa);
                 // The set is static, so each part name is logged once per game session, not once
                 // per scene.
                 if (loggedNozzles.Add(c.part.partInfo != null
@@ -249,9 +249,9 @@ namespace RaymarchedPlumeTrails
                 float deflectLen = 0f;
                 Vector3 deflectN = Vector3.up;
                 // Streak fades in with falling pressure: 0 at 70000 Pa or more, full at 25000 Pa
-                // or less, half at 47500 Pa; vacuum (p0 = 0) gives full streak.
+                // or less, half at 47500 Pa; vacuum (ambientPa = 0) gives full streak.
                 float streak = SmokeTuning.PlumeStreak
-                    * Mathf.Clamp01(((float)p0 - 70000f) / -45000f);
+                    * Mathf.Clamp01(((float)ambientPa - 70000f) / -45000f);
                 if (spec.kind == PropellantKind.Solid) streak *= 0.08f;
                 // A first box without deflection gives the length to probe along; on a hit it is
                 // rebuilt so the radius can cover the splash.
@@ -599,10 +599,10 @@ namespace RaymarchedPlumeTrails
             L = Math.Min(L, streak > 0.01f ? 1500.0 : 320.0);
             // The lip slope is clamped to 0–3; its full-length term applies only when Pe/Pa
             // exceeds 1.5.
-            double three = Math.Max(0.0, Math.Min(s.tanLip, 3.0));
+            double lipSlope = Math.Max(0.0, Math.Min(s.tanLip, 3.0));
             double R = 0.9 * Math.Max(s.Dj, s.De) + s.spread * L + 0.6 * s.De
-                + 0.5 * s.Ls * three
-                + (s.PR > 1.5 ? L * three : 0.0);
+                + 0.5 * s.Ls * lipSlope
+                + (s.PR > 1.5 ? L * lipSlope : 0.0);
             // The radius is capped by a width that grows with jet diameter and length, scaled by
             // PlumeWidthScale.
             R = Math.Min(R, (2.4 * Math.Max(s.Dj, s.De) + 0.14 * L) * SmokeTuning.PlumeWidthScale);
@@ -656,7 +656,7 @@ namespace RaymarchedPlumeTrails
                 (float)Math.Min(s.PR, 60.0), (float)(2.0 / Math.Max(s.gamma - 1.0, 0.05))));
             mb.SetVector("_PlumeD", new Vector4((float)(chem.sootLoading * look.sootScale * SmokeTuning.PlumeSootScale), (float)chem.afterburn,
                 (float)(chem.emissivityGas * look.gasBoost), exposure));
-            mb.SetVector("_PlumeE", new Vector4(seed, (float)steps, (float)s.Uc, timeOverride));
+            mb.SetVector("_PlumeE", new Vector4(seed, steps, (float)s.Uc, timeOverride));
             mb.SetVector("_PlumeJ", new Vector4(kind == PropellantKind.Solid ? 0.55f : (kind == PropellantKind.Hydrolox ? 0.12f : 0f), 0f, 0f, 0f));
             // Aluminised solid's after-burn is orange.
             if (kind == PropellantKind.Solid) look.after = new Color(1.00f, 0.70f, 0.40f, 1.0f);

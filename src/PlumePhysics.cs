@@ -79,7 +79,7 @@ namespace RaymarchedPlumeTrails
             // Exit area implied by the sea-level Isp loss (pressure thrust
             // against one atmosphere); exit Mach, area ratio and chamber
             // pressure follow from the vacuum Isp.
-            var pcImplied = 0.0;
+            var impliedExitDiameter = 0.0;
             // Runs only when the engine gives neither area ratio nor exit diameter and the two Isp
             // values differ by more than half a second.
             if (e.ispVac > 0 && e.ispSL > 0 && e.ispVac - e.ispSL > 0.5 && e.expansionRatio <= 0
@@ -99,27 +99,26 @@ namespace RaymarchedPlumeTrails
                     var a = m * Math.Sqrt(g * R * t);
                     // Vacuum exhaust speed per unit mass, u + RT/u; the bisection assumes it rises
                     // with Mach across 1.3..12.
-                    var cstar = a + R * t / a;
-                    if (cstar < vEx) lo = m; else hi = m;
+                    var vacuumSpeed = a + R * t / a;
+                    if (vacuumSpeed < vEx) lo = m; else hi = m;
                 }
                 var M = 0.5 * (lo + hi);
                 var tExit = ch.Tc / (1 + 0.5 * (g - 1) * M * M);
                 var ae = M * Math.Sqrt(g * R * tExit);
                 // Exit static pressure from continuity: rho = mdot/(u·Ae), p = rho·R·T.
-                var cs = e.mdot * R * tExit / (ae * exitArea);
+                var pExit = e.mdot * R * tExit / (ae * exitArea);
                 var dExit = Math.Sqrt(4 * exitArea / Math.PI);
                 var ratio = AreaRatio(M, g);
                 // Back to chamber pressure through the isentropic ratio.
-                var pImp = cs * PressureRatio(M, g);
+                var pImp = pExit * PressureRatio(M, g);
                 // Adopted only when the resulting geometry is sane.
                 if (dExit > 0.1 && dExit < 15 && ratio > 1.5 && ratio < 400
                     && pImp > 2e5 && pImp < 4e7 && !double.IsNaN(dExit) && !double.IsNaN(pImp))
                 {
                     eps = ratio;
                     pc = pImp;
-                    // pcImplied holds the implied exit diameter, used below when no exit diameter
-                    // is given.
-                    pcImplied = dExit;
+                    // Used below when no exit diameter is given.
+                    impliedExitDiameter = dExit;
                 }
             }
 
@@ -129,7 +128,7 @@ namespace RaymarchedPlumeTrails
             double ustar = Mstar * Math.Sqrt(g * R * Tstar);
             double pstar = pc / PressureRatio(Mstar, g);
             double rhostar = pstar / (R * Tstar);
-            double dStar = e.exitDiameter > 0 ? e.exitDiameter : pcImplied;
+            double dStar = e.exitDiameter > 0 ? e.exitDiameter : impliedExitDiameter;
             // Last fallback sizes the exit to pass the mass flow at exit density and speed; the
             // 1e-6 floor keeps a zero mass flux from dividing by zero.
             if (dStar <= 0)
@@ -225,10 +224,10 @@ namespace RaymarchedPlumeTrails
             // Oxygen drawn into the plume from the surrounding air.
             s.oxygen = e.noOxygen ? 0.0 : Math.Sqrt(Math.Min(1.0, ambientPa / 1000.0));
             // Shock-cell spacing from jet size.
-            double pTile = 0.6 * s.Dj * Math.Sqrt(Math.Max(s.Mj * s.Mj - 1, 0.1));
+            double cellSpacing = 0.6 * s.Dj * Math.Sqrt(Math.Max(s.Mj * s.Mj - 1, 0.1));
             // Spacing floors at 0.35 exit diameters; the Mach term floors at sqrt(0.1) so a
             // near-sonic jet still gets cells.
-            s.Ls = Math.Max(pTile, 0.35 * de);
+            s.Ls = Math.Max(cellSpacing, 0.35 * de);
             // Shock strength from how far the jet is off-design (0 = full
             // expansion, 1 = strongly over/under-expanded jet).
             double ex = Math.Abs(Math.Log(Math.Max(s.PR, 1e-4)));
@@ -386,8 +385,8 @@ namespace RaymarchedPlumeTrails
             // Added mass only weights the momentum blend; it never enters s.M.
             float Mnew = s.M + p.addedMass * a.rho * V; // dragged fluid's inertia
             // A force in newtons; times dt it becomes an impulse shared over the total mass below.
-            Vector3 buoyAccel = (a.rho - rhoPuff) * V * g * up; // buoyancy force
-            s.vel = (Mnew * s.vel + dM * a.wind + buoyAccel * dt) / (Mnew + dM);
+            Vector3 buoyForce = (a.rho - rhoPuff) * V * g * up;
+            s.vel = (Mnew * s.vel + dM * a.wind + buoyForce * dt) / (Mnew + dM);
             // Mixing must use the mass before entrainment, so it runs before s.M grows.
             s.T = (s.M * s.T + dM * a.T) / (s.M + dM);
             s.M += dM;
@@ -452,8 +451,8 @@ namespace RaymarchedPlumeTrails
         public static float CondensedFraction(Ambient a, State s, float fw, float rh0,
             float altitude)
         {
-            // suffix is the entrained-air mass, clamped at zero.
-            float suffix = Mathf.Max(s.M - s.Me, 0f);
+            // The entrained-air mass, clamped at zero.
+            float airMass = Mathf.Max(s.M - s.Me, 0f);
             // Ambient relative humidity decays with altitude; the vapor
             // pressure is capped at 95% of the air pressure.
             float rh1 = Mathf.Clamp01(rh0 * Mathf.Exp(-Mathf.Max(altitude, 0f) / 2000f));
@@ -462,7 +461,7 @@ namespace RaymarchedPlumeTrails
             // 0.622 is the water-to-air molar mass ratio; wA is vapour per kg of dry air,
             // converted next to vapour per kg of moist air.
             float wA = 0.622f * esA / Mathf.Max(a.P - esA, 1f);
-            float waterMass = s.Me * fw + suffix * wA / (1f + wA);
+            float waterMass = s.Me * fw + airMass * wA / (1f + wA);
             float gasM = Mathf.Max(s.M - waterMass, 1e-6f);
             float esP = Mathf.Min(SaturationPressure(s.T), 0.99f * a.P);
             // Vapour the puff can hold at its own temperature, scaled by its non-water mass.
