@@ -222,13 +222,13 @@ namespace RaymarchedPlumeTrails
 
             // The push direction is turned into the body frame; without a push the node carries no
             // jet direction.
-            var motionRate = motion.push > 0f ? (inv * (Vector3d)motion.direction.normalized) : Vector3d.zero;
+            var bodyDirection = motion.push > 0f ? (inv * (Vector3d)motion.direction.normalized) : Vector3d.zero;
             var sample = new Node
             {
                 rel = rel,
                 r0 = startRadius > 0f ? startRadius : StartRadius(radius),
                 t = now, dens = density, chain = chain,
-                jetDir = motionRate, jet = motion.jet, jetPush = Mathf.Max(motion.push, 0f),
+                jetDir = bodyDirection, jet = motion.jet, jetPush = Mathf.Max(motion.push, 0f),
                 window = motion.window, enclose = motion.enclose,
                 kind = kind, phase = phase, expansionScale = expansionScale
             };
@@ -461,7 +461,7 @@ namespace RaymarchedPlumeTrails
             // Measured motion first: a node that recorded a jet travels with it. The rise term below is
             // the trail's own buoyancy.
             Vector3 d = Vector3.zero;
-            if (n.jetPush > 0f) d = (Vector3)n.jetDir * (float)(n.jet.Travel(age) * n.jetPush);
+            if (n.jetPush > 0f) d = (Vector3)n.jetDir * (n.jet.Travel(age) * n.jetPush);
             float rise = SmokeTuning.NewTrailRise;
             if (rise > 0f)
             {
@@ -684,18 +684,18 @@ namespace RaymarchedPlumeTrails
                 // skipped whole when its segments would pass MaxSegments.
                 if (!prev.TryGetValue(kv.Key, out int hp) || h.n < 1 || geometry.Count + h.n > MaxSegments) continue;
                 var last = EvaluateNode(hp, now, motionDt, temporal);          // body segment tail index
-                var anchorProbe = (Vector3)(h.pts[h.n - 1] - anchor);
+                var headEnd = (Vector3)(h.pts[h.n - 1] - anchor);
                 // The head joins the body's last node; its tip radius carries the same width variation.
                 float anchorRadius = h.rTip * WidthK(now);
                 if (TrailDump.Collecting)
                 {
                     TrailDump.Segment("link", kv.Key, renderNodes[hp].phase.ToString(), now - renderNodes[hp].t, 0f,
-                        last.position, last.radius, anchorProbe, anchorRadius, last.fade, 1f,
+                        last.position, last.radius, headEnd, anchorRadius, last.fade, 1f,
                         0.5f * (renderNodes[hp].dens + h.dens));
                 }
                 // The link runs from the body's newest rendered node to the head's last point;
                 // pts[0] is the nozzle end, which takes rRoot.
-                geometry.Add(last.position, last.radius, anchorProbe, anchorRadius,
+                geometry.Add(last.position, last.radius, headEnd, anchorRadius,
                     new Vector4(last.fade, 1f, 0.5f * (renderNodes[hp].dens + h.dens), 1f), TrailGpuGeometry.ColdSmoke,
                     last.motion, h.MotionAt(anchorRadius, h.renderedTipRadius, frame));
                 for (int i = 0; i + 1 < h.n; i++)
@@ -795,7 +795,7 @@ namespace RaymarchedPlumeTrails
             mb.SetFloat("_TrLod", Mathf.Max(SmokeTuning.NewTrailLod, 0f));
             mb.SetFloat("_TrLightReuseT", SmokeTuning.NewTrailLightEverySample ? 0.1f : 1.01f);
             mb.SetVector("_TrNoiseMip", new Vector4(ShaderCache.NoiseMipsOk ? Mathf.Max(SmokeTuning.NewTrailNoiseMip, 0f) : 0f,
-                128f, 7f, 0f));
+                ShaderCache.NoiseSize, 7f, 0f));
             mb.SetFloat("_TrShadowDbg", SmokeTuning.ShadowCastDebug);
             mb.SetFloat("_TrCostView", SmokeTuning.TrailCostDebug ? 1f : 0f);
             mb.SetFloat("_TrLightRayCulling", SmokeTuning.TrailLightRayCulling ? 1f : 0f);
@@ -816,15 +816,15 @@ namespace RaymarchedPlumeTrails
                 SmokeTuning.NewTrailLightReach, SmokeTuning.NewTrailSkyOcc));
             // The last node in commit order is the newest stored one; its age dims the engine
             // light with a 0.5 s time constant, so 1 s old leaves about 13.5 percent.
-            var body0 = nodes[nodes.Count - 1];
-            var anchor0 = (Vector3)(body0.rel - anchor);
+            var newest = nodes[nodes.Count - 1];
+            var flameAt = (Vector3)(newest.rel - anchor);
             // Any head moves the light to its nozzle point; with several heads the first one found
             // wins.
-            foreach (var kv in heads) if (kv.Value.pts != null && kv.Value.n > 0) { anchor0 = (Vector3)(kv.Value.pts[0] - anchor); break; }
-            float lit = Mathf.Exp(-Mathf.Max(0f, now - body0.t) / 0.5f) * SmokeTuning.NewTrailEngineLight * SmokeTuning.NewTrailGlow;
+            foreach (var kv in heads) if (kv.Value.pts != null && kv.Value.n > 0) { flameAt = (Vector3)(kv.Value.pts[0] - anchor); break; }
+            float lit = Mathf.Exp(-Mathf.Max(0f, now - newest.t) / 0.5f) * SmokeTuning.NewTrailEngineLight * SmokeTuning.NewTrailGlow;
             // r0 of 5 gives a light reach of 100.
-            float litR = 70f + 6f * body0.r0;
-            mb.SetVector("_TrFlame", new Vector4(anchor0.x, anchor0.y, anchor0.z, litR));
+            float litR = 70f + 6f * newest.r0;
+            mb.SetVector("_TrFlame", new Vector4(flameAt.x, flameAt.y, flameAt.z, litR));
             mb.SetVector("_TrFlameCol", new Vector4(1f * lit, 0.62f * lit, 0.3f * lit, 0f));
             // The vessel's powered engines as lamps, so the trail and the rocket body share their light.
             EngineLights.FillSmokeLamps(lampAt, lampColour, QuaternionD.Inverse(rot), body.position, anchor, SmokeTuning.NewTrailEngineLight);

@@ -18,12 +18,12 @@ namespace RaymarchedPlumeTrails
         public static readonly Vector4 ColdSmoke = new Vector4(0f, 0f, 1f, 1f);
 
         /// <summary>
-        /// Room for 4096 segments. Add does not check, so callers must keep Count below 4096.
+        /// Room for MaxSegments segments. Add does not check, so callers must keep Count below it.
         /// </summary>
-        private readonly Vector4[] segments = new Vector4[4096 * VectorsPerSegment];
-        private readonly Vector4[] motion = new Vector4[4096 * 2];
-        private readonly Vector4[] chunks = new Vector4[4096 / FanOut];
-        private readonly Vector4[] blocks = new Vector4[4096 / (FanOut * FanOut)];
+        private readonly Vector4[] segments = new Vector4[CapsuleTrail.MaxSegments * VectorsPerSegment];
+        private readonly Vector4[] motion = new Vector4[CapsuleTrail.MaxSegments * 2];
+        private readonly Vector4[] chunks = new Vector4[CapsuleTrail.MaxSegments / FanOut];
+        private readonly Vector4[] blocks = new Vector4[CapsuleTrail.MaxSegments / (FanOut * FanOut)];
         private readonly TrailSpatialIndex spatial = new TrailSpatialIndex();
         private ComputeBuffer motionBuffer, segmentBuffer, chunkBuffer, blockBuffer, spatialBuffer;
 
