@@ -133,13 +133,12 @@ namespace RaymarchedPlumeTrails
           continue;
         if (!module.gameObject.scene.IsValid())
           continue; // prefab, not running
-        var m = module;
         // An object that holds only this DLL's modules goes with them; on another's object (a
         // camera) only the module goes.
-        UnityEngine.Object gone = Array.TrueForAll(m.GetComponents<Component>(),
-          c => c is Transform || c.GetType().Assembly == mine) ? m.gameObject : (UnityEngine.Object)m;
+        UnityEngine.Object gone = Array.TrueForAll(module.GetComponents<Component>(),
+          c => c is Transform || c.GetType().Assembly == mine) ? module.gameObject : (UnityEngine.Object)module;
         // Immediate destruction, so they are gone before StartModules runs in the same call.
-        Step(m.GetType().Name, () => UnityEngine.Object.DestroyImmediate(gone));
+        Step(module.GetType().Name, () => UnityEngine.Object.DestroyImmediate(gone));
       }
 
       Step("Waterfall lights", WaterfallBridge.RestoreLights);

@@ -168,13 +168,13 @@ namespace RaymarchedPlumeTrails
             Vector3 toSun = -sun.transform.forward;
             Vector3 cameraPosition = probeCamera.transform.position;
 
-            material.SetVector("_TrEve", new Vector4(1, (float)planetCentre.x, (float)planetCentre.y, (float)planetCentre.z));
+            material.SetVector("_TrEve", new Vector4(1, planetCentre.x, planetCentre.y, planetCentre.z));
             int variant = SmokeTuning.NewTrailEveMapVariant;
             // Each of the four low bits of the variant becomes a 0 or 1 component; variant 5 gives
             // (1, 0, 1, 0).
             material.SetVector("_TrEveMap", new Vector4(variant & 1, (variant >> 1) & 1, (variant >> 2) & 1, (variant >> 3) & 1));
             // The w component carries the body radius in metres.
-            material.SetVector("_TrProbeSun", new Vector4((float)toSun.x, (float)toSun.y, (float)toSun.z, (float)body.Radius));
+            material.SetVector("_TrProbeSun", new Vector4(toSun.x, toSun.y, toSun.z, (float)body.Radius));
             material.SetVector("_TrProbeCam", cameraPosition);
 
             string folder = Path.Combine(Path.GetDirectoryName(SmokeTuningConfig.FilePath), "light_probe");
@@ -370,7 +370,7 @@ namespace RaymarchedPlumeTrails
                 // The field order must match the header above: place gives altitude and distance,
                 // mode 0 the three od values and cover, mode 1 its b and a, and mode 3 the
                 // position.
-                file.Append("point,").Append(labels[i]).Append(',').Append(F(place.a)).Append(',').Append(F(place.b)).Append(',').Append(F(direct.r)).Append(',').Append(F(direct.g)).Append(',').Append(F(direct.b)).Append(',').Append(F(direct.a)).Append(',').Append(F(ambient.b)).Append(',').Append(F(ambient.a)).Append(',').Append(P(results[3][i])).Append('\n');
+                file.Append("point,").Append(labels[i]).Append(',').Append(F(place.a)).Append(',').Append(F(place.b)).Append(',').Append(F(direct.r)).Append(',').Append(F(direct.g)).Append(',').Append(F(direct.b)).Append(',').Append(F(direct.a)).Append(',').Append(F(ambient.b)).Append(',').Append(F(ambient.a)).Append(',').Append(Position(results[3][i])).Append('\n');
                 if (labels[i].StartsWith("column"))
                 {
                     summary.Append(" | ").Append(place.a.ToString("F0")).Append(" m: ").Append(direct.r.ToString("F4")).Append(" / ").Append(direct.b.ToString("F4")).Append(" / ").Append(ambient.a.ToString("F2"));
@@ -379,7 +379,7 @@ namespace RaymarchedPlumeTrails
             Debug.Log("[PlumeTrails] light probe: " + summary);
         }
 
-        private static string P(Color place)
+        private static string Position(Color place)
         {
             return F(place.r) + "," + F(place.g) + "," + F(place.b);
         }
@@ -405,9 +405,9 @@ namespace RaymarchedPlumeTrails
                     // A missing field throws here or below and ends in the catch, which stores its
                     // message.
                     object manager = type.GetField("instance", BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static | BindingFlags.Instance).GetValue(null);
-                    Material shader = manager == null ? null : type.GetField("lightVolumeShadowMaterial", BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static | BindingFlags.Instance).GetValue(manager) as Material;
+                    Material shadowMaterial = manager == null ? null : type.GetField("lightVolumeShadowMaterial", BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static | BindingFlags.Instance).GetValue(manager) as Material;
                     System.Collections.ICollection clouds = manager == null ? null : type.GetField("cloud2DShadowMaterials", BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static | BindingFlags.Instance).GetValue(manager) as System.Collections.ICollection;
-                    if (shader == null)
+                    if (shadowMaterial == null)
                     {
                         break;
                     }
@@ -416,7 +416,7 @@ namespace RaymarchedPlumeTrails
                     {
                         Destroy(eveAloneMaterial);
                     }
-                    eveAloneMaterial = new Material(shader);
+                    eveAloneMaterial = new Material(shadowMaterial);
                     // Drawn without blending in the 2D cloud shadow layers.
                     eveAloneMaterial.SetInt("BlendBetween2DShadowsAndLightVolume", 0);
                     cb.Blit(null, eveAlone, eveAloneMaterial);
@@ -547,7 +547,7 @@ namespace RaymarchedPlumeTrails
             double minShadow = 2, maxShadow = -2;
             for (int i = 0; i < GridW * GridH; i++)
             {
-                Color coordinates = results[0][i];
+                Color direct = results[0][i];
                 Color rest = results[1][i];
                 Color place = results[2][i];
                 // Never drawn: the sample still holds the -2 clear colour exactly.
@@ -571,7 +571,7 @@ namespace RaymarchedPlumeTrails
                 int mirrored = (GridH - 1 - i / GridW) * GridW + (i % GridW);
                 // The field order must match the header above; u and v come from place.r and
                 // place.g.
-                file.Append("grid,").Append(i).Append(',').Append(F(place.r)).Append(',').Append(F(place.g)).Append(',').Append(F(place.a)).Append(',').Append(F(place.b)).Append(',').Append(F(coordinates.r)).Append(',').Append(F(coordinates.g)).Append(',').Append(F(coordinates.b)).Append(',').Append(F(coordinates.a)).Append(',').Append(F(rest.b)).Append(',').Append(F(rest.a)).Append(',').Append(F(rest.r)).Append(',').Append(F(rest.g)).Append(',').Append(P(results[3][i])).Append(',').Append(F(alone[i].r)).Append(',').Append(F(alone[mirrored].r)).Append('\n');
+                file.Append("grid,").Append(i).Append(',').Append(F(place.r)).Append(',').Append(F(place.g)).Append(',').Append(F(place.a)).Append(',').Append(F(place.b)).Append(',').Append(F(direct.r)).Append(',').Append(F(direct.g)).Append(',').Append(F(direct.b)).Append(',').Append(F(direct.a)).Append(',').Append(F(rest.b)).Append(',').Append(F(rest.a)).Append(',').Append(F(rest.r)).Append(',').Append(F(rest.g)).Append(',').Append(Position(results[3][i])).Append(',').Append(F(alone[i].r)).Append(',').Append(F(alone[mirrored].r)).Append('\n');
             }
             File.WriteAllText(stem + ".csv", file.ToString());
             string result;

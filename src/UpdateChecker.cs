@@ -46,8 +46,8 @@ namespace RaymarchedPlumeTrails
     [KSPAddon(KSPAddon.Startup.MainMenu, true)]
     public class UpdateChecker : MonoBehaviour
     {
-        enum St { Idle, Checking, Available, Downloading, Staged, Error }
-        St st = St.Idle;
+        enum State { Idle, Checking, Available, Downloading, Staged, Error }
+        State state = State.Idle;
         Rect win = new Rect(0, 0, 540, 420);
         bool windowOpen, minimized;
         Vector2 scroll;
@@ -163,7 +163,7 @@ try {
 
         IEnumerator Check(string api, string skip, string owner, string repo)
         {
-            st = St.Checking;
+            state = State.Checking;
             GhRelease rel = null;
             using (var req = UnityWebRequest.Get(api))
             {
@@ -174,27 +174,27 @@ try {
                 if (req.isNetworkError || req.isHttpError)
                 {
                     Debug.Log("[PlumeTrails] update check: " + req.error + " (" + api + ")");
-                    st = St.Idle;
+                    state = State.Idle;
                     yield break;
                 }
                 try { rel = JsonUtility.FromJson<GhRelease>(req.downloadHandler.text); }
                 catch { }
             }
-            if (rel == null || rel.draft || string.IsNullOrEmpty(rel.tag_name)) { st = St.Idle; yield break; }
+            if (rel == null || rel.draft || string.IsNullOrEmpty(rel.tag_name)) { state = State.Idle; yield break; }
 
             var remote = ParseTag(rel.tag_name);
             var local = ParseTag(localVer);
-            if (remote == null || local == null || remote <= local) { st = St.Idle; yield break; }
+            if (remote == null || local == null || remote <= local) { state = State.Idle; yield break; }
 
             remoteVer = remote.ToString();
-            if (remoteVer == skip) { Debug.Log("[PlumeTrails] update " + remoteVer + " skipped by the user"); st = St.Idle; yield break; }
+            if (remoteVer == skip) { Debug.Log("[PlumeTrails] update " + remoteVer + " skipped by the user"); state = State.Idle; yield break; }
 
             GhAsset zip = null;
             if (rel.assets != null)
                 foreach (var a in rel.assets)
                     if (a != null && a.name != null && a.name.EndsWith(".zip", StringComparison.OrdinalIgnoreCase))
                         if (zip == null || a.name.IndexOf("RaymarchedPlumeTrails", StringComparison.OrdinalIgnoreCase) >= 0) zip = a;
-            if (zip == null) { Debug.Log("[PlumeTrails] release " + rel.tag_name + " has no .zip asset"); st = St.Idle; yield break; }
+            if (zip == null) { Debug.Log("[PlumeTrails] release " + rel.tag_name + " has no .zip asset"); state = State.Idle; yield break; }
 
             // Only ever download from the mod's own release page.
             var prefix = "https://github.com/" + owner + "/" + repo + "/";
@@ -202,7 +202,7 @@ try {
                 && !(allowFileUrls && (zip.browser_download_url ?? "").StartsWith("file:///", StringComparison.OrdinalIgnoreCase)))
             {
                 Debug.LogWarning("[PlumeTrails] update asset URL is not from the mod's repo, ignoring: " + zip.browser_download_url);
-                st = St.Idle;
+                state = State.Idle;
                 yield break;
             }
 
@@ -211,7 +211,7 @@ try {
             htmlUrl = rel.html_url ?? "";
             body = (rel.body ?? "").Trim();
             if (body.Length == 0) body = "(no release notes)";
-            st = St.Available;
+            state = State.Available;
             windowOpen = true;
             win.x = (Screen.width - win.width) * 0.5f;
             win.y = (Screen.height - win.height) * 0.35f;
@@ -220,7 +220,7 @@ try {
 
         IEnumerator Download()
         {
-            st = St.Downloading;
+            state = State.Downloading;
             progress = 0;
             error = "";
             System.IO.Directory.CreateDirectory(UpdateDir);
@@ -238,7 +238,7 @@ try {
                 if (req.isNetworkError || req.isHttpError)
                 {
                     error = req.error;
-                    st = St.Error;
+                    state = State.Error;
                     yield break;
                 }
             }
@@ -248,11 +248,11 @@ try {
             {
                 using (var fs = System.IO.File.OpenRead(zip)) fs.Read(magic, 0, 2);
             }
-            catch (Exception e) { error = e.Message; st = St.Error; yield break; }
-            if (magic[0] != 0x50 || magic[1] != 0x4b) { error = "the downloaded file is not a zip"; st = St.Error; yield break; }
+            catch (Exception e) { error = e.Message; state = State.Error; yield break; }
+            if (magic[0] != 0x50 || magic[1] != 0x4b) { error = "the downloaded file is not a zip"; state = State.Error; yield break; }
             try { StartInstallOnExit(zip); }
-            catch (Exception e) { error = "could not schedule the install: " + e.Message; st = St.Error; yield break; }
-            st = St.Staged;
+            catch (Exception e) { error = "could not schedule the install: " + e.Message; state = State.Error; yield break; }
+            state = State.Staged;
         }
 
         void StartInstallOnExit(string zip)
@@ -312,7 +312,7 @@ try {
                 GUI.Label(new Rect(r.x + 10, r.y + 5, r.width - 12, 22), "Plume Trails: " + updatedToast);
             }
 
-            if (st != St.Available && st != St.Downloading && st != St.Staged && st != St.Error) return;
+            if (state != State.Available && state != State.Downloading && state != State.Staged && state != State.Error) return;
             if (minimized || !windowOpen)
             {
                 if (!windowOpen) return;
@@ -333,20 +333,20 @@ try {
             GUILayout.EndScrollView();
             GUILayout.Space(6);
 
-            if (st == St.Downloading)
+            if (state == State.Downloading)
             {
                 var bar = GUILayoutUtility.GetRect(10, 16, GUILayout.ExpandWidth(true));
                 Fill(bar, new Color(0, 0, 0, 0.5f));
                 Fill(new Rect(bar.x, bar.y, bar.width * Mathf.Clamp01(progress), bar.height), new Color(0.3f, 0.7f, 1f, 0.9f));
                 GUILayout.Label("Downloading... " + Mathf.RoundToInt(progress * 100f) + "%");
             }
-            else if (st == St.Staged)
+            else if (state == State.Staged)
             {
                 GUILayout.Label("<color=#7CFC9A>Downloaded.</color> v" + remoteVer + " installs automatically when you close KSP.",
                     new GUIStyle(GUI.skin.label) { richText = true, wordWrap = true });
                 if (GUILayout.Button("OK")) minimized = true;
             }
-            else if (st == St.Error)
+            else if (state == State.Error)
             {
                 GUILayout.Label("<color=#FF8080>Failed:</color> " + error, new GUIStyle(GUI.skin.label) { richText = true, wordWrap = true });
                 GUILayout.BeginHorizontal();
