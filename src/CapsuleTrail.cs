@@ -619,14 +619,14 @@ namespace RaymarchedPlumeTrails
                     double amount = ac.sqrMagnitude > 1e-8 ? System.Math.Max(0.0, System.Math.Min(1.0, Vector3d.Dot(ab, ac) / ac.sqrMagnitude)) : 0.0;
                     var residual = ab - ac * amount;
                     double residualLength = residual.magnitude;
-                    float actualA = RadiusAt(d, now - d.t);
+                    float actualRadius = RadiusAt(d, now - d.t);
                     // The tolerance is 6 percent of the radius per unit of LOD and never exceeds
                     // 4: radius 20 at LOD 1 allows 1.2.
-                    float chordLimit = Mathf.Min(actualA * 0.06f * lod, 4f);
+                    float chordLimit = Mathf.Min(actualRadius * 0.06f * lod, 4f);
                     // The skipped node must also match the radius interpolated between its neighbours.
                     float expectedRadius = Mathf.Lerp(RadiusAt(a, now - a.t), RadiusAt(b, now - b.t), (float)amount);
                     if (a.phase == d.phase && d.phase == b.phase && residualLength < chordLimit &&
-                        Mathf.Abs(actualA - expectedRadius) < chordLimit &&
+                        Mathf.Abs(actualRadius - expectedRadius) < chordLimit &&
                         b.t - a.t < 0.6f)
                     {
                         // Neighbours whose jets carry them apart keep the node.
@@ -637,10 +637,10 @@ namespace RaymarchedPlumeTrails
                     }
                 }
 
-                int previousPredecessor;
-                if (prev.TryGetValue(d.chain, out previousPredecessor))
+                int previousIndex;
+                if (prev.TryGetValue(d.chain, out previousIndex))
                 {
-                    var a = renderNodes[previousPredecessor];
+                    var a = renderNodes[previousIndex];
                     float ageStart = 0f, ageEnd = 1f;
                     if (d.phase != TrailPhase.Independent)
                     {
@@ -653,7 +653,7 @@ namespace RaymarchedPlumeTrails
                             continue;
                         }
                     }
-                    var start = EvaluateNode(previousPredecessor, now, motionDt, temporal);
+                    var start = EvaluateNode(previousIndex, now, motionDt, temporal);
                     var end = EvaluateNode(k, now, motionDt, temporal);
                     if (ageStart > 0f || ageEnd < 1f)
                     {

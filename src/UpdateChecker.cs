@@ -103,7 +103,6 @@ try {
 
         void Start()
         {
-            white = Texture2D.whiteTexture;
             var vf = System.IO.Path.Combine(ModDir, "RaymarchedPlumeTrails.version");
             var t = System.IO.File.Exists(vf) ? System.IO.File.ReadAllText(vf) : "";
             localVer = ParseVersionFile(t);
@@ -291,8 +290,6 @@ try {
         }
 
         // ---- GUI ---------------------------------------------------------------------------------
-
-        Texture2D white;
 
         // Draws a solid rect by tinting the 1x1 white texture.
         static void Fill(Rect r, Color c)
