@@ -10,8 +10,6 @@ namespace RaymarchedPlumeTrails
     /// </summary>
     public static class EngineClusterUtils
     {
-        private const float G0 = 9.80665f;
-
         private static readonly Dictionary<PlumeKind, Color> flameColors = new Dictionary<PlumeKind, Color>();
 
         /// <summary>
@@ -161,7 +159,7 @@ namespace RaymarchedPlumeTrails
             {
                 kind = PlumeCore.Kind(prof.kind),
                 thrust = vacuumThrustN,
-                mdot = vacuumThrustN / (ispVac * G0),
+                mdot = vacuumThrustN / (ispVac * PuffPhysics.G0),
                 throttle = 1.0,
                 chamberPressure = prof.chamberPressure,
                 expansionRatio = prof.expansionRatio,
